@@ -1,0 +1,9 @@
+namespace MELVANOR.Common.Contracts.Base
+{
+    public enum UpperMilleageLimitType
+    {
+        None = 0,
+        FirstUpperLimit = 1,
+        SecondUpperLimit = 2,
+    }
+}

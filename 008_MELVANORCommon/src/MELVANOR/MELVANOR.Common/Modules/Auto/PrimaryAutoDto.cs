@@ -1,0 +1,13 @@
+using XL.Base.Modules.DtoFactory.Classes;
+using XL.Base.Users.Dto;
+using MELVANOR.Common.Auto;
+
+namespace MELVANOR.Common.Modules.Auto
+{
+    public class PrimaryAutoDto : BaseAutoDto
+    {
+        public PrimaryAutoDto(XPAuto item, UserProfileDto userProfile)
+            : base(item, default(DtoObjectViewType), userProfile)
+        { }
+    }
+}

@@ -1,0 +1,24 @@
+namespace MELVANOR.Common.Auto
+{
+    /// <summary>
+    /// Статусы авто
+    /// </summary>
+    public enum AutoStates
+    {
+        Company = 0,
+
+        Reserved = 1,
+
+        Client = 2,
+
+        Defective = 3,
+
+        Repairs = 4,
+
+        Moving = 5,
+
+        City = 6,
+
+        Archive = 20,
+    }
+}

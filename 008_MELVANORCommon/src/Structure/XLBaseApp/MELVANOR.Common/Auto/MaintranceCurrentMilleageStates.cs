@@ -1,0 +1,11 @@
+namespace MELVANOR.Common.Auto
+{
+    public enum MaintranceCurrentMilleageStates
+    {
+        None,
+        Far,
+        Near,
+        Overdue
+
+    }
+}
