@@ -2,7 +2,7 @@ using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using MELVANOR.ImageProcessing.Core;
-using MELVANOR.Common.Logger.Interfaces;
+using MELVANOR.Common.Logging.Interfaces;
 
 namespace MELVANOR.ImageProcessing.Processors;
 

@@ -4,7 +4,7 @@ using Emgu.CV.Structure;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using MELVANOR.ImageProcessing.Core;
-using MELVANOR.Common.Logger.Interfaces;
+using MELVANOR.Common.Logging.Interfaces;
 
 namespace MELVANOR.ImageProcessing.Processors;
 
