@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.IO;
 using MELVANOR.Hardware.MotionControl.Abstractions.Enums;
 using MELVANOR.Common.Logging.Interfaces;
 

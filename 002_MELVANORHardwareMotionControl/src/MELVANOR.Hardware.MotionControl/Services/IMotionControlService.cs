@@ -122,7 +122,7 @@ public interface IMotionControlService
     /// <summary>
     /// 获取当前FOD和FDD
     /// </summary>
-    (double FOD, double FDD, double Magnification) GetCurrentGeometry();
+    (double fod, double fdd, double magnification) GetCurrentGeometry();
 
     /// <summary>
     /// 根据目标FOD和FDD应用几何布局
@@ -137,7 +137,7 @@ public interface IMotionControlService
     /// <param name="targetFOD">目标FOD</param>
     /// <param name="targetFDD">目标FDD</param>
     /// <returns>计算得到的目标位置和错误信息</returns>
-    (double SourceZTarget, double DetZTarget, string? msg) CalculateGeometryTargets(double targetFOD, double targetFDD);
+    (double sourceZAbs, double detectorZAbs, string? error) CalculateGeometryTargets(double targetFOD, double targetFDD);
 
     /// <summary>
     /// 根据放大倍数应用几何布局变更

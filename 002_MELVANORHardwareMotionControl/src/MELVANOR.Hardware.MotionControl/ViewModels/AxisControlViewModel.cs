@@ -155,7 +155,7 @@ _eventAggregator = eventAggregator ?? throw new ArgumentNullException(nameof(eve
         public double DualJoystickOutputX
         {
             get => _dualJoystickOutputX;
-            set => SetProperty(ref _dualJoystickOutputX, value);
+            set { if (SetProperty(ref _dualJoystickOutputX, value)) HandleDualJoystickOutput(); }
         }
 
         private double _dualJoystickOutputY;
