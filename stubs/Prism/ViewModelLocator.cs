@@ -3,6 +3,8 @@
 using System.Windows;
 using Prism.Ioc;
 
+[assembly: System.Windows.Markup.XmlnsDefinition("http://prismlibrary.com/", "Prism.Mvvm")]
+
 namespace Prism.Mvvm
 {
     public static class ViewModelLocator

@@ -40,6 +40,8 @@ namespace MELVANOR.Hardware.Plc.Core;
                 _siemensTcpNet = new SiemensS7Net(plcType);
                 _siemensTcpNet.IpAddress = _config.IpAddress;
                 _siemensTcpNet.Port = _config.Port;
+                _siemensTcpNet.Rack = (byte)_config.Rack;
+                _siemensTcpNet.Slot = (byte)_config.Slot;
                 _siemensTcpNet.ConnectTimeOut = _config.ConnectTimeoutMs;
                 _siemensTcpNet.ReceiveTimeOut = _config.ReadTimeoutMs;
 
