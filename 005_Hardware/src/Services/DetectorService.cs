@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using MELVANOR.Common.Logging.Interfaces;
 using MELVANOR.Hardware.Detector.Abstractions;
 using MELVANOR.Hardware.Detector.Abstractions.Enums;
+using MELVANOR.Hardware.Detector.Abstractions.Events;
 using MELVANOR.Hardware.Detector.Config;
 using MELVANOR.Hardware.Detector.Factories;
 
@@ -187,6 +188,7 @@ public class DetectorService : IDetectorService, IDisposable
                 _detector = null;
             }
             _config = null;
+            _eventAggregator.GetEvent<StatusChangedEvent>().Publish(DetectorStatus.Disconnected);
             _logger?.Info("探测器已断开连接 | Detector disconnected");
             return DetectorResult.Success("探测器已断开连接 | Detector disconnected");
         }

@@ -1,4 +1,5 @@
 using MELVANOR.Hardware.Detector.Abstractions;
+using MELVANOR.Hardware.Detector.Abstractions.Events;
 
 namespace MELVANOR.Hardware.Detector.Services
 {

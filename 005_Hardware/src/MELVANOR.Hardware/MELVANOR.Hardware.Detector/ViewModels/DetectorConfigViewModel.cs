@@ -241,6 +241,7 @@ namespace MELVANOR.Hardware.Detector.ViewModels
 
             // 订阅状态变更事件 | Subscribe to status change event
             _eventAggregator.GetEvent<StatusChangedEvent>().Subscribe(OnDetectorStatusChanged, ThreadOption.UIThread);
+            IsConnected = _detectorService.IsConnected;
 
             // 加载配置选项列表 | Load config options
             LoadOptionsFromConfig();

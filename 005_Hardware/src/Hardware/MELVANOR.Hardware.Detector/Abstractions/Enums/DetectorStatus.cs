@@ -40,6 +40,12 @@ namespace MELVANOR.Hardware.Detector.Abstractions.Enums
         /// 错误
         /// Error
         /// </summary>
-        Error
+        Error,
+
+        /// <summary>
+        /// 未连接（服务中无探测器实例）
+        /// Disconnected (no detector instance in the service)
+        /// </summary>
+        Disconnected
     }
 }
