@@ -47,7 +47,7 @@ namespace MELVANOR.Common.Converters
 
             // 2. 灰度归一化（显示增强）
             using Mat normalized = new Mat();
-            CvInvoke.Normalize(mat, normalized, 0, 255, NormType.MinMax);
+            CvInvoke.Normalize(mat, normalized, 0, 255, NormType.MinMax, DepthType.Cv8U);
 
             // 3. 灰度转 BGR
             using Mat bgrMat = new Mat();

@@ -24,7 +24,7 @@ public static class LocalizationHelper
             {
                 // 使用XP.Common中的Resources作为资源源
                 _resourceManager = new ResourceManager(
-                    "XP.Common.Resources.Resources",
+                    "MELVANOR.Common.Resources.Resources",
                     typeof(MELVANOR.Common.Resources.Resources).Assembly);
             }
             return _resourceManager;

@@ -229,8 +229,8 @@ namespace MELVANOR.ImageProcessing.Processors
             // 计算轮廓点到椭圆的平均距离
             double cx = ellipse.Center.X;
             double cy = ellipse.Center.Y;
-            double a = Math.Max(ellipse.Size.Width, ellipse.Size.Height) / 2.0; // 长轴
-            double b = Math.Min(ellipse.Size.Width, ellipse.Size.Height) / 2.0; // 短轴
+            double a = ellipse.Size.Width / 2.0; // 沿 Angle 方向的半轴（Width 对应 Angle 方向）
+            double b = ellipse.Size.Height / 2.0; // 垂直方向的半轴
             double angle = ellipse.Angle * Math.PI / 180.0;
             double cosAngle = Math.Cos(angle);
             double sinAngle = Math.Sin(angle);

@@ -1,0 +1,4 @@
+// 算子枚举的命名空间（部分算子文件引用该命名空间）
+namespace MELVANOR.ImageProcessing.Core.Enums
+{
+}
