@@ -33,6 +33,10 @@ namespace XplorePlane
             IModule[] modules =
             {
                 /* modules: */
+                new MELVANOR.Hardware.PLC.PLCModule(),
+                new MELVANOR.Hardware.MotionControl.Module.MotionControlModule(),
+                new MELVANOR.Hardware.RaySource.Module.RaySourceModule(),
+                new MELVANOR.Hardware.Detector.Module.DetectorModule(),
             };
             foreach (var module in modules)
                 module.RegisterTypes(container);

@@ -14,5 +14,13 @@ namespace XplorePlane
         }
 
         private static void ShowWindow<T>() where T : Window => ContainerLocator.Container.Resolve<T>().Show();
+
+        private void OpenPlcTestBench_Click(object sender, RoutedEventArgs e) => ShowWindow<MELVANOR.Hardware.PLC.Views.PlcTestBenchWindow>();
+
+        private void OpenPlcAddrConfigEditor_Click(object sender, RoutedEventArgs e) => ShowWindow<MELVANOR.Hardware.PLC.Views.PlcAddrConfigEditorWindow>();
+
+        private void OpenDetectorImageWindow_Click(object sender, RoutedEventArgs e) => ShowWindow<MELVANOR.Hardware.Detector.Views.DetectorImageWindow>();
+
+        private void OpenDetectorConfigWindow_Click(object sender, RoutedEventArgs e) => ShowWindow<MELVANOR.Hardware.Detector.Views.DetectorConfigWindow>();
     }
 }

@@ -4,6 +4,8 @@ using MELVANOR.Common.Database.Helpers;
 using MELVANOR.Common.Database.Implementations;
 using MELVANOR.Common.Database.Models;
 using MELVANOR.Common.Helpers;
+using MELVANOR.Common.Localization;
+using MELVANOR.Common.Localization.Implementations;
 using MELVANOR.Common.Logging.Implementations;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -127,5 +129,17 @@ public class CommonTests
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return new StreamReader(stream).ReadToEnd();
+    }
+
+    [Fact]
+    public void Localization_FindsRegisteredKey_FallsBackToKey()
+    {
+        var service = new LocalizationService();
+        service.RegisterResourceSource("MELVANOR.Common", MELVANOR.Common.Resources.Resources.ResourceManager);
+        LocalizationHelper.Initialize(service);
+        Assert.Equal("Histogram Equalization", service.GetString("HistogramEqualizationProcessor_Name"));
+        Assert.Null(service.GetString("No_Such_Key"));
+        Assert.Equal("No_Such_Key", LocalizationHelper.Get("No_Such_Key"));
+        Assert.Equal("No_{0} 7", LocalizationHelper.Get("No_{0} {1}", "{0}", 7));
     }
 }

@@ -6,7 +6,6 @@ using MELVANOR.Hardware.RaySource.Abstractions;
 using MELVANOR.Hardware.RaySource.Abstractions.Events;
 using MELVANOR.Hardware.RaySource.Abstractions.Enums;
 using MELVANOR.Hardware.RaySource.Config;
-using MELVANOR.Hardware.RaySource.Abstractions.Helpers;
 
 namespace MELVANOR.Hardware.RaySource.Services
 {

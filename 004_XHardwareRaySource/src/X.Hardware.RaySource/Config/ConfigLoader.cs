@@ -60,6 +60,7 @@ namespace MELVANOR.Hardware.RaySource.Config
         private static void LoadFromAppSettings(RaySourceConfig config, ILoggerService logger = null)
         {
             config.SourceType = GetAppSetting("RaySource:SourceType", config.SourceType);
+            config.HostExePath = GetAppSetting("RaySource:HostExePath", config.HostExePath);
             config.PlcIpAddress = GetAppSetting("RaySource:PlcIpAddress", config.PlcIpAddress);
             config.PlcPort = GetAppSetting("RaySource:PlcPort", config.PlcPort);
             config.StationNumber = GetAppSetting("RaySource:StationNumber", config.StationNumber);
@@ -88,6 +89,7 @@ namespace MELVANOR.Hardware.RaySource.Config
         private static void LoadFromConfiguration(RaySourceConfig config, KeyValueConfigurationCollection settings, ILoggerService logger = null)
         {
             config.SourceType = GetSetting(settings, "RaySource:SourceType", config.SourceType);
+            config.HostExePath = GetSetting(settings, "RaySource:HostExePath", config.HostExePath);
             config.PlcIpAddress = GetSetting(settings, "RaySource:PlcIpAddress", config.PlcIpAddress);
             config.PlcPort = GetSetting(settings, "RaySource:PlcPort", config.PlcPort);
             config.StationNumber = GetSetting(settings, "RaySource:StationNumber", config.StationNumber);
@@ -120,7 +122,7 @@ namespace MELVANOR.Hardware.RaySource.Config
             var assembly = System.Reflection.Assembly.GetEntryAssembly() ??
                           System.Reflection.Assembly.GetExecutingAssembly();
             var exePath = assembly.Location;
-            var configPath = Path.ChangeExtension(exePath, ".config");
+            var configPath = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath;
 
             SaveConfig(config, configPath);
 
@@ -140,6 +142,7 @@ namespace MELVANOR.Hardware.RaySource.Config
                 var configFile = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 
                 SetSetting(configFile.AppSettings.Settings, "RaySource:SourceType", config.SourceType);
+                SetSetting(configFile.AppSettings.Settings, "RaySource:HostExePath", config.HostExePath ?? "");
                 SetSetting(configFile.AppSettings.Settings, "RaySource:PlcIpAddress", config.PlcIpAddress);
                 SetSetting(configFile.AppSettings.Settings, "RaySource:PlcPort", config.PlcPort.ToString());
                 SetSetting(configFile.AppSettings.Settings, "RaySource:StationNumber", config.StationNumber.ToString());

@@ -377,7 +377,7 @@ namespace MELVANOR.Hardware.RaySource.Implementations
             if (logResponse == null) return;
 
             var message = logResponse.Message ?? "";
-            var args = logResponse.Args ?? Array.Empty<object>();
+            var args = logResponse.Args != null ? Array.ConvertAll(logResponse.Args, a => (object)a) : Array.Empty<object>();
 
             switch (logResponse.Level)
             {
