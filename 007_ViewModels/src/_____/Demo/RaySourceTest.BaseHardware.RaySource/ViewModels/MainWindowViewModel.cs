@@ -121,7 +121,7 @@ namespace MELVANOR.Hardware.RaySourceTest.ViewModels
                     _cpu.Connected += OnCpuConnected;
 
                     _cpu.Connection.DeviceType = DeviceType.TcpIp;
-                    _cpu.Connection.TcpIp.DestinationIpAddress = "192.168.12.10";
+                    _cpu.Connection.TcpIp.DestinationIpAddress = System.Configuration.ConfigurationManager.AppSettings["RaySource:PlcIpAddress"] ?? "192.168.12.10";
                     _cpu.Connection.TcpIp.DestinationPort = 11159;
                     _cpu.Connection.TcpIp.SourcePort = 11;
                     _cpu.Connection.TcpIp.SourceStation = 1;
