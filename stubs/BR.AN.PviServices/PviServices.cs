@@ -13,14 +13,9 @@ namespace BR.AN.PviServices
 
     public class PviEventArgs : EventArgs
     {
-        public PviEventArgs(string name, int errorCode = 0)
-        {
-            Name = name;
-            ErrorCode = errorCode;
-        }
+        public PviEventArgs(string name) => Name = name;
 
         public string Name { get; }
-        public int ErrorCode { get; }
     }
 
     public class VariableEventArgs : PviEventArgs
@@ -78,7 +73,7 @@ namespace BR.AN.PviServices
         internal void RaiseError(int errorCode, string name)
         {
             ErrorCode = errorCode;
-            Error?.Invoke(this, new PviEventArgs(name, errorCode));
+            Error?.Invoke(this, new PviEventArgs(name));
         }
 
         public void Dispose() => Disconnect();

@@ -56,36 +56,17 @@ namespace Prism.Commands
             Observe(canExecuteExpression);
             return this;
         }
-
-        public DelegateCommand ObservesProperty<T>(Expression<Func<T>> propertyExpression)
-        {
-            Observe(propertyExpression);
-            return this;
-        }
     }
 
     public class DelegateCommand<T> : DelegateCommandBase
     {
         private readonly Action<T> _execute;
-        private readonly Func<T, bool> _canExecute;
 
-        public DelegateCommand(Action<T> execute) : this(execute, _ => true) { }
-        public DelegateCommand(Action<T> execute, Func<T, bool> canExecute)
-        {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecute = canExecute ?? throw new ArgumentNullException(nameof(canExecute));
-        }
+        public DelegateCommand(Action<T> execute) => _execute = execute ?? throw new ArgumentNullException(nameof(execute));
 
         public void Execute(T parameter) => _execute(parameter);
-        public bool CanExecute(T parameter) => _canExecute(parameter);
-        protected override bool CanExecuteCore(object? parameter) => CanExecute(Convert(parameter));
+        protected override bool CanExecuteCore(object? parameter) => true;
         protected override void ExecuteCore(object? parameter) => Execute(Convert(parameter));
-
-        public DelegateCommand<T> ObservesProperty<TP>(Expression<Func<TP>> propertyExpression)
-        {
-            Observe(propertyExpression);
-            return this;
-        }
 
         // XAML hands CommandParameter over as a string: convert it to T where T is a simple type.
         private static T Convert(object? parameter)

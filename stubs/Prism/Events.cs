@@ -73,23 +73,11 @@ namespace Prism.Events
         public void Unsubscribe(SubscriptionToken token) => InternalUnsubscribe(t => t == token);
     }
 
-    public class PubSubEvent : EventBase
-    {
-        public SubscriptionToken Subscribe(Action action, ThreadOption threadOption = ThreadOption.PublisherThread, bool keepSubscriberReferenceAlive = false)
-            => InternalSubscribe(action, threadOption, _ => true, _ => action());
-
-        public void Publish() => InternalPublish(null);
-        public void Unsubscribe(Action action) => InternalUnsubscribe(t => Equals(t.Action, action));
-    }
-
     public class PubSubEvent<TPayload> : EventBase
     {
         public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption threadOption = ThreadOption.PublisherThread,
             bool keepSubscriberReferenceAlive = false, Predicate<TPayload>? filter = null)
             => InternalSubscribe(action, threadOption, p => filter == null || filter((TPayload)p!), p => action((TPayload)p!));
-
-        public SubscriptionToken Subscribe(Action<TPayload> action, bool keepSubscriberReferenceAlive)
-            => Subscribe(action, ThreadOption.PublisherThread, keepSubscriberReferenceAlive);
 
         public void Publish(TPayload payload) => InternalPublish(payload);
         public void Unsubscribe(Action<TPayload> action) => InternalUnsubscribe(t => Equals(t.Action, action));

@@ -18,9 +18,7 @@ namespace Prism.Ioc
         IContainerRegistry Register<T>(Func<IContainerProvider, T> factory);
         IContainerRegistry RegisterSingleton<TFrom, TTo>() where TTo : TFrom;
         IContainerRegistry RegisterSingleton<T>();
-        IContainerRegistry RegisterSingleton<T>(Func<IContainerProvider, T> factory);
         IContainerRegistry RegisterInstance<T>(T instance);
-        bool IsRegistered<T>();
     }
 
     public static class ContainerLocator
@@ -42,10 +40,7 @@ namespace Prism.Ioc
         { Instance.RegisterType<TFrom, TTo>(new ContainerControlledLifetimeManager()); return this; }
         public IContainerRegistry RegisterSingleton<T>()
         { Instance.RegisterType<T>(new ContainerControlledLifetimeManager()); return this; }
-        public IContainerRegistry RegisterSingleton<T>(Func<IContainerProvider, T> factory)
-        { Instance.RegisterFactory<T>(_ => factory(this)!, new ContainerControlledLifetimeManager()); return this; }
         public IContainerRegistry RegisterInstance<T>(T instance) { Instance.RegisterInstance(instance); return this; }
-        public bool IsRegistered<T>() => Instance.IsRegistered<T>();
 
         public T Resolve<T>() => Instance.Resolve<T>();
         public object Resolve(Type type) => Instance.Resolve(type);

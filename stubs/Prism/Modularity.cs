@@ -13,6 +13,5 @@ namespace Prism.Modularity
     public sealed class ModuleAttribute : Attribute
     {
         public string? ModuleName { get; set; }
-        public bool OnDemand { get; set; }
     }
 }

@@ -11,32 +11,10 @@ using System.Windows.Markup;
 namespace Telerik.Windows.Controls
 {
     /// <summary>拖动结束事件参数 | drag completed event args</summary>
-    public class RadDragCompletedEventArgs : RoutedEventArgs
-    {
-        public RadDragCompletedEventArgs(double horizontalChange, double verticalChange, bool canceled)
-        {
-            HorizontalChange = horizontalChange;
-            VerticalChange = verticalChange;
-            Canceled = canceled;
-        }
-
-        public double HorizontalChange { get; }
-        public double VerticalChange { get; }
-        public bool Canceled { get; }
-    }
+    public class RadDragCompletedEventArgs : RoutedEventArgs { }
 
     /// <summary>数值变化事件参数 | value changed event args</summary>
-    public class RadRangeBaseValueChangedEventArgs : RoutedEventArgs
-    {
-        public RadRangeBaseValueChangedEventArgs(double? oldValue, double? newValue)
-        {
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public double? OldValue { get; }
-        public double? NewValue { get; }
-    }
+    public class RadRangeBaseValueChangedEventArgs : RoutedEventArgs { }
 
     /// <summary>滑块：拖动结束时引发 DragCompleted | slider raising DragCompleted when the thumb is released</summary>
     public class RadSlider : Slider
@@ -46,7 +24,7 @@ namespace Telerik.Windows.Controls
         protected override void OnThumbDragCompleted(DragCompletedEventArgs e)
         {
             base.OnThumbDragCompleted(e);
-            DragCompleted?.Invoke(this, new RadDragCompletedEventArgs(e.HorizontalChange, e.VerticalChange, e.Canceled));
+            DragCompleted?.Invoke(this, new RadDragCompletedEventArgs());
         }
     }
 
@@ -80,7 +58,7 @@ namespace Telerik.Windows.Controls
             var box = (RadNumericUpDown)d;
             var text = box.Value?.ToString(CultureInfo.CurrentCulture) ?? "";
             if (box.Text != text && !box.IsKeyboardFocusWithin) box.Text = text;
-            box.ValueChanged?.Invoke(box, new RadRangeBaseValueChangedEventArgs((double?)e.OldValue, (double?)e.NewValue));
+            box.ValueChanged?.Invoke(box, new RadRangeBaseValueChangedEventArgs());
         }
 
         protected override void OnTextChanged(TextChangedEventArgs e)

@@ -40,6 +40,7 @@ namespace MELVANOR.Hardware.RaySource.Comet.Host
 
         private readonly Action<RaySourceResponse, string> _push;
         private readonly object _lock = new object();
+        private readonly object _pushLock = new object();
         private readonly Dictionary<string, Variable> _variables = new Dictionary<string, Variable>();
         private Service? _service;
         private Cpu? _cpu;
@@ -194,16 +195,20 @@ namespace MELVANOR.Hardware.RaySource.Comet.Host
         private void OnValueChanged(object sender, VariableEventArgs e)
         {
             if (!_variablesConnected) return;
-            var variable = (Variable)sender;
-            if (variable.Name == XrayOnStat)
+            // 各变量在各自的轮询线程上变化：依次取快照并推送，最后一次推送即最新状态 | one snapshot-and-push at a time, so the last push is the newest state
+            lock (_pushLock)
             {
-                _push(new OperationResponse { Success = true, Data = ReadBool(XrayOnStat) }, "XRayStateChanged");
+                var variable = (Variable)sender;
+                if (variable.Name == XrayOnStat)
+                {
+                    _push(new OperationResponse { Success = true, Data = ReadBool(XrayOnStat) }, "XRayStateChanged");
+                }
+                else if (Array.IndexOf(ErrorVariables, variable.Name) >= 0 && ToHex(Read(variable.Name)) != "0000")
+                {
+                    _push(new OperationResponse { Success = false, ErrorMessage = $"射线源错误 {variable.Name} = {ToHex(Read(variable.Name))} | X-ray source error" }, "ErrorOccurred");
+                }
+                _push(BuildStatus(), "StatusChanged");
             }
-            else if (Array.IndexOf(ErrorVariables, variable.Name) >= 0 && ToHex(Read(variable.Name)) != "0000")
-            {
-                _push(new OperationResponse { Success = false, ErrorMessage = $"射线源错误 {variable.Name} = {ToHex(Read(variable.Name))} | X-ray source error" }, "ErrorOccurred");
-            }
-            _push(BuildStatus(), "StatusChanged");
         }
 
         private RaySourceResponse Write(params (string Name, string Value)[] values)

@@ -135,7 +135,7 @@ public class CommonTests
     public void Localization_FindsRegisteredKey_FallsBackToKey()
     {
         var service = new LocalizationService();
-        service.RegisterResourceSource("MELVANOR.Common", MELVANOR.Common.Resources.Resources.ResourceManager);
+        service.RegisterResourceSource("MELVANOR.Common", new("MELVANOR.Common.Resources.Resources", typeof(MELVANOR.Common.Resources.Resources).Assembly));
         LocalizationHelper.Initialize(service);
         Assert.Equal("Histogram Equalization", service.GetString("HistogramEqualizationProcessor_Name"));
         Assert.Null(service.GetString("No_Such_Key"));

@@ -155,7 +155,7 @@ public class RaySourceTests : IClassFixture<RaySourceFixture>
     public void ReadStatusAndErrors_FromTubeVariables()
     {
         string? pushedError = null;
-        _f.Container.Resolve<IEventAggregator>().GetEvent<ErrorOccurredEvent>().Subscribe(e => pushedError = e, true);
+        _f.Container.Resolve<IEventAggregator>().GetEvent<ErrorOccurredEvent>().Subscribe(e => pushedError = e);
         _f.PlcWrite("Di_Interlock", "1");
         _f.PlcWrite("PLC_stat.u32_vacuum", "2");
         _f.PlcWrite("Tube_error[0]", "6152");
@@ -170,18 +170,19 @@ public class RaySourceTests : IClassFixture<RaySourceFixture>
     [Fact]
     public void WarmUp_ProgressCompletes_WhenTubeStatusSaysDone()
     {
+        // PLC：暖机中，电压 40 kV（先于订阅，免得其他用例留下的电压进入计算）| PLC: warming up at 40 kV, seen before subscribing
+        _f.PlcWrite("PLC_stat.u32_warmup", "1");
+        _f.PlcWrite("PLC_stat.r32_TubeVoltage_kV_ist", "40");
+        WaitUntil(() => _f.Service.ReadSystemStatus().Data is SystemStatusData { ActualVoltage: 40 });
         var calculator = new OperationProgressCalculator(OperationType.WarmUp, _f.Config);
         ProgressResult? last = null;
         var evt = _f.Container.Resolve<IEventAggregator>().GetEvent<StatusUpdatedEvent>();
-        var token = evt.Subscribe(d => last = calculator.Calculate(d), true);
+        var token = evt.Subscribe(d => last = calculator.Calculate(d));
 
         Assert.True(_f.Service.WarmUp().Success);
         Assert.Equal("1", _f.PlcRead("PC_cmd.warmUP"));
-
-        // PLC：暖机中，电压升到 40 kV；然后完成，电压 220 kV | PLC: warming up at 40 kV, then done at 220 kV
-        _f.PlcWrite("PLC_stat.u32_warmup", "1");
-        _f.PlcWrite("PLC_stat.r32_TubeVoltage_kV_ist", "40");
         WaitUntil(() => last is { Progress: 20, IsCompleted: false });
+        // 然后完成，电压 220 kV | then done at 220 kV
         _f.PlcWrite("PLC_stat.r32_TubeCurrent_uA_ist", "100");
         _f.PlcWrite("PLC_stat.r32_TubeVoltage_kV_ist", "220");
         _f.PlcWrite("PLC_stat.u32_warmup", "2");

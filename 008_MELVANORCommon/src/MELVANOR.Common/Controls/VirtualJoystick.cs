@@ -19,14 +19,13 @@ namespace MELVANOR.Common.Controls
             typeof(VirtualJoystick), new FrameworkPropertyMetadata(MouseButtonType.None, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         public static readonly DependencyProperty JoystickModeProperty = DependencyProperty.Register(nameof(JoystickMode), typeof(JoystickMode),
             typeof(VirtualJoystick), new PropertyMetadata(JoystickMode.DualAxis));
-        public static readonly DependencyProperty DeadZoneProperty = DependencyProperty.Register(nameof(DeadZone), typeof(double),
-            typeof(VirtualJoystick), new PropertyMetadata(0.05));
 
         public double OutputX { get => (double)GetValue(OutputXProperty); set => SetValue(OutputXProperty, value); }
         public double OutputY { get => (double)GetValue(OutputYProperty); set => SetValue(OutputYProperty, value); }
         public MouseButtonType ActiveMouseButton { get => (MouseButtonType)GetValue(ActiveMouseButtonProperty); set => SetValue(ActiveMouseButtonProperty, value); }
         public JoystickMode JoystickMode { get => (JoystickMode)GetValue(JoystickModeProperty); set => SetValue(JoystickModeProperty, value); }
-        public double DeadZone { get => (double)GetValue(DeadZoneProperty); set => SetValue(DeadZoneProperty, value); }
+
+        private const double DeadZone = 0.05;
 
         private readonly Ellipse _thumb = new() { Width = 24, Height = 24, Fill = Brushes.SteelBlue };
         private readonly TranslateTransform _thumbOffset = new();

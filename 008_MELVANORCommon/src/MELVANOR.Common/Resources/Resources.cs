@@ -1,5 +1,3 @@
-using System.Resources;
-
 namespace MELVANOR.Common.Resources
 {
     /// <summary>
@@ -7,6 +5,5 @@ namespace MELVANOR.Common.Resources
     /// </summary>
     public class Resources
     {
-        public static ResourceManager ResourceManager { get; } = new("MELVANOR.Common.Resources.Resources", typeof(Resources).Assembly);
     }
 }

@@ -18,12 +18,8 @@ public class SiemensS7Net
 
     private Dictionary<string, byte[]>? _station;
 
-    public SiemensS7Net(SiemensPLCS siemens)
-    {
-        CurrentPlc = siemens;
-    }
+    public SiemensS7Net(SiemensPLCS siemens) { }
 
-    public SiemensPLCS CurrentPlc { get; }
     public string IpAddress { get; set; } = "127.0.0.1";
     public int Port { get; set; } = 102;
     public byte Rack { get; set; }
