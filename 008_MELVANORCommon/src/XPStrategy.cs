@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
-using Tortalor.Aquilon2.Core;
+using Atis.Aquilon2.Core;
 using A2.Libs;
 using BD.Fields;
 using XL.Base;
@@ -345,6 +345,12 @@ namespace MELVANOR.Common.Strategy
         public static List<BaseDogovor> GetActualClientsContractsStrategy(long clientId, bool loadParentContracts, string orderProperty, SortModes? orderDirection, IDbTransaction tran)
         {
             return new ContractItemsFactory().GetByFilter(GetClientContractsFilter(clientId, loadParentContracts, true, orderProperty, orderDirection), tran).ToList();
+        }
+
+        // Привязка звонка клиента к его актуальным договорам
+        public static List<IBaseObject> PhoneCallBindingStrategy(ClientInfo client, IDbTransaction tran)
+        {
+            return GetActualClientsContractsStrategy(client?.ID ?? -1, false, null, null, tran).Cast<IBaseObject>().ToList();
         }
 
         /// <summary>

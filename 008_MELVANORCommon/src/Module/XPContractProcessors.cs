@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using Tortalor.Aquilon2.Core;
+using Atis.Aquilon2.Core;
 using A2.Libs;
 using A2.Libs.DB;
 using A2.Libs.Services.Tasks;
@@ -54,6 +54,7 @@ using MELVANOR.Common.Contracts.Base;
 using MELVANOR.Common.Dogs;
 using MELVANOR.Common.Money;
 using MELVANOR.Common.Tarifs;
+using ProkatContractState = MELVANOR.Common.Contracts.XPContractStates;
 
 namespace MELVANOR.Common.Contracts.Processor
 {
@@ -547,7 +548,7 @@ namespace MELVANOR.Common.Contracts.Processor
             return innerFlowSum;
         }
 
-        public static void ChangeClientInContract(long userId, string userName, long contractId, long newClientId, IDbTransaction transaction)
+        public static void ChangeClientInContract(long userId, string userName, long contractId, long newClientId, IDbTransaction transaction = null)
         {
             TransactionHelper.InTransaction(t =>
                 {
@@ -787,7 +788,7 @@ namespace MELVANOR.Common.Contracts.Processor
                 new VehicleFineItemsFactory().SetContractStateForFines(contract.ID, true, t);
 
                 //пересчитаем суммы партнера
-                Money.PartnerRecalcCalculationsByScheme.Execute(container.UserId, container.UserName, contract.ID, true, transaction: t);
+                PartnerRecalcCalculationsByScheme.Execute(container.UserId, container.UserName, contract.ID, true, transaction: t);
             }, transaction);
         }
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using DRADELIN.Base.BusinessTasks;
-using DRADELIN.Base.Dictionaries;
-using DRADELIN.Base.Dogovors;
+using XL.Base.BusinessTasks;
+using XL.Base.Dictionaries;
+using XL.Base.Dogovors;
 using MELVANOR.Common.Contracts;
 using MELVANOR.Common.Contracts.Base;
 

@@ -15,7 +15,7 @@ namespace MELVANOR.Common.Contracts
             {
                 eventTypes = new List<AddCalculationEventTypes> { AddCalculationEventTypes.RentDayCalculation, AddCalculationEventTypes.RentCalculation, AddCalculationEventTypes.CalculationOutOfTime };
             }
-            var services = Config.GetSortedAddSeviceList(true, eventTypes).Select(s => s.GetPriceItem()).ToList();
+            var services = XL.Base.AddServices.Config.GetSortedAddSeviceList(true, eventTypes).Select(s => s.GetPriceItem()).ToList();
             SetServicesByAuto(services, auto);
             services.ForEach(x => x.OriginalBasePrice = x.BasePrice);
             SetBasePriceForCurrentServices(services, currentServices);

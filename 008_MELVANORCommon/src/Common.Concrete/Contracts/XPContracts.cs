@@ -45,6 +45,7 @@ using Config = XL.Base.PaymentCategories.Config;
 
 namespace MELVANOR.Common.Contracts
 {
+    using Config = XL.Base.PaymentCategories.Config;
     public static class XpContractsHelper
     {
         public static Color GetStateColor(this XPContractStates contractState, XPContractBaseTypes contractType)

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using DRADELIN.Base.Modules.DtoFactory;
-using DRADELIN.Base.Validation;
-using DRADELIN.Validator.Validation;
+using XL.Base.Modules.DtoFactory;
+using XL.Base.Validation;
+using XL.Validator.Validation;
 
 namespace MELVANOR.Common.Auto.Processor {
     public class XPAutoProcessor : ValidationProcessor {

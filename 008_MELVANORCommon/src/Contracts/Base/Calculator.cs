@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using XL.Base.Tarifs.Config;
+using static XL.Base.Tarifs.Config;
 using XL.Base.Utils;
 using MELVANOR.Common.Tarifs;
 
@@ -161,7 +161,7 @@ namespace MELVANOR.Common.Contracts.Base
                     basePrice = customBasePrice;
 
                 object tarifValuesObject;
-                result = Calculator.Calc(contractCountDays, tarifCountDays, tarif, customCurrentPrice, out currentPrice, out tarifValuesObject);
+                result = XL.Base.Tarifs.Config.Calculator.Calc(contractCountDays, tarifCountDays, tarif, customCurrentPrice, out currentPrice, out tarifValuesObject);
                 if (tarifValuesObject != null)
                 {
                     if(tarifValuesObject is TarifValue tValue)                    

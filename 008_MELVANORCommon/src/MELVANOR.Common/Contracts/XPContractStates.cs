@@ -42,6 +42,24 @@ namespace MELVANOR.Common.Contracts
         ReturnedFromClient = 50,
         Closed = 100,
 
+        // Значения, которые используют договоры доставки и расчёт загрузки
+        InError = ErrorState,
+        Future = 1,
+        Reserved = Reserve,
+        WaitingDelivery = 12,
+        ClientMustCome = 15,
+        CanceledByClient = CanceledClient,
+        CanceledBack = 24,
+        InWork = TransferToClient,
+        StartFinish = TransferToClient,
+        Delivering = 30,
+        OnPassDelivering = 31,
+        OuterActSigned = 33,
+        DeliveryDone = 40,
+        CarReturned = ReturnedFromClient,
+        ClientRefuse = 90,
+        Closing = InspectionFromClient,
+
         /// <summary>
         /// Окончательное состояние договора, открыт новый подчиненный                
         /// </summary>

@@ -1,4 +1,4 @@
-using DRADELIN.Base.Metrics.Periods;
+using XL.Base.Metrics.Periods;
 
 namespace MELVANOR.Common.AutoStatistics {
     public static class AutoStatisticExtentions {

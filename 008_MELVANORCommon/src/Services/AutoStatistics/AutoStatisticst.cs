@@ -1,17 +1,17 @@
-using OBBELOR.Libs;
-using OBBELOR.Libs.Services.Tasks;
+using A2.Libs;
+using A2.Libs.Services.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
-using DRADELIN.Base;
-using DRADELIN.Base.Auto;
-using DRADELIN.Base.Common.BaseObjects;
-using DRADELIN.Base.Common.OldTasks;
-using DRADELIN.Base.Common.Transactions;
-using DRADELIN.Base.Money;
+using XL.Base;
+using XL.Base.Auto;
+using XL.Base.Common.BaseObjects;
+using XL.Base.Common.OldTasks;
+using XL.Base.Common.Transactions;
+using XL.Base.Money;
 using MELVANOR.Common.Auto;
 using MELVANOR.Common.Repair;
 
@@ -480,7 +480,7 @@ namespace MELVANOR.Common.AutoStatistics {
             string autoBrand,
             string autoClassCode,
             long? autoModelCode,
-            DRADELIN.Base.Metrics.Periods.TimeSpanPeriodType? periodType,
+            XL.Base.Metrics.Periods.TimeSpanPeriodType? periodType,
             IDbTransaction transaction) {
             return TransactionHelper.InTransaction(t => {
                                                        var query = "SELECT Count(*), " + groupType.ToColumnName(periodType) +

@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 using XL.Base;
 using XL.Base.Clients;
 using XL.Base.Common.Utils.Exceptions;
-using XL.Base.Config;
+using static XL.Base.Config;
 using XL.Base.Contracts;
 using XL.Base.Dogovors;
 using XL.Base.OrgStructureBase;

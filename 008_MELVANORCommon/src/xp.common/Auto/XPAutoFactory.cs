@@ -869,8 +869,8 @@ namespace MELVANOR.Common.Auto
         }
 
         public static Query GetAutoFilter(string partnerCode,
-            string searchText, List<AutoStates?> states, List<string> flags,
-            List<string> excludedFlags, List<string> tasks, List<string> autoClassCodes, List<Int64> filialCodes, Int64 userIdForFiltering = -1, string userFilterColumnName = "", List<string> autoMethodOfUse = null
+            string searchText, List<AutoStates?> states, List<string> flags = null,
+            List<string> excludedFlags = null, List<string> tasks = null, List<string> autoClassCodes = null, List<Int64> filialCodes = null, Int64 userIdForFiltering = -1, string userFilterColumnName = "", List<string> autoMethodOfUse = null
             )
         {
             VehicleItemsFactory factory = new VehicleItemsFactory();

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Tortalor.Aquilon2.Core;
-using Tortalor.Aquilon2.Core.Services;
+using Atis.Aquilon2.Core;
+using Atis.Aquilon2.Core.Services;
 using XL.Base.BusinessTasks;
 using XL.Base.BusinessTasks.View;
 using XL.Base.Common.BaseObjects;
@@ -13,19 +13,19 @@ using XL.Base.FinTech;
 using XL.Base.FinTech.PaymentGraph;
 using XL.Base.FinTech.PaymentOrder;
 using XL.Base.Dogovors;
-using static Tortalor.Aquilon2.Core.ViewItems;
+using static Atis.Aquilon2.Core.ViewItems;
 using XL.Base.Common.DataRestriction;
 using System.Data.SqlClient;
 using XL.Base.Common;
 using XL.Base.Common.Web;
-using XL.Base.ClientSession.WebCommand;
+using static XL.Base.ClientSession;
 using XL.Base.Users;
 
 namespace MELVANOR.Common.WebHelpers.BusinessTasks
 {
     public class AutoMovingHelpers
     {
-        public static List<BusinessTask> GetTasksByTypes(Tortalor.Aquilon2.Core.User user, BusinessTaskSmartStates state, string taskType, string textFilter )
+        public static List<BusinessTask> GetTasksByTypes(Atis.Aquilon2.Core.User user, BusinessTaskSmartStates state, string taskType, string textFilter )
         {
             var factory = new BusinessTaskItemsFactory();
 

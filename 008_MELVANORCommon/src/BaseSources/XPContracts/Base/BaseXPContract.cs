@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 using System.Text;
 using A2.Exceptions;
 using A2.Libs;
-using Tortalor.Aquilon2.Core;
-using Tortalor.KORM;
+using Atis.Aquilon2.Core;
+using Atis.KORM;
 using BD.Fields;
 using Newtonsoft.Json;
 using XL.Base.AddServices;
@@ -168,7 +168,7 @@ namespace MELVANOR.Common.Contracts.Base
             set { SetProperty("ClosedMilleageLimit", value); }
         }
 
-        public OpenedInfo GetLastOpenedInfo(List<Operation> operations, IDbTransaction transaction)
+        public OpenedInfo GetLastOpenedInfo(List<Operation> operations, IDbTransaction transaction = null)
         {
             var info = (OpenedInfo)null;
             var op = GetLastExtendOperation(operations, true, transaction);
@@ -440,7 +440,7 @@ namespace MELVANOR.Common.Contracts.Base
                 return _autoInfo;
             }
         }
-        public XPAuto GetAuto(IDbTransaction transaction)
+        public XPAuto GetAuto(IDbTransaction transaction = null)
         {
             if (AutoId > 0)
             {
@@ -1213,12 +1213,12 @@ namespace MELVANOR.Common.Contracts.Base
             }
         }
 
-        public XPActInfo GetInAct(IDbTransaction tran)
+        public XPActInfo GetInAct(IDbTransaction tran = null)
         {
             return new XPActItemsFactory().GetById(InActInfo.ObjectId, tran); 
         }
 
-        public XPActInfo GetOutnAct(IDbTransaction tran)
+        public XPActInfo GetOutnAct(IDbTransaction tran = null)
         {
             return new XPActItemsFactory().GetById(OutActInfo.ObjectId, tran); 
         }

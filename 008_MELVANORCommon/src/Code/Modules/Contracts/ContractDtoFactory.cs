@@ -17,7 +17,7 @@ using XL.Base.Modules.DtoFactory.Classes.Filters;
 using XL.Base.Money;
 using XL.Base.TableViewSettings;
 using XL.Base.Users.Dto;
-using Tortalor.Aquilon2.Core;
+using Atis.Aquilon2.Core;
 using XL.Base.UserRoles.RoleModuleSettings;
 using XL.Base.Utils;
 using XL.Controls.Colors;

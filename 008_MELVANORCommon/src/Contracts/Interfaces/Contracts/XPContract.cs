@@ -1,6 +1,6 @@
 using A2.Libs;
-using Tortalor.Aquilon2.Comments;
-using Tortalor.Aquilon2.Core;
+using Atis.Aquilon2.Comments;
+using Atis.Aquilon2.Core;
 using XL.Base;
 using XL.Base.Acts;
 using XL.Base.Clients;

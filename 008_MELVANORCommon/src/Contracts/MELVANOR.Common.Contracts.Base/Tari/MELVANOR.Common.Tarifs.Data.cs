@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
-using Tortalor.Aquilon2.Core;
+using Atis.Aquilon2.Core;
 using XL.Base.Common;
 using XL.Base.Common.Utils.Strings;
 using XL.Base.Utils;
@@ -15,7 +15,7 @@ using XL.Base.Common.Catalogs;
 using XL.Base.Common.CoreLink;
 using XL.Base.Auto;
 using XL.Base.Common.Transactions;
-using static Tortalor.Aquilon2.Core.ViewItems;
+using static Atis.Aquilon2.Core.ViewItems;
 using Newtonsoft.Json;
 using XL.Base.Dogovors;
 using XL.Base;
@@ -184,7 +184,7 @@ namespace MELVANOR.Common.Tarifs
     {
         protected List<TarifValue> _items;
 
-        public TarifInfo(Tortalor.Aquilon2.Core.Item item) : base(item) { }
+        public TarifInfo(Atis.Aquilon2.Core.Item item) : base(item) { }
 
         public TarifDto GetTarifDto()
         {

@@ -501,7 +501,7 @@ namespace MELVANOR.Common.Contracts.Base
             IEnumerable<ClientLoyaltyStatusTypes?> clientLoyaltyStatuses,
             bool? totalBalance,
             List<XPContractBaseTypes> contractTypes,
-            List<string> autoClassCodes,
+            List<string> autoClassCodes = null,
             long userIdForFiltering = -1,
             string userFilterColumnName = "",
             List<long> repairCodes = null,

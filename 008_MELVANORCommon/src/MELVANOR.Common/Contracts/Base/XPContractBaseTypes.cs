@@ -15,6 +15,13 @@ namespace MELVANOR.Common.Contracts.Base
         /// </summary>
         Regular = 0,
 
+        // Синонимы и старый тип, которые используют расчёт загрузки, фильтры и миграции
+        Rent = Regular,
+        Main = Regular,
+        Repair = Repairment,
+        Remont = Repairment,
+        OldParentContract = 4,
+
 
         /// <summary>
         /// Договор на ремонт

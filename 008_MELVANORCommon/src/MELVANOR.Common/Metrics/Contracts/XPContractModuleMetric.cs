@@ -5,6 +5,7 @@ using XL.Base.Common.BaseObjects.Contracts;
 using XL.Base.Common.Core;
 using XL.Base.Contacts;
 using XL.Base.Dictionaries;
+using Dictionaries = XL.Base.Dictionaries;
 using XL.Base.Dogovors;
 using XL.Base.Filials;
 using XL.Base.Metrics.Common;
@@ -94,22 +95,22 @@ namespace MELVANOR.Common.Metrics.Contracts
         public override Dictionary<string, string> MapMetricFilterToModuleFilter => 
             new Dictionary<string, string>
             {
-                { nameof(XPContractMetricFilter.ContractType), "ddlContractType" },
-                { nameof(XPContractMetricFilter.States), "ddlContractsStateFilter" }, 
-                { nameof(XPContractMetricFilter.FilialFrom), "ddlFilialFrom" },
-                { nameof(XPContractMetricFilter.FilialTo), "ddlFilialTo" },
-                { nameof(XPContractMetricFilter.ClientLegalStatuses), "ddlClientLegalType" },
-                { nameof(XPContractMetricFilter.ClientLoyalityLevels), "ddlClientLoyaltyStatus" },
-                { nameof(XPContractMetricFilter.Flags), "ddlFlags" },
-                { nameof(XPContractMetricFilter.AutoClass), "ddlAutoClass" },
-                { nameof(XPContractMetricFilter.ActiveTaskCodes),  "ddlTasks"},
-                { nameof(XPContractMetricFilter.ClientActionValue), "ddlContractsExpectedClientActionFilter" },
-                { nameof(XPContractMetricFilter.BalanceMin), "txtBalanceStart" },
-                { nameof(XPContractMetricFilter.BalanceMax), "txtBalanceEnd" },
-                { nameof(XPContractMetricFilter.IsOverdueBalance), "chbIsOverdueContracts" },
-                { nameof(XPContractMetricFilter.OverdueBalanceDaysMin), "txtOverdueDaysFrom" },
-                { nameof(XPContractMetricFilter.OverdueBalanceDaysMax), "txtOverdueDaysTo" },
-                { nameof(XPContractMetricFilter.ReturnDeposit), "chbDepositReturn" }
+                { XPContractMetricFilter.ContractTypeMnemonic, "ddlContractType" },
+                { XPContractMetricFilter.StatesMnemonic, "ddlContractsStateFilter" }, 
+                { XPContractMetricFilter.FilialFromMnemonic, "ddlFilialFrom" },
+                { XPContractMetricFilter.FilialToMnemonic, "ddlFilialTo" },
+                { XPContractMetricFilter.ClientLegalStatusesMnemonic, "ddlClientLegalType" },
+                { XPContractMetricFilter.ClientLoyalityLevelsMnemonic, "ddlClientLoyaltyStatus" },
+                { XPContractMetricFilter.FlagsMnemonic, "ddlFlags" },
+                { XPContractMetricFilter.AutoClassMnemonic, "ddlAutoClass" },
+                { XPContractMetricFilter.ActiveTaskCodesMnemonic,  "ddlTasks"},
+                { XPContractMetricFilter.ClientActionValueMnemonic, "ddlContractsExpectedClientActionFilter" },
+                { XPContractMetricFilter.BalanceMinMnemonic, "txtBalanceStart" },
+                { XPContractMetricFilter.BalanceMaxMnemonic, "txtBalanceEnd" },
+                { XPContractMetricFilter.IsOverdueBalanceMnemonic, "chbIsOverdueContracts" },
+                { XPContractMetricFilter.OverdueBalanceDaysMinMnemonic, "txtOverdueDaysFrom" },
+                { XPContractMetricFilter.OverdueBalanceDaysMaxMnemonic, "txtOverdueDaysTo" },
+                { XPContractMetricFilter.ReturnDepositMnemonic, "chbDepositReturn" }
             };
 
 

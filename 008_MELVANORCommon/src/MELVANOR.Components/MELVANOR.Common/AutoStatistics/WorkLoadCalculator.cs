@@ -4,7 +4,7 @@ using System.Linq;
 using MELVANOR.Common.Auto;
 using MELVANOR.Common.Configs;
 using MELVANOR.Common.Contracts.Base;
-using MELVANOR.Common.Contracts.ContractState;
+using MELVANOR.Common.Contracts;
 using XL.Base.Auto;
 using Atis.Aquilon2.Core;
 using System.Data;

@@ -32,7 +32,7 @@ using XL.Base.Tarifs;
 using XL.Base.Utils;
 using MELVANOR.Common.Acts;
 using MELVANOR.Common.Auto;
-using MELVANOR.Common.Config;
+using static MELVANOR.Common.Config;
 using MELVANOR.Common.Contracts;
 using MELVANOR.Common.Contracts.Base;
 using MELVANOR.Common.Contracts.Dogovors;

@@ -252,7 +252,7 @@ namespace MELVANOR.Common.Contracts
         }
 
 
-        public DeliveryContract GetDeliveryToContract(IDbTransaction transaction)
+        public DeliveryContract GetDeliveryToContract(IDbTransaction transaction = null)
         {
             if (DeliveryToContractId <= 0) return null;
 
@@ -265,7 +265,7 @@ namespace MELVANOR.Common.Contracts
             set { SetProperty("DeliveryFromContractId", value); }
         }
 
-        public DeliveryContract GetDeliveryFromContract(IDbTransaction transaction)
+        public DeliveryContract GetDeliveryFromContract(IDbTransaction transaction = null)
         {
             if (DeliveryFromContractId <= 0) return null;
 

@@ -6,6 +6,7 @@ namespace MELVANOR.Common.Modules.Contracts
     using System.Net;
     using Atis.Aquilon2.Core;
     using XL.Base;
+    using Config = XL.Base.Config;
     using XL.Base.Common.BaseObjects;
     using XL.Base.Common.BaseObjects.Contracts;
     using XL.Base.Companies;

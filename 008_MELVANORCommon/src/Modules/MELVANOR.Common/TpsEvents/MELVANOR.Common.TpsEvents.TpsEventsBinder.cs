@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using XL.Base.Auto;
-using XL.Base.ClientSession;
+using XL.Base;
 using XL.Base.Clients;
 using XL.Base.Common.BaseObjects;
 using XL.Base.Common.Contracts;

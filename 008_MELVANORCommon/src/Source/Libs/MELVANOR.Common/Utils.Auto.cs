@@ -1,6 +1,6 @@
 using System;
 using System.Drawing;
-using OBBELOR.Libs;
+using A2.Libs;
 using BD.KORM;
 using BD.Fields;
 using MELVANOR.Common;

@@ -8,6 +8,7 @@ using XL.Base.Common.Transactions;
 
 namespace MELVANOR.Common.DbMigrations.Damages
 {
+	using Config = XL.Base.Dictionaries.Config;
 	public static class Actual
 	{
 		public static void UpdateDamages(IDbTransaction transaction = null)

@@ -1,5 +1,5 @@
-using Tortalor.Aquilon2.Core;
-using Tortalor.Aquilon2.Core.BaseInfo;
+using Atis.Aquilon2.Core;
+using Atis.Aquilon2.Core.BaseInfo;
 using System;
 using System.Collections.Generic;
 using System.Linq;

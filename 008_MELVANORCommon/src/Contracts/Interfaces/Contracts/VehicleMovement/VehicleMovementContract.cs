@@ -1,6 +1,6 @@
 using System;
 using System.Data;
-using Tortalor.Aquilon2.Core;
+using Atis.Aquilon2.Core;
 using XL.Base.Acts;
 using XL.Base.Common.Utils.Exceptions;
 using XL.Base.Contracts;

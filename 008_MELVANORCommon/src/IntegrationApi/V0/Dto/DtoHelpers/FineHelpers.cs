@@ -61,7 +61,7 @@ namespace MELVANOR.Common.IntegrationApi.V0.Dto.DtoHelpers
         /// <param name="bindedContract">Договор Dto</param>
         /// <param name="client">Клиент</param>
         /// <returns></returns>
-        public static FineDto ToDto(this VehicleFine instance, ContractDto bindedContract, XL.Base.Clients.ClientInfo client)
+        public static FineDto ToDto(this VehicleFine instance, ContractDto bindedContract, XL.Base.Clients.ClientInfo client = null)
         {
             if (instance == null)
                 return null;

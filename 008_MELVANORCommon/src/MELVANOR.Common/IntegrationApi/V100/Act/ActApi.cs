@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Tortalor.Aquilon2.Core;
-using Tortalor.Aquilon2.Utils.Serializie;
+using Atis.Aquilon2.Core;
+using Atis.Aquilon2.Utils.Serializie;
 using BD.Fields;
 using XL.Base.Acts;
 using XL.Base.Auto;

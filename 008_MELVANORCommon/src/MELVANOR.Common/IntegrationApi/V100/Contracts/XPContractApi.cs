@@ -1,5 +1,5 @@
 using A2.Libs;
-using Tortalor.KORM;
+using Atis.KORM;
 using System;
 using System.Collections.Generic;
 using XL.Base.AddServices;

@@ -4,6 +4,7 @@ using A2.Libs;
 using Atis.Aquilon2.Core;
 using XL.Base.Auto;
 using XL.Base.Common.Utils;
+using XL.Base.Common.Utils.Json;
 using XL.Base.FieldsData;
 using XL.Base.Metrics.Common;
 using XL.Base.Modules;

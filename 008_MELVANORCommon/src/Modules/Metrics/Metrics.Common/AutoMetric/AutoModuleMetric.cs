@@ -19,6 +19,7 @@ using MELVANOR.Common.Auto;
 
 namespace MELVANOR.Common.Metrics.Autos
 {
+    using Config = XL.Base.Dictionaries.Config;
     /// <summary>
     /// Метрика модуля транспорта
     /// </summary>

@@ -8,7 +8,7 @@ using Atis.Aquilon2.Core;
 using Atis.Aquilon2.Core.BaseInfo;
 using Atis.Aquilon2.Core.SearchFilter.Enums;
 using Atis.Aquilon2.Core.SearchFilter.ParametricSearch;
-using MathParser.org.mXparser;
+using org.mariuszgromada.math.mxparser;
 using Newtonsoft.Json;
 using XL.Base;
 using XL.Base.Auto;
@@ -86,7 +86,7 @@ using XL.Base.PhoneIntegration;
 
 namespace MELVANOR.Common
 {
-    public class Config
+    public class Config : XL.Base.Config
     {
 		public const string ServerVersion = "362";
         public decimal MaxClientDiscount = 30;

@@ -20,5 +20,11 @@ namespace MELVANOR.Common.Auto
         City = 6,
 
         Archive = 20,
+
+        // Значения, которые используют фильтры и импорт авто
+        Normal = Company,
+        Accepted_Emp = Company,
+        SuspendedRepair = 7,
+        Removed = 30,
     }
 }

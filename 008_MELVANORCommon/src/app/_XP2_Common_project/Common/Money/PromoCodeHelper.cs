@@ -93,7 +93,7 @@ namespace MELVANOR.Common.Money
             return result;
         }
 
-        public static bool ValidatePromoCode(PromoCodeItem promoCode, ClientInfo client, long target, long requestId, bool silentTargetError)
+        public static bool ValidatePromoCode(PromoCodeItem promoCode, ClientInfo client, long target, long requestId, bool silentTargetError = false)
         {
             if (promoCode == null)
             {

@@ -5,7 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using XL.Base.Auto;
 using XL.Base.Common.CoreLink;
-using Tortalor.Aquilon2.Core;
+using Atis.Aquilon2.Core;
 using XL.Base.Common.Transactions;
 using MELVANOR.Common.Auto;
 using XL.Base.Dogovors;
@@ -39,7 +39,7 @@ namespace MELVANOR.Common.DbMigrations.Auto
 
         static void UpdateAutoAddServices(XPAuto auto, IDbTransaction t)
         {
-            var addServices = Config.GetSortedAddSeviceList().Select(x => x.GetPriceItemTemplate()).ToList();
+            var addServices = XL.Base.AddServices.Config.GetSortedAddSeviceList().Select(x => x.GetPriceItemTemplate()).ToList();
 
             if (auto.FranchiseZero > 0)
             {
@@ -255,11 +255,11 @@ namespace MELVANOR.Common.DbMigrations.Auto
 
                     if (a.AutoState == AutoStates.Archive)
                     {
-                        AutoStatFactory.AddOrUpdateStatistic(a, auto.DBItem.CreationDate.Date, a.ArchiveDateTime.Date.AddDays(1), activeStat: true, updateDB: true, dailyRecalcOnly: true, t: t);
+                        AutoStatFactory.AddOrUpdateStatistic(a, auto.DBItem.CreationDate.Date, a.ArchiveDateTime.Date.AddDays(1), true, true, true, t);
                     }
                     else
                     {
-                        AutoStatFactory.AddOrUpdateStatistic(a, auto.DBItem.CreationDate.Date, DateTime.Now.Date.AddDays(1), activeStat: true, updateDB: true, dailyRecalcOnly: true, t: t);
+                        AutoStatFactory.AddOrUpdateStatistic(a, auto.DBItem.CreationDate.Date, DateTime.Now.Date.AddDays(1), true, true, true, t);
                     }
                 }
             }, transaction);

@@ -16,6 +16,7 @@ using MELVANOR.Common.Contracts;
 
 namespace MELVANOR.Common.DbMigrations.Operations
 {
+    using Config = XL.Base.PaymentCategories.Config;
     public class Actual
     {
         public static void MoveClientAccountSumToContractAndRebuildOperations(IDbTransaction transaction = null)
