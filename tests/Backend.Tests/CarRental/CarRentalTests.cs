@@ -1,0 +1,103 @@
+using Atis.Aquilon2.Core;
+using MELVANOR.Common.AutoStatistics;
+using MELVANOR.Common.Contracts;
+using MELVANOR.Common.Auto;
+using MELVANOR.Common.Contracts.Base;
+using MELVANOR.Common.IntegrationApi.V0.Dto;
+using MELVANOR.Common.IntegrationApi.V100.Contracts;
+using MELVANOR.Common.Money;
+using MELVANOR.Common.Tarifs;
+using XL.Base.AddServices;
+using XL.Base.Auto;
+using XL.Base.Money;
+using XL.Base.Strategy;
+using XL.Base.WebHelpers.IntegrationApi.JsonRpc;
+using Xunit;
+
+namespace Backend.Tests.CarRental;
+
+// The car-rental plug-in as its platform starts it (the README example), then the jobs that compute without SQL Server.
+public class CarRentalTests
+{
+    static readonly Lazy<string> Started = new(() =>
+    {
+        XL.Base.Config.SetConfigurationValue("DefaultTarifFormula_UseBaseTarif", "1");
+        XL.Base.Config.SetConfigurationValue("DefaultTarifFormula_FormulasJson",
+            "[{\"Id\":1,\"Title\":\"Сутки\",\"Formula\":\"1:BP:BL,2-3:BP*0.9:BL,4-30:BP*0.8:BL\"}]");
+        MELVANOR.Common.Config.Init(new User { ID = 1, FIO = "admin" }, out var error, out _);
+        StrategyHelper.Instance.InitCustomWebApi();
+        StrategyHelper.Instance.InitCustomValidationProcessors();
+        return error;
+    });
+
+    static XPAuto Car()
+    {
+        Assert.Equal("", Started.Value);
+        var car = new XPAuto(new Item(VehicleItemsFactory.TableIdConst)) { DefaultPrice = 3000, MileageLimit = 200, MileageLimitOver = 300 };
+        car.RebuildTarifs();
+        return (XPAuto)new VehicleItemsFactory().Add(car);
+    }
+
+    static readonly DateTime From = new(2024, 5, 1, 10, 0, 0);
+
+    [Fact]
+    public void Example_StartsPlugin_ListsProcedures_CallsRentPrice()
+    {
+        var car = Car();
+        var names = CommonApi.GetProcedures().Select(p => p.Name).ToList();
+        Assert.Equal(69, names.Count);
+        Assert.Contains("XPContractUtilsApi.GetRentCalculation", names);
+        var price = (RentCalculatorResultDTO)CommonApi.Call(0, "CalcRentContract",
+            new { AutoId = car.ItemID, RentFilialFrom = 1, RentFromTime = From, RentToTime = From.AddDays(3) });
+        Assert.Equal(2700, price.CurrentPrice);     // days 2-3 cost BP*0.9
+        Assert.Equal(8100, price.ContractSum);
+        Assert.Equal(600, price.MilleageLimit);
+        var ex = Assert.Throws<Exception>(() => CommonApi.Call(0, "CalcRentContract", new { AutoId = 0 }));
+        Assert.Equal("не указан код автомобиля", ex.Message);
+    }
+
+    [Fact]
+    public void RentPrice_FourDaysAndHours_WithUpperMileageOption()
+    {
+        var result = RentCalculator.Calculate(new CreateRentContractInfo
+        {
+            DateFrom = From, DateTo = From.AddDays(4).AddHours(5), Tarif = (TarifInfo)Car().Tarifs[0],
+            AddServices = { new ServicePriceItem { Code = "settings_addservices_OverMilleage", UnitType = "день", BasePrice = 500 } }
+        });
+        Assert.Equal(2400, result.CurrentPrice);    // from the 4th day BP*0.8
+        Assert.Equal(5, result.EstimatedDaysCount); // the started fifth day counts whole
+        Assert.Equal(12000, result.DogovorSumm);
+        Assert.Equal(UpperMilleageLimitType.FirstUpperLimit, result.IsUpperMilleageLimit);
+        Assert.Equal(1500, result.MilleageLimit);   // 5 days of the upper 300 km
+        Assert.Equal(2500, result.AddServicesSumm);
+    }
+
+    [Fact]
+    public void TarifFormula_DaysRangesLimitsAndRounding()
+    {
+        var vals = new TarifFormula("1:BP:BL,2-3:CP*0.9:CL+10,4:BP/3+CD", 1000, 200, 300, 0, RoundTypes.rtRoundOne).Vals;
+        Assert.Equal(new[] { 1, 2, 3, 4 }, vals.Select(v => v.BeginValue));
+        Assert.Equal(new[] { 1000d, 900, 810, 337 }, vals.Select(v => v.Summ));
+        Assert.Equal(new[] { 200d, 210, 220, 0 }, vals.Select(v => v.OverValue));
+        Assert.Equal(new[] { 300d, 310, 320, 0 }, vals.Select(v => v.UpperOverValue));
+        Assert.Equal(334.333, new TarifFormula("1:BP/3+CD", 1000, 0, 0, 0, RoundTypes.None).Vals[0].Summ, 3);
+    }
+
+    [Fact]
+    public void Workload_TwoOverlappingContracts_CountsSharedHoursOnce()
+    {
+        var day = From.Date;
+        var a = new AutoUsingInterval { TimeBegin = day.AddHours(10), TimeEnd = day.AddHours(16) };
+        var b = new AutoUsingInterval { TimeBegin = day.AddHours(14), TimeEnd = day.AddHours(26) };
+        Assert.Equal(14, WorkLoadCalculator.GetLoadHours(new List<AutoUsingInterval> { a, b }, day, day.AddDays(1)));
+        Assert.Equal(2, WorkLoadCalculator.GetLoadHours(new List<AutoUsingInterval> { b }, day.AddDays(1), day.AddDays(2)));
+    }
+
+    [Fact]
+    public void ContractModuleDto_MapsTheContractItem()
+    {
+        var contract = new XPContract(new Item(16)) { StringNumber = "П-7", AutoId = 5, DateTimeFrom = From, DateTimeTo = From.AddDays(3) };
+        var dto = contract.ToModuleDto();
+        Assert.Equal(("П-7", 5L, From.AddDays(3)), (dto.StringNumber, dto.AutoId, dto.DateTimeTo));
+    }
+}
