@@ -46,8 +46,6 @@ namespace MELVANOR.Common.Contracts.Dogovors
     public class SimpleContract
     {
         public string Number { get; set; } = "";
-        public DateTime Date { get; set; }
-        public string Owner { get; set; } = "";
         public string Serialize(Newtonsoft.Json.JsonSerializerSettings settings) => Newtonsoft.Json.JsonConvert.SerializeObject(this, settings);
     }
 }
@@ -56,20 +54,13 @@ namespace MELVANOR.Common.Contracts.ProkatContract
 {
     public enum CustomContractState
     {
-        None = XPContractStates.None,
-        Reserved = XPContractStates.Reserve,
-        Opened = XPContractStates.TransferToClient,
-        Closed = XPContractStates.Closed
+        Reserved = XPContractStates.Reserve
     }
 }
 
 namespace MELVANOR.Common.Contracts.Rent
 {
-    public class ContractsClient
-    {
-        public long ClientId { get; set; }
-        public string ClientFio { get; set; } = "";
-    }
+    public class ContractsClient { }
 }
 
 namespace MELVANOR.Common.Contracts.Rent.View

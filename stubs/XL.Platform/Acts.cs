@@ -13,7 +13,6 @@ namespace XL.Base.Acts
     public static class ActsExtention
     {
         public static string ToBaseViewRepresentation(this ActTypes type) => type.ToString();
-        public static string ToBaseViewRepresentation(this ActStates state) => state.ToString();
     }
     public static class ActSignStateExtention
     {
@@ -66,11 +65,7 @@ namespace XL.Base.Acts
         public XL.Images.Dom.XImagesContainer Images { get; set; }
         public void DeleteTask(System.Data.SqlClient.SqlTransaction transaction) { }
     }
-    public class LowPriceParams
-    {
-        public int DaysFrom { get; set; }
-        public decimal Percent { get; set; }
-    }
+    public class LowPriceParams { }
     public class ActInfo : CoreValues, XL.Base.Common.BaseObjects.Contracts.IBaseObject
     {
         public long BaseObjectId => ItemID;
@@ -232,6 +227,5 @@ namespace XL.Base.Acts.View
     {
         public static string ToBaseViewRentRepresentation(this XL.Base.Acts.ActStates state) => state.ToString();
         public static string ToBaseViewRentRepresentation(this XL.Base.Acts.AutoCleanStatus status) => status.ToString();
-        public static string ToBaseViewRentRepresentation(this XL.Base.Acts.AutoCleanStatus? status) => status?.ToString() ?? "";
     }
 }

@@ -186,8 +186,6 @@ namespace XL.Base.Auto
         public static Logger Instance { get; } = new Logger();
         public readonly List<string> Messages = new List<string>();
         public void Info(string message) { lock (Messages) Messages.Add(message); }
-        public void Error(string message) => Info(message);
-        public void Error(Exception ex, string message = "") => Info(message + " " + ex?.Message);
     }
 
     // Region code (OKATO) of a location: the platform asks an address service for it; none is reachable here.

@@ -16,7 +16,6 @@ namespace XL.Base.Contacts
     public static class ContactsExtensions
     {
         public static string ToBaseViewRepresentation(this ClientLegalStatusTypes type) => type.ToString();
-        public static string ToBaseViewRepresentation(this ClientLegalStatusTypes? type) => type?.ToString() ?? "";
         public static string ToBaseViewRepresentation(this ClientLoyaltyStatusTypes type) => type.ToString();
     }
 }
@@ -89,7 +88,6 @@ namespace XL.Base.Clients
     public class PersonFio
     {
         public string FullName { get; set; } = "";
-        public string LastName => FullName.Split(' ').FirstOrDefault() ?? "";
         public string FirstName => FullName.Split(' ').Skip(1).FirstOrDefault() ?? "";
         public string MiddleName => FullName.Split(' ').Skip(2).FirstOrDefault() ?? "";
         public string Result => FullName;
@@ -410,13 +408,10 @@ namespace XL.Base.UserLogs
         public List<UserLogEntry> Entries { get; } = new List<UserLogEntry>();
         private void Add(UserActionType action, string title, string message) { lock (Entries) Entries.Add(new UserLogEntry { Action = action, Title = title ?? "", Message = message ?? "" }); }
         public void AddMessageLog(string title, UserActionType action, string message = "", string details = "", string p4 = "", string p5 = "", IDbTransaction transaction = null) => Add(action, title, message);
-        public void AddMessageLog(string title, UserActionType action, string message, IDbTransaction transaction) => Add(action, title, message);
         public void AddErrorLog(string title, Exception ex, string details = "") => Add(UserActionType.Error, title, ex?.Message);
         public void AddErrorLog(string title, string message, string details = "", string p3 = "", bool p4 = false) => Add(UserActionType.Error, title, message);
         public void AddLogAction(UserEventTypes eventType, UserActionType action, string title, IBaseObject obj, string actionName, string description, XL.Base.Users.UserInfoProxy user, IDbTransaction transaction) => Add(action, title, description);
         public void AddLogAction(UserEventTypes eventType, UserActionType action, string title, IBaseObject obj, string actionName, long userId, string userName, string oldData = "", string newData = "", string details = "", IDbTransaction transaction = null) => Add(action, title, newData);
-        public void AddLogAction(UserEventTypes eventType, UserActionType action, string title, IBaseObject obj, string actionName, long userId, string userName, string oldData, string newData, string details, out Exception error, IDbTransaction transaction = null) { error = null; Add(action, title, newData); }
-        public void AddLogActionSafe(UserEventTypes eventType, UserActionType action, string title, IBaseObject obj, string actionName, long userId, string userName, string oldData = "", string newData = "", string details = "", IDbTransaction transaction = null) => Add(action, title, newData);
         public void AddLogActionSafe(UserEventTypes eventType, UserActionType action, string title, IBaseObject obj, string actionName, long userId, string userName, string oldData, string newData, string details, out Exception error, IDbTransaction transaction = null) { error = null; Add(action, title, newData); }
     }
 }

@@ -151,7 +151,6 @@ namespace XL.Base.Common.BaseObjects.Contracts
     {
         public string ActionId { get; set; } = "";
         public string EmployeeCode { get; set; } = "";
-        public long EmployeeId { get; set; }
         public string Pseudonym { get; set; } = "";
     }
 
@@ -241,7 +240,6 @@ namespace XL.Base.Common.Utils.Exceptions
     public class SimpleErrorMessageException : Exception
     {
         public SimpleErrorMessageException(string message) : base(message) { }
-        public SimpleErrorMessageException(string message, Exception inner) : base(message, inner) { }
     }
 
     public class AquilonErrorMessageException : Exception

@@ -73,9 +73,6 @@ namespace XL.Base.Money
     public class ImportPaymentRule
     {
         public string RuleId { get; set; } = "";
-        public string Title { get; set; } = "";
-        public string Pattern { get; set; } = "";
-        public long CategoryId { get; set; }
     }
 
     public static class Config

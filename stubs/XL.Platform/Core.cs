@@ -90,7 +90,6 @@ namespace Atis.Aquilon2.Core
         public long GetUserFilial() => FilialId;
         public long ID { get; set; }
         public string FIO { get; set; } = "";
-        public string Login { get; set; } = "";
         public List<long> RoleIds { get; set; } = new List<long>();
         public static List<long> AviableFilialsIds { get; set; } = new List<long>();
         public static List<long> GetAviableFilialsIds() => AviableFilialsIds.ToList();
@@ -116,9 +115,8 @@ namespace Atis.Aquilon2.Core
         private int _top = -1;
         private string _orderBy; private SortModes _sort;
         public Query() { }
-        public Query(object language, long tableId) { Language = language; TableId = tableId; }
+        public Query(object language, long tableId) { TableId = tableId; }
         public Query(object language, object tableId) : this(language, Convert.ToInt64(tableId)) { }
-        public object Language { get; }
         public long TableId { get; set; }
         public IDbTransaction Transaction { get; set; }
         public string AdditionalFilter { get; set; } = "";
@@ -244,8 +242,6 @@ namespace BD.Fields
     {
         public static IEnumerable<Field> AllFields(this IEnumerable<FieldGroup> groups) => (groups ?? Enumerable.Empty<FieldGroup>()).SelectMany(g => g.Fields);
         public static List<Field> GetFieldsByComplexFieldType(this IEnumerable<FieldGroup> groups, Type type) => groups.AllFields().Where(f => f.ComplexType == type || f.ComplexValue?.GetType() == type).ToList();
-        public static List<Field> GetValuesByComplexFieldType(this IEnumerable<FieldGroup> groups, Type type) => groups.GetFieldsByComplexFieldType(type);
-        public static List<Field> GetValuesByComplexFieldType(this IEnumerable<Field> fields, Type type) => (fields ?? Enumerable.Empty<Field>()).Where(f => f.ComplexType == type || f.ComplexValue?.GetType() == type).ToList();
     }
 
     public class FieldGroup
@@ -303,7 +299,6 @@ namespace XL.Base.Common.CoreLink
         public string GetStringPropertyValue(string alias) => Convert.ToString(DBItem.GetItemProperty(alias), CultureInfo.InvariantCulture) ?? "";
         public long GetLongPropertyValue(string alias) => To<long>(DBItem.GetItemProperty(alias));
         public long GetLongPropertyValue(long propertyId) => To<long>(DBItem.GetItemProperty("#" + propertyId));
-        public int GetIntPropertyValue(string alias) => To<int>(DBItem.GetItemProperty(alias));
         public bool GetBoolPropertyValue(string alias) => To<bool>(DBItem.GetItemProperty(alias));
         public decimal GetDecimalPropertyValue(string alias) => To<decimal>(DBItem.GetItemProperty(alias));
         public double GetDoublePropertyValue(string alias) => To<double>(DBItem.GetItemProperty(alias));

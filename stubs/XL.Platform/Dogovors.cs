@@ -279,11 +279,7 @@ namespace XL.Base.Contracts
         public string SignerFio { get; set; } = "";
     }
 
-    public class ContractUserTypeInfo
-    {
-        public long UserId { get; set; }
-        public string UserType { get; set; } = "";
-    }
+    public class ContractUserTypeInfo { }
 
     public enum ProkatContractStates { Reserved = 10, Activated = 25, Closed = 100 }
 

@@ -81,8 +81,6 @@ namespace XL.Base.WebHelpers.IntegrationApi.JsonRpc
         }
 
         public static IReadOnlyList<ApiProcedure> GetProcedures() { lock (Procedures) return Procedures.Values.OrderBy(p => p.Version).ThenBy(p => p.Name).ToList(); }
-        public static IReadOnlyList<Tuple<string, string, Type>> GetValidationProcessors(int version, string name) { lock (Validators) return Validators.TryGetValue((version, name), out var v) ? v : new List<Tuple<string, string, Type>>(); }
-        public static bool IsVoidValidation(int version, string operation) { lock (VoidValidators) return VoidValidators.TryGetValue(version, out var s) && s.Contains(operation); }
 
         public static ApiProcedure FindProcedure(int version, string name) { lock (Procedures) return Procedures.TryGetValue((version, name), out var p) ? p : null; }
 
@@ -106,20 +104,6 @@ namespace XL.Base.WebHelpers.IntegrationApi.JsonRpc
             var handler = method.IsStatic ? null : Activator.CreateInstance(p.HandlerType);
             try { return method.Invoke(handler, method.GetParameters().Length == 0 ? null : new[] { input }); }
             catch (TargetInvocationException ex) when (ex.InnerException != null) { throw ex.InnerException; }
-        }
-
-        // Runs a JSON request {ApiKey, ApiVersion, Method, Parameters} and answers {Result} or {Errors}.
-        public string Execute(string requestJson)
-        {
-            var response = new CommonResponse<object>();
-            try
-            {
-                var request = JObject.Parse(requestJson);
-                var version = int.Parse((string)request["ApiVersion"] ?? "0", CultureInfo.InvariantCulture);
-                response.Result = Call(version, (string)request["Method"], request["Parameters"]?.ToString(Formatting.None));
-            }
-            catch (Exception ex) { response.Errors.Add(new ApiError { Code = (ex as InteractionApiException)?.Code ?? ErrorCodes.SERVER_ERROR, Message = ex.Message }); }
-            return JsonConvert.SerializeObject(response, SerializationSettings);
         }
     }
 

@@ -81,7 +81,6 @@ namespace XL.Base.Modules.DtoFactory
     {
         public static T ParseEnum<T>(int value) where T : struct, Enum => (T)Enum.ToObject(typeof(T), value);
         public static bool TryParseEnum<T>(int value, out T result) where T : struct, Enum { result = (T)Enum.ToObject(typeof(T), value); return Enum.IsDefined(typeof(T), result); }
-        public static bool TryParseEnum<T>(long value, out T result) where T : struct, Enum => TryParseEnum((int)value, out result);
         public static Tuple<bool, string> ValidateEnum<T>(object value) where T : struct, Enum
             => int.TryParse(value?.ToString(), out var i) && Enum.IsDefined(typeof(T), Enum.ToObject(typeof(T), i)) || Enum.TryParse<T>(value?.ToString(), out _) ? Tuple.Create(true, "") : Tuple.Create(false, "недопустимое значение");
         public static Tuple<bool, string> ValidateDeserializeObject<T>(object value)

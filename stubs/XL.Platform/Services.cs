@@ -17,9 +17,6 @@ namespace A2.Libs
     // The platform's HTTP helper; the stand-in makes no calls out of this machine.
     public static class SimpleHttp
     {
-        public static string Get(string url, int timeoutSeconds = 30) => throw new InvalidOperationException("outside HTTP services are not reachable: " + url);
-        public static string Post(string url, string body, int timeoutSeconds = 30) => throw new InvalidOperationException("outside HTTP services are not reachable: " + url);
-
         public enum HttpMetod { GET, POST }
         public class SimpleResponse
         {
@@ -231,7 +228,6 @@ namespace XL.Base.AddServices
         public long Summ => (long)Math.Round(Count * BasePrice);
         public ServicePriceItem Clone() => (ServicePriceItem)MemberwiseClone();
         public static ServicePriceItem FromDto(ServicePriceItemDto dto) => new ServicePriceItem { ServiceId = dto.ServiceId, Code = dto.Code, ServiceTitle = dto.Title, UnitType = dto.UnitType, Count = dto.Count, BasePrice = (long)dto.BasePrice, UpperPrice = (long)dto.UpperPrice };
-        public ServicePriceItemTemplate GetPriceItemTemplate() => new ServicePriceItemTemplate { ServiceId = ServiceId, Code = Code, CurrentBasePrice = BasePrice };
     }
 
     public class ServicePriceItemTemplate

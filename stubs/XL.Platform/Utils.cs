@@ -9,7 +9,6 @@ namespace XL.Base.Utils
         private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
 
         public static long GetLong(string value, long defaultValue = 0) => long.TryParse(value?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var l) ? l : defaultValue;
-        public static long GetLong(object value, long defaultValue = 0) => GetLong(value?.ToString(), defaultValue);
         public static int GetInt(string value, int defaultValue = 0) => int.TryParse(value?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : defaultValue;
         public static int GetInt(string value, bool zeroIfEmpty) => GetInt(value, 0);
         public static double GetDouble(object value, double defaultValue = 0) => double.TryParse(value?.ToString()?.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : defaultValue;
@@ -24,7 +23,6 @@ namespace XL.Base.Utils
         public static double GetPercent(double total, double part) => total == 0 ? 0 : part * 100.0 / total;
         public static double GetFloatPercentSumm(double sum, double percent) => sum * percent / 100.0;
         public static long GetPercentSumWithRound(double sum, double percent) => (long)Math.Round(sum * percent / 100.0, 0);
-        public static decimal GetPercentSummWithKop(decimal sum, decimal percent) => Math.Round(sum * percent / 100m, 2);
         // Rounds a sum to whole roubles when the round type asks it.
         public static double CustomRound(XL.Base.Money.RoundTypes roundType, double value)
             => roundType == XL.Base.Money.RoundTypes.rtRoundOne ? Math.Round(value, 0, MidpointRounding.AwayFromZero) : value;
