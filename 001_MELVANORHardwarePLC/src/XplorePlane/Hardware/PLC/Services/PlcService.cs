@@ -266,7 +266,7 @@ namespace MELVANOR.Hardware.Plc.Services
         {
             try
             {
-                bool newConnected = _plcClient.IsConnected && _bulkReadFailCount < 3;
+                bool newConnected = _plcClient.IsConnected && _bulkReadFailCount < BulkReadFailThreshold;
 
                 if (newConnected != IsConnected)
                 {
