@@ -157,16 +157,14 @@ public class BandPassFilterProcessor : ImageProcessorBase
     private Image<Gray, float> CreateBandPassMask(Size size, int lowCutoff, int highCutoff, string filterType, int order)
     {
         var mask = new Image<Gray, float>(size);
-        var centerX = size.Width / 2;
-        var centerY = size.Height / 2;
 
         for (var y = 0; y < size.Height; y++)
         {
             for (var x = 0; x < size.Width; x++)
             {
                 // 计算距离
-                var dx = x - centerX;
-                var dy = y - centerY;
+                var dx = Math.Min(x, size.Width - x);  // 未平移频谱的直流分量位于四角
+                var dy = Math.Min(y, size.Height - y);
                 var distance = Math.Sqrt(dx * dx + dy * dy);
 
                 float filterValue = 0;

@@ -13,7 +13,7 @@ namespace MELVANOR.ImageProcessing.Processors;
 /// </summary>
 public class GaussianBlurProcessor : ImageProcessorBase
 {
-    private static readonly ILogger _logger = Log.ForContext<GammaProcessor>();
+    private static readonly ILogger _logger = Log.ForContext<GaussianBlurProcessor>();
 
     public GaussianBlurProcessor()
     {

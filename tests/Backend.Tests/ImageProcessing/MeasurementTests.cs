@@ -61,7 +61,9 @@ public class MeasurementTests
         Disk(img, 50, 50, 25, 25, 150);
         Disk(img, 45, 50, 6, 6, 240);
         var p = new BgaVoidRateProcessor();
-        Run(p, img, ("MinThreshold", 220), ("MaxThreshold", 255), ("VoidLimit", 3.0));
+        Run(p, img, ("MinThreshold", 220), ("MaxThreshold", 255), ("VoidLimit", 3.0),
+            ("RoiMode", "Polygon"), ("PolyCount", 4), ("PolyX1", 99), ("PolyX2", 99), ("PolyY2", 99), ("PolyY3", 99));
+        Assert.Equal(10000, CvInvoke.CountNonZero((Image<Gray, byte>)p.OutputData["RoiMask"]!)); // still usable
         Assert.Equal(1, p.OutputData["BgaCount"]);
         var ball = Assert.Single((List<BgaBallInfo>)p.OutputData["BgaBalls"]!);
         Assert.Equal(50, ball.CenterX, 0);

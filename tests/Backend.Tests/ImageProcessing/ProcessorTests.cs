@@ -52,6 +52,9 @@ public class ProcessorTests
         Assert.All(low.Data.Cast<byte>(), v => Assert.InRange(v, 95, 105));
         var high = Run(new HighPassFilterProcessor(), Flat(32, 32, 100), ("CutoffFrequency", 5.0));
         Assert.All(high.Data.Cast<byte>(), v => Assert.InRange(v, 0, 2));
+        var checker = Flat(32, 32, 0); // highest diagonal frequency, 22.6 from DC (inside the 10..50 band)
+        for (var y = 0; y < 32; y++) for (var x = y % 2; x < 32; x += 2) checker.Data[y, x, 0] = 200;
+        Assert.Equal(new byte[] { 255, 0, 255, 0 }, Run(new BandPassFilterProcessor(), checker).Data.Cast<byte>().Take(4));
     }
 
     [Fact]

@@ -157,7 +157,7 @@ namespace MELVANOR.ImageProcessing.Processors
             }
 
             OutputData["RoiMode"] = roiMode;
-            OutputData["RoiMask"] = roiMask;
+            OutputData["RoiMask"] = roiMask?.Clone();  // 本地 roiMask 随后释放
 
             _logger.Debug("BgaVoidRate 两步法: BgaArea=[{Min},{Max}], Blur={Blur}, Circ={Circ}, Thresh=[{TMin},{TMax}]",
                 bgaMinArea, bgaMaxArea, bgaBlurSize, bgaMinCircularity, minThreshold, maxThreshold);
