@@ -69,8 +69,6 @@ namespace Prism.Events
         {
             lock (_subscriptions) _subscriptions.RemoveAll(s => match(s.Token));
         }
-
-        public void Unsubscribe(SubscriptionToken token) => InternalUnsubscribe(t => t == token);
     }
 
     public class PubSubEvent<TPayload> : EventBase

@@ -28,7 +28,7 @@ namespace Prism.Ioc
 
     public class UnityContainerExtension : IContainerRegistry, IContainerProvider
     {
-        public IUnityContainer Instance { get; } = new UnityContainer();
+        private IUnityContainer Instance { get; } = new UnityContainer();
 
         public UnityContainerExtension() => Instance.RegisterInstance<IContainerProvider>(this);
 

@@ -177,7 +177,8 @@ public class RaySourceTests : IClassFixture<RaySourceFixture>
         var calculator = new OperationProgressCalculator(OperationType.WarmUp, _f.Config);
         ProgressResult? last = null;
         var evt = _f.Container.Resolve<IEventAggregator>().GetEvent<StatusUpdatedEvent>();
-        var token = evt.Subscribe(d => last = calculator.Calculate(d));
+        void OnStatus(SystemStatusData d) => last = calculator.Calculate(d);
+        evt.Subscribe(OnStatus);
 
         Assert.True(_f.Service.WarmUp().Success);
         Assert.Equal("1", _f.PlcRead("PC_cmd.warmUP"));
@@ -187,7 +188,7 @@ public class RaySourceTests : IClassFixture<RaySourceFixture>
         _f.PlcWrite("PLC_stat.r32_TubeVoltage_kV_ist", "220");
         _f.PlcWrite("PLC_stat.u32_warmup", "2");
         WaitUntil(() => last is { Progress: 100, IsCompleted: true });
-        evt.Unsubscribe(token);
+        evt.Unsubscribe(OnStatus);
     }
 }
 
