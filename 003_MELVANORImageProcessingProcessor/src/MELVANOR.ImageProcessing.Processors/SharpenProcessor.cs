@@ -80,7 +80,7 @@ public class SharpenProcessor : ImageProcessorBase
         var laplacianByte = laplacian.Convert<Gray, byte>();
 
         var original = inputImage.Convert<Gray, float>();
-        var sharpened = original + (laplacian * strength);
+        var sharpened = original - (laplacian * strength);
 
         var result = sharpened.Convert<Gray, byte>();
 

@@ -80,6 +80,15 @@ public class ProcessorTests
     }
 
     [Fact]
+    public void Sharpen_raises_an_edge_contrast()
+    {
+        var img = Flat(20, 20, 80);
+        Fill(img, new Rectangle(10, 0, 10, 20), 160); // vertical edge between columns 9 and 10
+        var sharp = Run(new SharpenProcessor(), img, ("Method", "Laplacian"), ("Strength", 1.0));
+        Assert.True(sharp.Data[5, 10, 0] - sharp.Data[5, 9, 0] > 80);
+    }
+
+    [Fact]
     public void Threshold_contrast_and_gamma_map_gray_levels()
     {
         var img = Flat(3, 1, 0);

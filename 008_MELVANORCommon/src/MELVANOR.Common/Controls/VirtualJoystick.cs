@@ -19,11 +19,15 @@ namespace MELVANOR.Common.Controls
             typeof(VirtualJoystick), new FrameworkPropertyMetadata(MouseButtonType.None, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         public static readonly DependencyProperty JoystickModeProperty = DependencyProperty.Register(nameof(JoystickMode), typeof(JoystickMode),
             typeof(VirtualJoystick), new PropertyMetadata(JoystickMode.DualAxis));
+        public static readonly DependencyProperty SwapMouseButtonsProperty = DependencyProperty.Register(nameof(SwapMouseButtons), typeof(bool),
+            typeof(VirtualJoystick), new PropertyMetadata(false));
 
         public double OutputX { get => (double)GetValue(OutputXProperty); set => SetValue(OutputXProperty, value); }
         public double OutputY { get => (double)GetValue(OutputYProperty); set => SetValue(OutputYProperty, value); }
         public MouseButtonType ActiveMouseButton { get => (MouseButtonType)GetValue(ActiveMouseButtonProperty); set => SetValue(ActiveMouseButtonProperty, value); }
         public JoystickMode JoystickMode { get => (JoystickMode)GetValue(JoystickModeProperty); set => SetValue(JoystickModeProperty, value); }
+        /// <summary>左右键互换：报告的按键左右对调 | Swap: the reported button exchanges Left and Right</summary>
+        public bool SwapMouseButtons { get => (bool)GetValue(SwapMouseButtonsProperty); set => SetValue(SwapMouseButtonsProperty, value); }
 
         private const double DeadZone = 0.05;
 
@@ -47,8 +51,8 @@ namespace MELVANOR.Common.Controls
             if (ActiveMouseButton != MouseButtonType.None) return;
             ActiveMouseButton = e.ChangedButton switch
             {
-                MouseButton.Left => MouseButtonType.Left,
-                MouseButton.Right => MouseButtonType.Right,
+                MouseButton.Left => SwapMouseButtons ? MouseButtonType.Right : MouseButtonType.Left,
+                MouseButton.Right => SwapMouseButtons ? MouseButtonType.Left : MouseButtonType.Right,
                 _ => MouseButtonType.None
             };
             if (ActiveMouseButton == MouseButtonType.None) return;
