@@ -109,7 +109,7 @@ namespace XL.Base.Auto
         public DateTime DiagnosticCardDateTo => DiagnosticCard?.DateTo ?? A2.Libs.DateTime2.MinSystemDate;
         public EventComment LastEventTapeComment { get; set; }
         public XL.Spec.Classes.ModificationInfo ModInfo { get; set; }
-        public XL.Images.Dom.XImagesContainer Images { get; set; }
+        public XL.Images.Dom.XImagesContainer Images { get; set; } = new XL.Images.Dom.XImagesContainer();
         public List<XL.Base.Dictionaries.SimpleEvent> AutoTOEvents { get; set; } = new List<XL.Base.Dictionaries.SimpleEvent>();
         public List<XL.Base.Flags.FlagInfo> Flags { get; set; } = new List<XL.Base.Flags.FlagInfo>();
         public List<XL.Base.BusinessTasks.BusinessTaskInfo> TasksInfo { get; set; } = new List<XL.Base.BusinessTasks.BusinessTaskInfo>();

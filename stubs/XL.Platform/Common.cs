@@ -110,7 +110,10 @@ namespace XL.Base.Common.BaseObjects.Contracts
         BaseObjectTypes BaseObjectType { get; }
     }
 
-    public interface IContractItemsFactory { }
+    public interface IContractItemsFactory
+    {
+        XL.Base.Dogovors.BaseDogovor CreateContractInstance(Item item);
+    }
 
     public class ContractActionInfo
     {
@@ -348,8 +351,12 @@ namespace XL.Base.Common.OldTasks
         public string Phone { get; set; } = "";
         public string Text { get; set; } = "";
         public string SmsSendError { get; set; } = "";
+        public long ContractId { get; set; } = -1;
+        public XL.Base.Smses.SmsTaskTypes Type { get; set; }
+        public int OperationType { get; set; } = -1;
+        public A2.Libs.Services.Tasks.TaskStates State { get; set; }
         // No SMS gateway is reachable from the stand-in: nothing is sent.
-        public bool SendSms(IDbTransaction transaction) { SmsSendError = "SMS gateway is not available"; return false; }
+        public bool SendSms(IDbTransaction transaction) { SmsSendError = "SMS gateway is not available"; State = A2.Libs.Services.Tasks.TaskStates.Error; return false; }
     }
 
     public class DefaultTaskItemsFactory<T> where T : SmartTask

@@ -146,6 +146,12 @@ namespace Atis.Aquilon2.Core
         public Dictionary<long, Item> QueryItems(int page) => QueryItemList().ToDictionary(i => i.ID);
         private static object Read(Item i, object field)
         {
+            // a number names a property by id: an analytics property id reads the property its objects store, any other id its "#id" value
+            if (field is long || field is int)
+            {
+                var id = Convert.ToInt64(field);
+                return Enum.IsDefined(typeof(XL.Base.Analytics.ItemProperties), (int)id) ? i.GetItemProperty(XL.Base.Analytics.ItemPropertiesExtensions.StoredAlias((XL.Base.Analytics.ItemProperties)id)) : i.GetItemProperty("#" + id);
+            }
             var name = field?.ToString() ?? "";
             if (name == "ID" || name == "DbId") return i.ID;
             if (name == "Title") return i.Title;
@@ -168,7 +174,7 @@ namespace Atis.Aquilon2.Core
                 case SearchSign.Like: case SearchSign.Contains: return (actual?.ToString() ?? "").IndexOf((expected?.ToString() ?? "").Trim('%'), StringComparison.OrdinalIgnoreCase) >= 0;
                 case SearchSign.In: case SearchSign.InList: return InList();
                 case SearchSign.NotIn: case SearchSign.NotInList: case SearchSign.Except: return expected is IEnumerable && !(expected is string) ? !InList() : !Eq();
-                case SearchSign.Diapason: return actual != null && Cmp() >= 0;
+                case SearchSign.Diapason: return actual == null || Cmp() <= 0; // up to the bound, an unset value counting as none
                 default: return Eq();
             }
         }

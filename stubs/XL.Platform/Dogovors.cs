@@ -189,7 +189,7 @@ namespace XL.Base.Dogovors
         public List<XL.Base.Calculations.PayTask> GetAllContractPayments(bool primary, IDbTransaction transaction) => new XL.Base.Payments.PaymentItemsFactory().GetAll(transaction).Where(p => p.FirstSlaveObjectId == ItemID).ToList();
         public List<Operation> GetContractOperations(bool withChildren, IDbTransaction transaction = null) => new OperationItemsFactory().GetContractOperations(ItemID, transaction);
         public Operation GetLastExtendOperation(List<Operation> operations, bool onlyActive, IDbTransaction transaction) => operations?.Where(o => o.OperationType == OperationTypes.ProkatExtendDogovor).OrderBy(o => o.AccountingDate).LastOrDefault();
-        public virtual ContractMoneyInfo GetMoneyInfo(IDbTransaction transaction) => null;
+        public virtual ContractMoneyInfo GetMoneyInfo(IDbTransaction transaction) { var info = new ContractMoneyInfo(); info.Load(ItemID, transaction); return info; }
         public virtual ContractBalanceInfo GetContractBalanceInfo() => new ContractBalanceInfo();
         public string GenerateQRCodeLink(string purpose, decimal sum) => "";
         public void RecalcCurrentBalance(IDbTransaction transaction, bool refreshBaseInstance = true, bool withChildren = false, bool oneQuery = false) { }
@@ -204,7 +204,16 @@ namespace XL.Base.Dogovors
         public const long TableIdConst = 16;
         public const string XPContractBaseTypeMnemonic = "XPContractBaseType";
         public ContractItemsFactory() { TableId = TableIdConst; }
-        public override BaseDogovor Create(Item item) => new BaseDogovor(item);
+        // A contract is built as the class its contract factory gives (this one, or the registered one: the plug-in's), unless a typed factory builds its own.
+        [ThreadStatic] private static bool _creating;
+        public override BaseDogovor Create(Item item)
+        {
+            var factory = this as IContractItemsFactory ?? Config.ContractFactory as IContractItemsFactory;
+            if (factory == null || _creating) return new BaseDogovor(item);
+            _creating = true;
+            try { return factory.CreateContractInstance(item) ?? new BaseDogovor(item); }
+            finally { _creating = false; }
+        }
         public BaseDogovor CreateContractInstance(Item item) => Create(item);
         public Query CreateFilterById(long id) => CreateNewFilter().Condition(DbItemField.ID, id);
         public BaseDogovor GetItemByFilter(Query filter, IDbTransaction transaction = null) => GetByFilter(filter, transaction).FirstOrDefault();
@@ -225,6 +234,38 @@ namespace XL.Base.Contracts
         public ContractMoneyInfo(XL.Base.WebHelpers.IntegrationApi.JsonRpc.V100.BaseContracts.BaseContractModuleDto contract, long clientId, bool withoutParentContracts, IDbTransaction transaction, bool loadAll)
         {
             Contract = contract; ClientId = clientId;
+            Load(contract?.BaseObjectId ?? -1, transaction);
+        }
+
+        // Money in (a payment) counts plus, money out minus.
+        private static double Signed(MoneyDirection direction, double sum)
+            => direction == MoneyDirection.Payment || direction == MoneyDirection.OnpaymentDogovor || direction == MoneyDirection.Income || direction == MoneyDirection.IN || direction == MoneyDirection.Input || direction == MoneyDirection.Plus ? sum : -sum;
+
+        // The contract's charges and payments, and the sums they make: services, deposit, prepayment, debt.
+        internal void Load(long contractId, IDbTransaction transaction)
+        {
+            ClientCalculations = new CalculationItemsFactory().GetAll(transaction).Where(c => c.ContractId == contractId).ToList();
+            ClientPayments = new XL.Base.Payments.PaymentItemsFactory().GetAll(transaction).Where(p => p.FirstSlaveObjectId == contractId).ToList();
+            const long deposit = XL.Base.PaymentCategories.PaysStandartCategories.DogovorDeposit, prepayment = XL.Base.PaymentCategories.PaysStandartCategories.ContractPrepayment;
+            var services = ClientCalculations.Where(c => c.CategoryId != deposit && c.CategoryId != prepayment).ToList();
+            ServicesPayments = ClientPayments.Where(p => p.CategoryId != deposit && p.CategoryId != prepayment).ToList();
+            CalculationsToPayment = services.Where(c => c.ToPaymentSum > 0 && !c.NotNeedPay).ToList();
+            PaymentsBalanceIn = ClientPayments.Where(p => Signed(p.Direction, 1) > 0).Sum(p => p.Sum);
+            PaymentsBalanceOut = ClientPayments.Where(p => Signed(p.Direction, 1) < 0).Sum(p => p.Sum);
+            PaymentsBalance = PaymentsBalanceIn - PaymentsBalanceOut;
+            DepositSumm = ClientCalculations.Where(c => c.CategoryId == deposit).Sum(c => c.Sum);
+            PaydDepositSumm = ClientPayments.Where(p => p.CategoryId == deposit).Sum(p => Signed(p.Direction, p.Sum));
+            DepositBalance = PaydDepositSumm - DepositSumm;
+            DepositIsPayd = DepositSumm > 0 && DepositBalance >= 0;
+            DepositOverSum = Math.Max(0, DepositBalance);
+            DepositState = DepositSumm <= 0 && PaydDepositSumm <= 0 ? DepositStates.None : DepositBalance > 0 ? DepositStates.Overpaid : DepositBalance < 0 ? DepositStates.Overdraft : DepositStates.Payd;
+            AviableDepositSum = Math.Max(0, PaydDepositSumm);
+            ContractPrePaymentsSum = ClientPayments.Where(p => p.CategoryId == prepayment).Sum(p => Signed(p.Direction, p.Sum));
+            NotPaydCalculationsSumTotal = CalculationsToPayment.Sum(c => c.ToPaymentSum);
+            NotPaydCalculationsSumCurrent = CalculationsToPayment.Where(c => c.AccountingDate <= DateTime.Now).Sum(c => c.ToPaymentSum);
+            ServicesTotalSum = services.Sum(c => Signed(c.Direction, c.Sum));
+            ServicesTotalPaydPaysSum = ServicesPayments.Sum(p => Signed(p.Direction, p.Sum));
+            ServicesPaymentState = ServicesTotalPaydPaysSum <= 0 ? PaidStatuses.NotPaid : ServicesTotalPaydPaysSum < ServicesTotalSum ? PaidStatuses.PartiallyPaid : PaidStatuses.Paid;
         }
         public XL.Base.WebHelpers.IntegrationApi.JsonRpc.V100.BaseContracts.BaseContractModuleDto Contract { get; }
         public long ClientId { get; }
@@ -250,7 +291,13 @@ namespace XL.Base.Contracts
         public PaidStatuses ServicesPaymentState { get; set; }
         public double ServicesTotalPaydPaysSum { get; set; }
         public double ServicesTotalSum { get; set; }
-        public virtual ContractMoneyInfoDto ToDto() => new ContractMoneyInfoDto();
+        public virtual ContractMoneyInfoDto ToDto() => new ContractMoneyInfoDto
+        {
+            AviableDepositSum = AviableDepositSum, ContractPrePaymentsSum = ContractPrePaymentsSum, DepositBalance = DepositBalance, DepositIsPayd = DepositIsPayd, DepositOverSum = DepositOverSum,
+            DepositState = DepositState, DepositSum = DepositSumm, PaydDepositSum = PaydDepositSumm, NotPaydCalculationsSumCurrent = NotPaydCalculationsSumCurrent,
+            NotPaydCalculationsSumTotal = NotPaydCalculationsSumTotal, PaymentsBalance = PaymentsBalance, PaymentsBalanceIn = PaymentsBalanceIn, PaymentsBalanceOut = PaymentsBalanceOut,
+            ServicesPaymentState = ServicesPaymentState, ServicesTotalPaydPaysSum = ServicesTotalPaydPaysSum, ServicesTotalSum = ServicesTotalSum
+        };
     }
 
     public class ContractMoneyInfoDto

@@ -103,7 +103,7 @@ namespace XL.Base.WebHelpers.IntegrationApi.JsonRpc
                 ?? throw new InteractionApiException(ErrorCodes.MethodNotFound, $"handler method not found: {p.HandlerType.Name}.{p.MethodName}");
             var handler = method.IsStatic ? null : Activator.CreateInstance(p.HandlerType);
             try { return method.Invoke(handler, method.GetParameters().Length == 0 ? null : new[] { input }); }
-            catch (TargetInvocationException ex) when (ex.InnerException != null) { throw ex.InnerException; }
+            catch (TargetInvocationException ex) when (ex.InnerException != null) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
         }
     }
 
@@ -153,8 +153,10 @@ namespace XL.Base.WebHelpers.IntegrationApi.JsonRpc.V100.Core
         public string SortProperty { get; set; } = "";
         public Atis.Aquilon2.Core.SortModes SortDirection { get; set; }
         public Atis.Aquilon2.Core.User CurrentUser { get; set; }
+        // A filter the server already holds (a repository's query), used as it is.
+        [JsonIgnore] public Atis.Aquilon2.Core.Query Query { get; set; }
         public Atis.Aquilon2.Core.Query RestoreQuery<T>(XL.Base.Common.Core.DefaultCoreItemsFactory<T> factory) where T : XL.Base.Common.CoreLink.CoreValues
-            => factory.RestoreCollectionFilter(ModuleId, null, -1, null, CurrentUser?.ID ?? -1, null, Filter, PageNumber, PageSize, SortProperty, SortDirection) as Atis.Aquilon2.Core.Query ?? factory.CreateNewFilter();
+            => Query ?? factory.RestoreCollectionFilter(ModuleId, null, -1, null, CurrentUser?.ID ?? -1, null, Filter, PageNumber, PageSize, SortProperty, SortDirection) as Atis.Aquilon2.Core.Query ?? factory.CreateNewFilter();
     }
 }
 
@@ -196,7 +198,8 @@ namespace XL.Base.Validation
                 }
                 results[field.FieldCode] = field;
             }
-            ComplexValidation(functionName, results);
+            // the complex checks read the fields as present and valid: they run when the field checks passed
+            if (results.Values.All(r => r.State == FieldValidStates.Success)) ComplexValidation(functionName, results);
             return new ValidationSummary { Results = results, TotalOk = results.Values.All(r => r.State == FieldValidStates.Success) };
         }
     }

@@ -61,13 +61,17 @@ namespace A2.Libs.Services.Tasks
 
 namespace Atis.Aquilon2.Core
 {
-    // A repository of module DTOs read through the platform's module API.
+    // A repository of module DTOs read through the platform's module API: the registered procedure named ApiMethodName runs the filter.
     public abstract class CoreDtoItemDefaultFactory<T, TResponse> where T : XL.Base.WebHelpers.IntegrationApi.JsonRpc.V100.BaseContracts.BaseContractModuleDto
     {
         protected abstract string ApiMethodName { get; }
-        public static Dictionary<long, T> Items { get; } = new Dictionary<long, T>();
-        public IEnumerable<T> GetByFilter(Query filter, string moduleId) => Items.Values.ToList();
-        public T GetById(Query filter, string moduleId) => Items.Values.FirstOrDefault();
+        public IEnumerable<T> GetByFilter(Query filter, string moduleId)
+        {
+            var request = new XL.Base.WebHelpers.IntegrationApi.JsonRpc.V100.Core.GetCoreModuleObjectsDtoRequest { ModuleId = moduleId ?? "", Query = filter };
+            var response = (XL.Base.WebHelpers.IntegrationApi.JsonRpc.V100.IBaseObjectsApiResponce<T>)XL.Base.WebHelpers.IntegrationApi.JsonRpc.CommonApi.Call(100, ApiMethodName, request);
+            return response?.Items ?? new List<T>();
+        }
+        public T GetById(Query filter, string moduleId) => GetByFilter(filter, moduleId).FirstOrDefault();
     }
 }
 
@@ -522,18 +526,32 @@ namespace XL.Base.Smses
         public XL.Base.Common.OldTasks.SmsTask AddTask(long userId, string userName, long filialId, long toFilialId, long companyId, string phone, string text, long clientId, string clientName, long contractId,
             SmsTaskTypes type, int operationType, IDbTransaction transaction, bool send, DateTime sendTime, bool toWhatsapp = false, string smsUserId = "")
         {
-            var task = new XL.Base.Common.OldTasks.SmsTask { Phone = phone ?? "", Text = text ?? "" };
+            var task = new XL.Base.Common.OldTasks.SmsTask { Phone = phone ?? "", Text = text ?? "", ContractId = contractId, Type = type, OperationType = operationType };
             lock (Tasks) Tasks.Add(task);
             return task;
         }
-        public TaskFilterSms GetTaskFilter(object p0, object p1, object p2, object p3, SmsTaskTypes type, object p5, string p6, int p7, int p8, long contractId, int operationType) => new TaskFilterSms();
-        public List<XL.Base.Common.OldTasks.SmsTask> GetByFilter(TaskFilterSms filter) => new List<XL.Base.Common.OldTasks.SmsTask>();
+        public TaskFilterSms GetTaskFilter(object p0, object p1, object p2, object p3, SmsTaskTypes type, object p5, string p6, int p7, int p8, long contractId, int operationType)
+            => new TaskFilterSms { Type = type, ContractId = contractId, OperationType = operationType };
+        // The tasks of the filter's contract and operation type (a negative value matching any), of its type (All matching any).
+        public List<XL.Base.Common.OldTasks.SmsTask> GetByFilter(TaskFilterSms filter)
+        {
+            lock (Tasks) return Tasks.Where(t => (filter.Type == SmsTaskTypes.All || t.Type == filter.Type) && (filter.ContractId < 0 || t.ContractId == filter.ContractId)
+                && (filter.OperationType < 0 || t.OperationType == filter.OperationType)).ToList();
+        }
         public List<XL.Base.Common.OldTasks.SmsTask> GetTasks(DateTime from, DateTime to, object p2, string phone, SmsTaskTypes type, List<A2.Libs.Services.Tasks.TaskStates> states)
-        { lock (Tasks) return Tasks.Where(t => t.Phone == phone).ToList(); }
+        {
+            lock (Tasks) return Tasks.Where(t => t.Phone == phone && t.CreationTime.Date >= from.Date && t.CreationTime.Date <= to.Date && (type == SmsTaskTypes.All || t.Type == type)
+                && (states == null || states.Contains(t.State))).ToList();
+        }
         public void Modify(XL.Base.Common.OldTasks.SmsTask task, IDbTransaction transaction) { }
     }
 
-    public class TaskFilterSms { }
+    public class TaskFilterSms
+    {
+        public SmsTaskTypes Type { get; set; }
+        public long ContractId { get; set; } = -1;
+        public int OperationType { get; set; } = -1;
+    }
     public enum SmsTaskTypes { All, Task, Notification, ClientNotification }
 }
 
@@ -690,6 +708,13 @@ namespace XL.Base.Analytics
 {
     // Aliases of stored properties the analytics read.
     public enum ItemProperties { ClientBalanceSt = 1, ClientAccountBalanceSumSt, CurrentClientId, ContractClientId, ParentClientId, ParentClientName, BaseDogovorState, XPContractBaseType }
+
+    public static class ItemPropertiesExtensions
+    {
+        // The name the stored objects keep the property under: a contract's client and state are its ClientId and State.
+        public static string StoredAlias(this ItemProperties property)
+            => property == ItemProperties.ContractClientId ? "ClientId" : property == ItemProperties.BaseDogovorState ? "State" : property.ToString();
+    }
 }
 
 namespace XL.Base.Documents
