@@ -9,9 +9,15 @@ using MELVANOR.Common.Money;
 using MELVANOR.Common.Tarifs;
 using XL.Base.AddServices;
 using XL.Base.Auto;
+using XL.Base.Calculations;
+using XL.Base.Clients;
+using XL.Base.Dogovors;
 using XL.Base.Money;
+using XL.Base.Payments;
 using XL.Base.Strategy;
 using XL.Base.WebHelpers.IntegrationApi.JsonRpc;
+using XL.Base.WebHelpers.IntegrationApi.JsonRpc.V100.Dto.Params;
+using XL.Validator.Validation;
 using Xunit;
 
 namespace Backend.Tests.CarRental;
@@ -39,6 +45,21 @@ public class CarRentalTests
     }
 
     static readonly DateTime From = new(2024, 5, 1, 10, 0, 0);
+
+    // A client of the mobile app, known by its integration code.
+    static ClientInfo Client(string code) => new ClientItemsFactory().Add(new ClientInfo { DisplayName = "Клиент " + code, WebUiIntegrationCodeRedundancy = code });
+
+    // An open rent contract as the platform's database holds it (saving one through the plug-in checks conflicts over SQL Server).
+    static XPContract StoredContract(ClientInfo client, XPAuto car, string number)
+    {
+        var contract = new XPContract(new Item(ContractItemsFactory.TableIdConst))
+        {
+            StringNumber = number, AutoId = car.ItemID, ClientId = client.ID, FilialId = 1, DateTimeFrom = From, DateTimeTo = From.AddDays(3), State = DogovorState.Opened
+        };
+        contract.DBItem.SetItemProperty(XPContract.XPContractBaseTypeMnemonic, 0L);
+        ItemsStore.Save(contract.DBItem);
+        return contract;
+    }
 
     [Fact]
     public void Example_StartsPlugin_ListsProcedures_CallsRentPrice()
@@ -99,5 +120,60 @@ public class CarRentalTests
         var contract = new XPContract(new Item(16)) { StringNumber = "П-7", AutoId = 5, DateTimeFrom = From, DateTimeTo = From.AddDays(3) };
         var dto = contract.ToModuleDto();
         Assert.Equal(("П-7", 5L, From.AddDays(3)), (dto.StringNumber, dto.AutoId, dto.DateTimeTo));
+    }
+
+    [Fact]
+    public void ClientContracts_AreFoundByClientAndState_ForTheAppAndPhoneCalls()
+    {
+        var client = Client("app-1");
+        var contracts = new[] { StoredContract(client, Car(), "П-11"), StoredContract(client, Car(), "П-12") };
+        StoredContract(Client("app-2"), Car(), "П-13");
+        var draft = StoredContract(client, Car(), "П-14");
+        draft.State = DogovorState.Draft;
+        ItemsStore.Save(draft.DBItem);
+
+        var app = (MELVANOR.Common.IntegrationApi.V0.Dto.Params.GetClientContractsOutputDto)CommonApi.Call(0, "GetClientContracts", new { ClientIntegrationId = "app-1" });
+        Assert.Equal(new[] { "П-11", "П-12" }, app.Contracts.Select(c => c.ContractNumber).OrderBy(n => n));
+        var bound = StrategyHelper.Instance.PhoneCallBindingStrategyByCollections(client, null);
+        Assert.Equal(contracts.Select(c => c.ItemID), bound.Select(o => o.BaseObjectId).OrderBy(id => id));
+        var moduleDtos = StrategyHelper.Instance.GetActualClientsContractsDtoStrategy(client.ID, false, null, null); // through the contracts module's procedure
+        Assert.Equal(contracts.Select(c => c.ItemID), moduleDtos.Select(d => d.BaseObjectId).OrderBy(id => id));
+    }
+
+    [Fact]
+    public void ContractInfo_SumsTheContractChargesAndPayments()
+    {
+        var client = Client("app-3");
+        var contract = StoredContract(client, Car(), "П-21");
+        new CalculationItemsFactory().AddCalculation(1, 1, MoneyDirection.Payment, "", contract, categoryId: XL.Base.PaymentCategories.Config.PaysCategoryDefaultServices, sumForOperation: 9000);
+        new PaymentItemsFactory().AddPayment(MoneyDirection.Payment, "", contract, null, client, DateTime.Now, null, XL.Base.PaymentCategories.Config.PaysCategoryDefaultServices,
+            "", 1, "admin", "аренда", 4000, 1, "", null, 1, 1);
+
+        var info = (MELVANOR.Common.IntegrationApi.V0.Dto.Params.GetContractInfoOutputDto)CommonApi.Call(0, "GetContractInfo", new { ClientIntegrationId = "app-3", ObjectId = contract.ItemID });
+        var money = (ProkatMoneyInfoDto)info.MoneyInfo;
+        Assert.Equal(9000, Assert.Single(info.ContractCalculations).Sum);
+        Assert.Equal((9000d, 4000d), (money.RentSumInfo.CalculatedSum, money.RentSumInfo.PaydSum));
+        Assert.Equal(9000, money.NotPaydCalculationsSumTotal);
+        Assert.Equal("П-21", info.ContractInfo.ContractNumber);
+    }
+
+    [Fact]
+    public void AutoInfo_OfAStoredCar()
+    {
+        var car = Car();
+        var dto = (MELVANOR.Common.IntegrationApi.V500.Dto.AutoDto)CommonApi.Call(500, MELVANOR.Common.IntegrationApi.XPApiMethods.GetAutoInfo, new { ObjectId = car.ItemID });
+        Assert.Equal((car.ItemID, 3000L), (dto.ItemID, dto.DefaultPrice));
+        Assert.Empty(dto.Files);
+    }
+
+    [Fact]
+    public void Act_EmptyForm_IsRefusedByItsFieldChecks()
+    {
+        Assert.Equal("", Started.Value);
+        var form = new ValidateObjectInputParams { CurrentUser = new User { ID = 1 }, ObjectId = 1, OperationCode = "ActApi.SaveAct" };
+        var summary = (ValidationSummary)CommonApi.Call(100, "ActApi.Validate", form);
+        Assert.False(summary.TotalOk);
+        Assert.Equal(FieldValidStates.Error, summary.Results["ActType"].State);
+        Assert.Equal("Объект не прошёл валидацию", Assert.Throws<Exception>(() => CommonApi.Call(100, "ActApi.SaveAct", form)).Message);
     }
 }
