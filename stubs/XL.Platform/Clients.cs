@@ -166,7 +166,10 @@ namespace XL.Base.Clients
 
         public BankCard GetDefaultBankCard() => BankCards.FirstOrDefault();
         public IEnumerable<ClientSignInfo> GetSignInfoValues() => SignInfoValues;
-        public decimal GetClientAccountCurrentBalance(long accountId, IDbTransaction transaction) => ClientAccountBalanceSumSt;
+        // The client's account: its payments of the client-deposit category, in plus and out minus (of the given company when the account is split by company).
+        public decimal GetClientAccountCurrentBalance(long accountId, IDbTransaction transaction) => (decimal)new XL.Base.Payments.PaymentItemsFactory().GetAll(transaction)
+            .Where(p => p.PaymentClientId == ID && p.CategoryId == XL.Base.PaymentCategories.Config.PaysCategoryClientsDeposit && (accountId <= 0 || p.CompanyId == accountId))
+            .Sum(p => XL.Base.Contracts.ContractMoneyInfo.Signed(p.Direction, p.Sum));
         public DateTime? GetPromoCodeProposeDate(string promoCode, long requestId) => PromoCodeProposeDates.TryGetValue(promoCode ?? "", out var d) ? d : (DateTime?)null;
         public bool PromocodeWasApplied(string promoCode) => AppliedPromoCodes.Contains(promoCode);
         public void PromocodeUpdateHistory(string promoCode, bool removed, long contractId, long requestId) { if (!removed) AppliedPromoCodes.Add(promoCode); else AppliedPromoCodes.Remove(promoCode); }

@@ -86,10 +86,10 @@ namespace XL.Base.Dogovors
         public ClientLegalStatusTypes ClientLegalStatus { get => Get<ClientLegalStatusTypes>(); set => Set(value); }
         public ClientLoyaltyStatusTypes ClientLoyaltyStatus { get => Get<ClientLoyaltyStatusTypes>(); set => Set(value); }
         public long CountClientCountracts { get => Get<long>(); set => Set(value); }
-        public ClientInfo Client { get; set; }
+        public ClientInfo Client => GetClient();
         public long CompanyId { get => Get<long>(); set => Set(value); }
         public string CompanyName => Company?.CompanyName ?? "";
-        public XL.Base.Companies.CompanyInfo Company { get; set; }
+        public XL.Base.Companies.CompanyInfo Company => XL.Base.Companies.Config.CompaniesBuffer.TryGetValue(CompanyId, out var c) ? c : null;
         public XL.Base.Clients.ClientSignInfo CompanySignInfo { get => Get<XL.Base.Clients.ClientSignInfo>(); set => Set(value); }
         public long FilialId { get => Get<long>(); set => Set(value); }
         public long FromFilialId { get => Get<long>(); set => Set(value); }
@@ -153,8 +153,9 @@ namespace XL.Base.Dogovors
         public string PaymentQRCodeLink { get => Get<string>(); set => Set(value); }
         public bool TarifChanged { get => Get<bool>(); set => Set(value); }
         public string TarifTitle { get => Get<string>(); set => Set(value); }
-        public string UsingTerritory { get => Get<string>(); set => Set(value); }
-        public Dictionary<string, string> UsingTerritoryCodes { get; set; } = new Dictionary<string, string>();
+        // the territories of use are held in the item; their title is the list of their names
+        public string UsingTerritory => string.Join(", ", UsingTerritoryCodes.Values);
+        public Dictionary<string, string> UsingTerritoryCodes { get => Held<Dictionary<string, string>>(); set => Set(value); }
         public List<long> UsingTerritoryOkato { get; set; } = new List<long>();
         public XL.Base.Metrics.Periods.TimeSpanPeriodType SplitPeriodType { get => Get<XL.Base.Metrics.Periods.TimeSpanPeriodType>(); set => Set(value); }
         public string LastEventTapeCommentString { get => Get<string>(); set => Set(value); }
@@ -167,8 +168,8 @@ namespace XL.Base.Dogovors
         public int KPIManagerId_2 { get => Get<int>(); set => Set(value); }
         public int KPIManagerId_3 { get => Get<int>(); set => Set(value); }
         public ContractUser OpenedDogovorManager => GetContractUser("Kod_Menedzhera");
-        public List<XL.Base.AddServices.ServicePriceItem> OpenedServicesList { get; set; } = new List<XL.Base.AddServices.ServicePriceItem>();
-        public List<XL.Base.AddServices.ServicePriceItem> ClosedServicesList { get; set; } = new List<XL.Base.AddServices.ServicePriceItem>();
+        public List<XL.Base.AddServices.ServicePriceItem> OpenedServicesList { get => Held<List<XL.Base.AddServices.ServicePriceItem>>(); set => Set(value); }
+        public List<XL.Base.AddServices.ServicePriceItem> ClosedServicesList { get => Held<List<XL.Base.AddServices.ServicePriceItem>>(); set => Set(value); }
         public List<XL.Base.Classes.ESign> ESigns { get; set; } = new List<XL.Base.Classes.ESign>();
         public List<XL.Base.Flags.FlagInfo> Flags { get; set; } = new List<XL.Base.Flags.FlagInfo>();
         public List<XL.Base.BusinessTasks.BusinessTaskInfo> TasksInfo { get; set; } = new List<XL.Base.BusinessTasks.BusinessTaskInfo>();
@@ -182,8 +183,10 @@ namespace XL.Base.Dogovors
         public virtual long BaseObjectSlave1_Id => -1;
         public long BaseObjectSlave2_Id { get => Get<long>(); set => Set(value); }
 
+        // a list or map held in the item: the first read keeps an empty one there, so what the plug-in adds to it stays
+        private T Held<T>([System.Runtime.CompilerServices.CallerMemberName] string alias = "") where T : class, new() { if (!(DBItem.GetItemProperty(alias) is T v)) DBItem.SetItemProperty(alias, v = new T()); return v; }
         public ContractUser GetContractUser(string alias) => ContractUsers.TryGetValue(alias, out var u) ? u : null;
-        public ClientInfo GetClient(IDbTransaction transaction = null) => Client ?? new ClientItemsFactory().GetById(ClientId, transaction);
+        public ClientInfo GetClient(IDbTransaction transaction = null) => new ClientItemsFactory().GetById(ClientId, transaction);
         public List<ContractUserTypeInfo> GetUserTypes(IDbTransaction transaction) => new List<ContractUserTypeInfo>();
         public List<CalculationInfo> GetAllContractCalculations(bool primary, IDbTransaction transaction) => new CalculationItemsFactory().GetAll(transaction).Where(c => c.ContractId == ItemID).ToList();
         public List<XL.Base.Calculations.PayTask> GetAllContractPayments(bool primary, IDbTransaction transaction) => new XL.Base.Payments.PaymentItemsFactory().GetAll(transaction).Where(p => p.FirstSlaveObjectId == ItemID).ToList();
@@ -192,7 +195,9 @@ namespace XL.Base.Dogovors
         public virtual ContractMoneyInfo GetMoneyInfo(IDbTransaction transaction) { var info = new ContractMoneyInfo(); info.Load(ItemID, transaction); return info; }
         public virtual ContractBalanceInfo GetContractBalanceInfo() => new ContractBalanceInfo();
         public string GenerateQRCodeLink(string purpose, decimal sum) => "";
-        public void RecalcCurrentBalance(IDbTransaction transaction, bool refreshBaseInstance = true, bool withChildren = false, bool oneQuery = false) { }
+        // Stores the deposit and prepayment balances the contract's charges and payments make.
+        public void RecalcCurrentBalance(IDbTransaction transaction, bool refreshBaseInstance = true, bool withChildren = false, bool oneQuery = false)
+        { var m = GetMoneyInfo(transaction); DepositSummSt = m.DepositSumm; DepositBalanceSt = m.DepositBalance; DepositStateSt = m.DepositState; PrePaymentBalanceSt = m.ContractPrePaymentsSum; }
         protected virtual void SetCustomFields(IDbTransaction transaction) { }
         public override bool Update(IDbTransaction transaction = null, StringBuilder operationLog = null) { DBItem.TableId = ContractItemsFactory.TableIdConst; SetCustomFields(transaction); return base.Update(transaction, operationLog); }
         public virtual void DeleteContract(IDbTransaction transaction, bool recalcClientBalance = true) => DeleteCoreItem(DBItem, transaction);
@@ -238,7 +243,7 @@ namespace XL.Base.Contracts
         }
 
         // Money in (a payment) counts plus, money out minus.
-        private static double Signed(MoneyDirection direction, double sum)
+        internal static double Signed(MoneyDirection direction, double sum)
             => direction == MoneyDirection.Payment || direction == MoneyDirection.OnpaymentDogovor || direction == MoneyDirection.Income || direction == MoneyDirection.IN || direction == MoneyDirection.Input || direction == MoneyDirection.Plus ? sum : -sum;
 
         // The contract's charges and payments, and the sums they make: services, deposit, prepayment, debt.

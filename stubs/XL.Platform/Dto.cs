@@ -123,7 +123,7 @@ namespace XL.Base.WebHelpers.IntegrationApi.JsonRpc.DtoHelpers
         public static XL.Base.WebHelpers.IntegrationApi.JsonRpc.V0.Dto.PaymentDto ToDto(this PayTask p)
             => new XL.Base.WebHelpers.IntegrationApi.JsonRpc.V0.Dto.PaymentDto { Id = p.ID, CategoryId = p.CategoryId, Sum = p.Sum, AccountingDate = p.AccountingDate };
         public static XL.Base.WebHelpers.IntegrationApi.JsonRpc.V0.Dto.OperationDto ToDto(this Operation o)
-            => new XL.Base.WebHelpers.IntegrationApi.JsonRpc.V0.Dto.OperationDto { OperationId = o.ID };
+            => new XL.Base.WebHelpers.IntegrationApi.JsonRpc.V0.Dto.OperationDto { OperationId = o.ID, Calculations = o.GetCalculations(null).Select(c => c.ToDto()).ToList(), Payments = o.GetPayments(null).Select(p => p.ToDto()).ToList() };
     }
 
     public static class ClientIntegrationExtensions

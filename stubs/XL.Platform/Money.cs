@@ -56,8 +56,10 @@ namespace XL.Base.Operations
 {
     public enum OperationTypes
     {
-        None, Open, OpenContract, SimpleOpenContract, Extend, ProkatExtendDogovor, SimpleExtendingContract, Prolongation, Close, DogovorClose, HireContractClosing, Return,
-        DogovorArchive, ProkatTerminateContract, ProkatConvert, MoneyInOut, Movement, PereOceniMato, SERVICES_WITH_ADDITIONAL_COST, SERVICES_WITH_READY_PAYMENTS
+        None, Open, OpenContract, SimpleOpenContract, ProkatExtendDogovor, SimpleExtendingContract, Close, DogovorClose, HireContractClosing, Return,
+        DogovorArchive, ProkatTerminateContract, ProkatConvert, MoneyInOut, Movement, PereOceniMato, SERVICES_WITH_ADDITIONAL_COST, SERVICES_WITH_READY_PAYMENTS,
+        // a prolongation is priced as a return: the rent calculator reads the opened and longest periods for it
+        Extend = Return, Prolongation = Return
     }
 
     public interface IOperationCurrentDataFactory
@@ -130,7 +132,7 @@ namespace XL.Base.Operations
             var op = new Operation
             {
                 OperationType = operationType, Direction = direction, AccountingDate = date, FilialId = filialId, CompanyId = companyId, SourceCode = source?.Code ?? -1,
-                DogovorIdBegin = dogovorIdBegin, DogovorClientId = client?.ID ?? -1, Sum = sum, MoneyDescription = description, OperationComment = comment, CurrentData = currentData
+                DogovorIdBegin = dogovorIdBegin, DogovorClientId = client?.ID ?? -1, Sum = sum, MoneyDescription = description, OperationComment = comment, CurrentData = currentData, AdditionalInfo = info
             };
             Modify(op, transaction);
             return op;
@@ -159,7 +161,8 @@ namespace XL.Base.Calculations
         public XL.Base.PaymentCategories.PaymentResultStates PaymentResultState => ToPaymentSum <= 0 ? XL.Base.PaymentCategories.PaymentResultStates.Payd : ToPaymentSum < Sum ? XL.Base.PaymentCategories.PaymentResultStates.PartiallyPayd : XL.Base.PaymentCategories.PaymentResultStates.NotPayd;
         public void RecalcCalculation(IDbTransaction transaction) { }
         public void SetCalculationSum(double sum) { Sum = sum; ToPaymentSum = sum; }
-        public CalculationData GetCalculationData() => new CalculationData { Direction = Direction, CategoryId = CategoryId, Sum = Sum, AccountingDate = AccountingDate, AmountIntervalBegin = AmountIntervalBegin, AmountIntervalEnd = AmountIntervalEnd };
+        public CalculationData GetCalculationData() => new CalculationData { Direction = Direction, CategoryId = CategoryId, SubCategory = SubCategory, MoneyDescription = Description, Sum = Sum, Amount = Amount, AmountTitle = AmountTitle,
+            AccountingDate = AccountingDate, AmountIntervalBegin = AmountIntervalBegin, AmountIntervalEnd = AmountIntervalEnd };
         public CalculationInfo() : base(new Item(CalculationItemsFactory.Table)) { }
         public CalculationInfo(Item item) : base(item) { }
         public long ContractId { get => Get<long>(); set => Set(value); }
@@ -269,6 +272,7 @@ namespace XL.Base.Calculations
         public DateTime AccountingDate { get => Get<DateTime>(); set => Set(value); }
         public long CategoryId { get => Get<long>(); set => Set(value); }
         public long FilialId { get => Get<long>(); set => Set(value); }
+        public long CompanyId { get => Get<long>(); set => Set(value); }
         public double Sum { get => Get<double>(); set => Set(value); }
         public string MoneyDescription { get => Get<string>(); set => Set(value); }
         public string Annotation { get => Get<string>(); set => Set(value); }
@@ -338,7 +342,7 @@ namespace XL.Base.Payments
             long categoryId, string subCategory, long userId, string userName, string description, double sum, long sourceTypeId, string sourceTitle, XL.Base.Dogovors.SourceObject source,
             long filialId, long companyId, bool isReadOnly = false, object cashPoint = null, bool async = false, long operationId = -1, long calculationId = 0, IDbTransaction transaction = null)
         {
-            var pay = new PayTask { Direction = direction, FirstSlaveObjectId = dogovor?.ItemID ?? -1, PaymentClientId = client?.ID ?? -1, AccountingDate = date, CategoryId = categoryId, OwnerId = userId, OwnerTitle = userName, MoneyDescription = description, Sum = sum, SourceTypeId = sourceTypeId, FilialId = filialId, PaymentOperationId = operationId, CalculationId = calculationId };
+            var pay = new PayTask { Direction = direction, FirstSlaveObjectId = dogovor?.ItemID ?? -1, PaymentClientId = client?.ID ?? -1, AccountingDate = date, CategoryId = categoryId, OwnerId = userId, OwnerTitle = userName, MoneyDescription = description, Sum = sum, SourceTypeId = sourceTypeId, FilialId = filialId, CompanyId = companyId, PaymentOperationId = operationId, CalculationId = calculationId };
             Modify(pay, transaction);
             return pay;
         }
