@@ -49,7 +49,7 @@ namespace MELVANOR.Common.Acts
         public List<BD.Fields.FieldGroup> FieldGroups { get; set; } = new List<BD.Fields.FieldGroup>();
         public XL.Base.Requests.SalesSteps PrepareSteps { get; set; } = new XL.Base.Requests.SalesSteps();
         public List<ESign> ESigns { get; set; } = new List<ESign>();
-        public XL.Images.Dom.XImagesContainer Images { get; set; }
+        public XL.Images.Dom.XImagesContainer Images { get; set; } = new XL.Images.Dom.XImagesContainer();
 
         // Краткие данные акта, которые договор хранит у себя.
         public XPActJsonInfo JsonInfo => new XPActJsonInfo

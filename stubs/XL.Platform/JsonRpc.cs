@@ -190,6 +190,7 @@ namespace XL.Base.Validation
                 if (string.IsNullOrEmpty(field.Value))
                 {
                     if (field.IsRequired) field.SetError("поле не заполнено");
+                    else field.State = FieldValidStates.Empty;
                 }
                 else if (field.Validator != null)
                 {
@@ -199,15 +200,16 @@ namespace XL.Base.Validation
                 results[field.FieldCode] = field;
             }
             // the complex checks read the fields as present and valid: they run when the field checks passed
-            if (results.Values.All(r => r.State == FieldValidStates.Success)) ComplexValidation(functionName, results);
-            return new ValidationSummary { Results = results, TotalOk = results.Values.All(r => r.State == FieldValidStates.Success) };
+            if (results.Values.All(r => r.State != FieldValidStates.Error)) ComplexValidation(functionName, results);
+            return new ValidationSummary { Results = results, TotalOk = results.Values.All(r => r.State != FieldValidStates.Error) };
         }
     }
 }
 
 namespace XL.Validator.Validation
 {
-    public enum FieldValidStates { Success, IsValid = Success, Ok = Success, Error, InValid = Error, Invalid = Error, IsNotValid = Error }
+    // Empty: an optional field left empty, neither valid (no value to read) nor an error.
+    public enum FieldValidStates { Success, IsValid = Success, Ok = Success, Error, InValid = Error, Invalid = Error, IsNotValid = Error, Empty }
     public enum ValidationValueType { String, Custom, NotEmpty, Int, Long, SlongValue, Id, Double, NumberDecimal, MoneyNotEmpty, NotEmptyAndIntMoreZero, JsonObject }
 
     // A field of a form with its raw value and the value read as each type it parses to.

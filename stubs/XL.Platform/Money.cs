@@ -220,7 +220,12 @@ namespace XL.Base.Calculations
         public CalculationItemsFactory() { TableId = Table; }
         public List<CalculationInfo> GetByIdsList(List<long> ids, IDbTransaction transaction) => GetByIds(ids, transaction).ToList();
         public void RecalcCalculations(IEnumerable<long> ids, IDbTransaction transaction) { }
-        public void ShiftContractCalculationsAmountIntervalDates(long contractId, int hours, IDbTransaction transaction) { }
+        // Moves the set amount intervals of the contract's charges by the shift of the contract's start (the contract gives it in minutes).
+        public void ShiftContractCalculationsAmountIntervalDates(long contractId, int minutes, IDbTransaction transaction)
+        {
+            foreach (var c in GetByFilter(CreateNewFilter().Condition("ContractId", contractId), transaction).Where(c => c.AmountIntervalBegin > A2.Libs.DateTime2.MinSystemDate))
+            { c.AmountIntervalBegin = c.AmountIntervalBegin.AddMinutes(minutes); c.AmountIntervalEnd = c.AmountIntervalEnd.AddMinutes(minutes); Modify(c, transaction); }
+        }
         public CalculationInfo AddCalculation(long filialId, long companyId, MoneyDirection direction, string externalCode, IBaseObject dogovor, IBaseObject decorationVehicle = null, ClientInfo client = null,
             DateTime? accountingDate = null, bool isNachalo = false, List<ContractUserTypeInfo> userTypes = null, long categoryId = 0, string subCategory = "",
             long workerId = -1, string workerName = "", string calculationDescription = "", string calculationNote = "", double sumForOperation = 0, decimal amount = 0, string amountTitle = "",

@@ -143,7 +143,8 @@ namespace XL.Base.AccountsReceivable
 
 namespace XL.Base.Acts
 {
-    public enum ActStates { NotInitedState, EmptyActState, ActEmpty, Default, Added, AssignedNew, AssignedToDriver, Filled, FillingIn, Saved, Modify, Diagnosering, Downloaded, Imported, Performed, RepairOut, WaitingSign, Signed, Agreed, Accept, NotRequired, Completed, ContractStateComplete, Cancelled, Aborted, Removed }
+    // An accepted act is "modified" (ActProcessor.AcceptAct), which contracts read as filled (saved for deliveries): one state.
+    public enum ActStates { NotInitedState, EmptyActState, ActEmpty, Default, Added, AssignedNew, AssignedToDriver, Filled, FillingIn, Saved = Filled, Modify = Filled, Diagnosering, Downloaded, Imported, Performed, RepairOut, WaitingSign, Signed, Agreed, Accept, NotRequired, Completed, ContractStateComplete, Cancelled, Aborted, Removed }
     public enum ActSignState { Any, NotSigned, ProviderSigned, ClientDigitized, Synchronized }
     public enum AutoCleanStatus { None, Clean, Normal, Dirty }
     public enum XPContractTypes { Regular }
