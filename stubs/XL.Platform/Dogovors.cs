@@ -195,9 +195,12 @@ namespace XL.Base.Dogovors
         public virtual ContractMoneyInfo GetMoneyInfo(IDbTransaction transaction) { var info = new ContractMoneyInfo(); info.Load(ItemID, transaction); return info; }
         public virtual ContractBalanceInfo GetContractBalanceInfo() => new ContractBalanceInfo();
         public string GenerateQRCodeLink(string purpose, decimal sum) => "";
-        // Stores the deposit and prepayment balances the contract's charges and payments make, and the contract with them (callers save its changes by it, e.g. accepting an act).
+        // Stores the deposit and prepayment balances the contract's charges and payments make, and the contract with them and its stored fields (callers save its changes by it, e.g. accepting an act).
         public void RecalcCurrentBalance(IDbTransaction transaction, bool refreshBaseInstance = true, bool withChildren = false, bool oneQuery = false)
-        { var m = GetMoneyInfo(transaction); DepositSummSt = m.DepositSumm; DepositBalanceSt = m.DepositBalance; DepositStateSt = m.DepositState; PrePaymentBalanceSt = m.ContractPrePaymentsSum; DBItem.Update(transaction); }
+        {
+            var m = GetMoneyInfo(transaction); DepositSummSt = m.DepositSumm; DepositBalanceSt = m.DepositBalance; DepositStateSt = m.DepositState; PrePaymentBalanceSt = m.ContractPrePaymentsSum;
+            SetCustomFields(transaction); DBItem.Update(transaction);
+        }
         protected virtual void SetCustomFields(IDbTransaction transaction) { }
         public override bool Update(IDbTransaction transaction = null, StringBuilder operationLog = null) { DBItem.TableId = ContractItemsFactory.TableIdConst; SetCustomFields(transaction); return base.Update(transaction, operationLog); }
         public virtual void DeleteContract(IDbTransaction transaction, bool recalcClientBalance = true) => DeleteCoreItem(DBItem, transaction);

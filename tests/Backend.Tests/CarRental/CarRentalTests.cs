@@ -7,11 +7,15 @@ using MELVANOR.Common.IntegrationApi.V0.Dto;
 using MELVANOR.Common.IntegrationApi.V100.Contracts;
 using MELVANOR.Common.Money;
 using MELVANOR.Common.Tarifs;
+using MELVANOR.Common.Acts;
+using XL.Base.Acts;
 using XL.Base.AddServices;
+using XL.Base.Common.Transactions;
 using XL.Base.Auto;
 using XL.Base.Calculations;
 using XL.Base.Clients;
 using XL.Base.Dogovors;
+using XL.Base.Modules.DtoFactory;
 using XL.Base.Money;
 using XL.Base.Payments;
 using XL.Base.Strategy;
@@ -33,6 +37,10 @@ public class CarRentalTests
         MELVANOR.Common.Config.Init(new User { ID = 1, FIO = "admin" }, out var error, out _);
         StrategyHelper.Instance.InitCustomWebApi();
         StrategyHelper.Instance.InitCustomValidationProcessors();
+        XL.Base.Filials.Config.FilialsBuffer[1] = new XL.Base.Filials.Filial(1) { Title = "Центр", Prefix = "Ц" };
+        XL.Base.Companies.Config.CompaniesBuffer[1] = new XL.Base.Companies.CompanyInfo { ItemID = 1, CompanyName = "ООО Прокат" };
+        XL.Base.Dictionaries.Config.AddDictIfNotExist("Типы повреждений", "dicts_damages_types");
+        XL.Base.Dictionaries.Config.AddDictIfNotExist("Типы ремонта", "dicts_repair_types");
         return error;
     });
 
@@ -54,7 +62,7 @@ public class CarRentalTests
     {
         var contract = new XPContract(new Item(ContractItemsFactory.TableIdConst))
         {
-            StringNumber = number, AutoId = car.ItemID, ClientId = client.ID, FilialId = 1, DateTimeFrom = From, DateTimeTo = From.AddDays(3), State = DogovorState.Opened
+            StringNumber = number, AutoId = car.ItemID, ClientId = client.ID, FilialId = 1, FromFilialId = 1, DateTimeFrom = From, DateTimeTo = From.AddDays(3), State = DogovorState.Opened
         };
         contract.DBItem.SetItemProperty(XPContract.XPContractBaseTypeMnemonic, 0L);
         ItemsStore.Save(contract.DBItem);
@@ -120,6 +128,104 @@ public class CarRentalTests
         var contract = new XPContract(new Item(16)) { StringNumber = "П-7", AutoId = 5, DateTimeFrom = From, DateTimeTo = From.AddDays(3) };
         var dto = contract.ToModuleDto();
         Assert.Equal(("П-7", 5L, From.AddDays(3)), (dto.StringNumber, dto.AutoId, dto.DateTimeTo));
+    }
+
+    static readonly User Admin = new() { ID = 1, FIO = "admin", FilialId = 1 };
+    static readonly DateTime Start = DateTime.Today.AddDays(-1).AddHours(10);
+    static string Json(object o) => Newtonsoft.Json.JsonConvert.SerializeObject(o, XL.Base.Config.JsonDateFormatSettings);
+    static string Time(DateTime d) => d.ToString("yyyy-MM-ddTHH:mm:ss");
+    static object V100(string operation, long id, Dictionary<string, string> vals) => CommonApi.Call(100, operation,
+        new ValidateObjectInputParams { CurrentUser = Admin, ObjectId = id, OperationCode = operation, Vals = vals ?? new Dictionary<string, string>() });
+    static XPContract Reload(XPContract contract) => (XPContract)new XPContractItemsFactory().GetById(contract.ItemID);
+
+    // The act form of the act API: the car's state at the hand-over (out) or the return (in).
+    static Dictionary<string, string> ActForm(ActTypes type, XPContract contract, long mileage, DateTime clientTime, long outMileage = 0) => new()
+    {
+        ["ActType"] = ((int)type).ToString(), ["ContractId"] = contract.ItemID.ToString(), ["ContractType"] = "0", ["AutoId"] = contract.AutoId.ToString(),
+        ["ClientId"] = contract.ClientId.ToString(), ["txtMilliage"] = mileage.ToString(), ["txtFuelCountEnabled"] = "1", ["txtFuelCount"] = "40",
+        ["ddlBodyStateEnabled"] = "1", ["ddlBodyState"] = "1", ["ddlSalonStateEnabled"] = "1", ["ddlSalonState"] = "1", ["ddlTruncStateEnabled"] = "0", ["ddlTruncState"] = "",
+        ["cbNewDamageEnabled"] = "1", ["cbNewDamage"] = "0", ["chbSetRepairStateEnabled"] = "1", ["chbSetRepairState"] = "0", ["ddlUsersId"] = "1", ["ddlUsersFio"] = "admin",
+        ["dateClientDate"] = Time(clientTime), ["infoExpectedClientAction"] = "", ["ddlReturnedFilial"] = "1", ["ddlActSignState"] = "1",
+        ["actOutClientTime"] = type == ActTypes.In ? Time(Start.AddHours(1)) : "", ["actOutMileage"] = type == ActTypes.In ? outMileage.ToString() : "",
+    };
+
+    // A contract handed over to its client: stored with its tariff and opening info, its acts created by the contract, the hand-over act saved through the act API.
+    static XPContract Handed(ClientInfo client, XPAuto car)
+    {
+        MELVANOR.Common.Config.DisableUnaccountedMileage = "1"; // the unaccounted-mileage pass reads the acts by raw SQL
+        var contract = StoredContract(client, car, "П-" + car.ItemID);
+        var tarif = ((TarifInfo)car.Tarifs[0]).TarifDto;
+        (contract.TarifId, contract.TarifString, contract.CompanyId, contract.State) = (tarif.Id, Json(tarif), 1, DogovorState.ClientIdentifyed);
+        (contract.DateTimeFrom, contract.DateTimeTo, contract.ContractDateTimeTo) = (Start, Start.AddDays(3), Start.AddDays(3));
+        contract.DBItem.SetItemProperty(ContractCodes.OPENED_INFO_CODE, Json(new OpenedInfo { BasePrice = car.DefaultPrice, CurrentPrice = car.DefaultPrice, DateTimeFrom = Start, DateTimeTo = Start.AddDays(3), Tarif = tarif }));
+        TransactionHelper.InTransaction(t => { contract.DBItem.Update(t); contract.CreateOrUpdateActs(t); contract.DBItem.Update(t); });
+        V100("ActApi.SaveAct", contract.OutActInfo.ObjectId, ActForm(ActTypes.Out, contract, 1000, Start));
+        return Reload(contract);
+    }
+
+    [Fact]
+    public void Acts_HandOverAndReturn_MoveTheContractAndItsMileage()
+    {
+        var contract = Handed(Client("app-5"), Car());
+        Assert.Equal((XPContractStates.TransferToClient, 1000L), (contract.ProkatContractState, contract.BeginMilleage));
+        var inAct = contract.InActInfo.ObjectId;
+        var low = (ValidationSummary)CommonApi.Call(100, "ActApi.Validate", new ValidateObjectInputParams { CurrentUser = Admin, OperationCode = "ActApi.SaveAct", Vals = ActForm(ActTypes.In, contract, 900, DateTime.Now, 1000) });
+        Assert.Equal("не может быть меньше пробега в акте передачи", low.Results["txtMilliage"].ErrorDesription);
+
+        V100("ActApi.SaveDraftAct", inAct, ActForm(ActTypes.In, contract, 1350, DateTime.Now.AddMinutes(-30), 1000));
+        CommonApi.Call(0, "AcceptAct", new { ClientIntegrationId = "app-5", ObjectId = inAct }); // the client signs the return in the app
+        contract = Reload(contract);
+        Assert.Equal((XPContractStates.ReturnedFromClient, 1350L, ActStates.Filled), (contract.ProkatContractState, contract.EndMilleage, contract.InActInfo.State));
+        var info = (MELVANOR.Common.IntegrationApi.V0.Dto.Params.GetActInfoOutputDto)CommonApi.Call(0, "GetActInfo", new { ClientIntegrationId = "app-5", ObjectId = contract.ItemID, ObjectDescriptorLong = (long)ActTypes.In });
+        Assert.Equal(1350, info.Mileage);
+    }
+
+    [Fact]
+    public void ContractExtend_FromTheApp_PricesTheExtraDaysAndMovesTheEnd()
+    {
+        var contract = Handed(Client("app-6"), Car());
+        var to = contract.DateTimeTo.AddDays(2);
+        var price = (MELVANOR.Common.IntegrationApi.V0.Dto.Params.ContractExtend.CalculateContractExtendOutputDto)CommonApi.Call(0, "CalculateContractExtend", new { ClientIntegrationId = "app-6", ObjectId = contract.ItemID, ExtendTo = to });
+        Assert.Equal((2700, 5400, 2), (price.CalcResult.CurrentPrice, price.CalcResult.DogovorSumm, price.CalcResult.EstimatedDaysCount)); // days 2-3 of the formula
+
+        CommonApi.Call(0, "ContractExtend", new { ClientIntegrationId = "app-6", ObjectId = contract.ItemID, ExtendTo = to });
+        contract = Reload(contract);
+        Assert.Equal(to, contract.DateTimeTo);
+        Assert.Equal(5400, contract.GetAllContractCalculations(true, null).Sum(c => c.Sum));
+    }
+
+    [Fact]
+    public void CloseContract_ChargesTheExtrasAndKeepsTheServices()
+    {
+        var contract = Handed(Client("app-7"), Car());
+        var wash = new ServicePriceItem { ServiceId = 9, Code = "wash", ServiceTitle = "Мойка", UnitType = "шт.", Count = 1, BasePrice = 800 };
+        V100("XPContractApi.CloseContract", contract.ItemID, new Dictionary<string, string>
+        {
+            ["txtUpBaseSum"] = "1000", ["txtUpBaseSumComment"] = "перепробег", ["txtUpAddServicesSum"] = "0", ["ctrlAddServices"] = Json(new[] { wash }), ["chbNonAutoCalc"] = "0",
+            ["txtAddServicesSum"] = "800", ["infoResultSumm"] = "1800", ["_deltaIntervalString"] = "", ["_closedMilleageLimit"] = "600", ["_recalcResult"] = Json(new RentCalculatorResult())
+        });
+        contract = Reload(contract);
+        Assert.Equal(DogovorState.ContractClosed, contract.State);
+        Assert.Equal(new[] { 800d, 1000 }, contract.GetAllContractCalculations(true, null).Select(c => c.Sum).OrderBy(x => x));
+        Assert.Equal("Мойка", Assert.Single(contract.ClosedServicesList).ServiceTitle);
+    }
+
+    [Fact]
+    public void MoneyMove_FromTheDepositToTheClientAccount_NotBeyondTheDeposit()
+    {
+        var client = Client("app-8");
+        var contract = Handed(client, Car());
+        new PaymentItemsFactory().AddPayment(MoneyDirection.OnpaymentDogovor, "", contract, null, client, DateTime.Today, null, XL.Base.PaymentCategories.PaysStandartCategories.DogovorDeposit,
+            "", 1, "admin", "залог", 7000, 1, "", null, 1, 1);
+        Dictionary<string, string> Move(InnerSourceTypes from, InnerSourceTypes to, int sum) => new()
+        {
+            ["_fromSource"] = ((int)from).ToString(), ["_toSource"] = ((int)to).ToString(), ["CurrentSum"] = sum.ToString(), ["_fromAfterSum"] = "0", ["_toAfterSum"] = "0", ["CurrentFilial"] = "1"
+        };
+        V100("XPContractMoneyApi.Move", contract.ItemID, Move(InnerSourceTypes.Zalog, InnerSourceTypes.LitsSchet, 3000));
+        V100("XPContractMoneyApi.Move", contract.ItemID, Move(InnerSourceTypes.LitsSchet, InnerSourceTypes.Zalog, 1000));
+        Assert.Equal((5000d, 2000m), (contract.GetMoneyInfo(null).AviableDepositSum, client.GetClientAccountCurrentBalance(0, null)));
+        var refused = Assert.Throws<Exception>(() => V100("XPContractMoneyApi.Move", contract.ItemID, Move(InnerSourceTypes.Zalog, InnerSourceTypes.LitsSchet, 9000)));
+        Assert.Equal("баланс источника после совершения операции не может быть отрицательным", refused.Message);
     }
 
     [Fact]
