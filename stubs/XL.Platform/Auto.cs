@@ -12,7 +12,8 @@ namespace XL.Base.Auto
 {
     public enum AutoDocumentStateTypes { None, Valid, SoonDeprecated, Expired }
     public enum ObserverHealthStates { Unknown, On, Off }
-    public enum AutoModelStates { Draft, InWork, Archive }
+    // states of a model as its AutoState holds them: an active model is Accepted_Emp (0), an inactive one Archive (20)
+    public enum AutoModelStates { InWork = 0, Draft = 1, Archive = 20 }
     public enum GeovisorPeriodPayment { Day, Contract }
     public enum Order { Active, Archive }
     public static class XPDictionaryMnemonics { public const string AutoClass = "dict_xp_AutoClass"; }
@@ -48,7 +49,7 @@ namespace XL.Base.Auto
         public AutoInfo() : base(new Item(VehicleItemsFactory.TableIdConst)) { }
         public AutoInfo(Item item) : base(item) { }
 
-        public string TitleSt { get => Get<string>(); set => Set(value); }
+        public string TitleSt { get => DBItem.Title; set => DBItem.Title = value ?? ""; } // the item's title (Title_St)
         public XL.Base.Acts.AutoCleanStatus BodyStatus { get => Get<XL.Base.Acts.AutoCleanStatus>(); set => Set(value); }
         public XL.Base.Acts.AutoCleanStatus SalonStatus { get => Get<XL.Base.Acts.AutoCleanStatus>(); set => Set(value); }
         public string GosNumber { get => Get<string>(); set => Set(value); }
@@ -108,7 +109,7 @@ namespace XL.Base.Auto
         public DateTime KaskoDateTo => KASKO?.DateTo ?? A2.Libs.DateTime2.MinSystemDate;
         public DateTime DiagnosticCardDateTo => DiagnosticCard?.DateTo ?? A2.Libs.DateTime2.MinSystemDate;
         public EventComment LastEventTapeComment { get; set; }
-        public XL.Spec.Classes.ModificationInfo ModInfo { get; set; }
+        public XL.Spec.Classes.ModificationInfo ModInfo { get => Get<XL.Spec.Classes.ModificationInfo>(); set => Set(value); }
         public XL.Images.Dom.XImagesContainer Images { get; set; } = new XL.Images.Dom.XImagesContainer();
         public List<XL.Base.Dictionaries.SimpleEvent> AutoTOEvents { get; set; } = new List<XL.Base.Dictionaries.SimpleEvent>();
         public List<XL.Base.Flags.FlagInfo> Flags { get; set; } = new List<XL.Base.Flags.FlagInfo>();
@@ -123,7 +124,13 @@ namespace XL.Base.Auto
 
         protected virtual void SetCustomFields() { }
         public virtual void FixAutoState(IDbTransaction transaction, StringBuilder operationLog = null) { }
-        public override bool Update(IDbTransaction transaction = null, StringBuilder operationLog = null) { DBItem.TableId = VehicleItemsFactory.TableIdConst; SetCustomFields(); return base.Update(transaction, operationLog); }
+        public override bool Update(IDbTransaction transaction = null, StringBuilder operationLog = null)
+        {
+            if (DBItem.TableId <= 0) DBItem.TableId = VehicleItemsFactory.TableIdConst;
+            // the stored tariffs set on the vehicle are kept as the JSON list of their ids in the description
+            if (_tarifs != null) DBItem.Description = Newtonsoft.Json.JsonConvert.SerializeObject(_tarifs.Where(t => t != null && t.ItemID > 0).Select(t => t.ItemID));
+            SetCustomFields(); return base.Update(transaction, operationLog);
+        }
 
         public static readonly Dictionary<(int, string), Tuple<long, string>> ExternalBindings = new Dictionary<(int, string), Tuple<long, string>>();
         public static Task<Tuple<long, string>> GetAutoBindingInfoByExternalIdAsync(int serviceType, string externalId, IDbTransaction transaction, CancellationToken ct)

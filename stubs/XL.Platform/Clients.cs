@@ -259,8 +259,9 @@ namespace XL.Base.Requests
         public string AggregatedSecurityStatusString { get => Get<string>(); set => Set(value); }
         public string ProposedPromoCode { get => Get<string>(); set => Set(value); }
         public long DealTypeId { get => Get<long>(); set => Set(value); }
-        public SalesSteps SalesSteps { get; set; } = new SalesSteps();
-        public SalesSteps GetSalesSteps(IDbTransaction transaction = null) => SalesSteps;
+        public SalesSteps SalesSteps { get => Get<SalesSteps>() ?? (SalesSteps = new SalesSteps()); set => Set(value); }
+        // the sales steps with their complex values restored
+        public SalesSteps GetSalesSteps(IDbTransaction transaction = null) { SalesSteps.LoadFieldsData(transaction); return SalesSteps; }
         public void SetSalesSteps(SalesSteps steps) => SalesSteps = steps ?? new SalesSteps();
         public List<BD.Fields.Field> SummaryFields { get; set; } = new List<BD.Fields.Field>();
         public RequestBigData BigData { get; private set; }
@@ -274,8 +275,13 @@ namespace XL.Base.Requests
         public const long TableIdConst = 15;
         public RequestItemsFactory() { TableId = TableIdConst; }
         public List<Request> GetRequestsListByIds(IEnumerable<long> ids, IDbTransaction transaction = null) => GetByIds(ids, transaction).ToList();
-        public List<Request> GetClientRequests(long clientId, List<long> filialIds, List<RequestState> states, List<RequestWorkingState> workingStates, XL.Base.AddServices.RequestsOrderColumns orderColumn, SortModes sort, IDbTransaction transaction = null)
-            => GetAll(transaction).Where(r => r.ClientId == clientId && (states == null || states.Contains(r.State)) && (workingStates == null || workingStates.Contains(r.WorkingState))).ToList();
+        // the client's requests of the deal types, states and working states given (null: any), in the order asked
+        public List<Request> GetClientRequests(long clientId, List<long> dealTypeIds, List<RequestState> states, List<RequestWorkingState> workingStates, XL.Base.AddServices.RequestsOrderColumns orderColumn, SortModes sort, IDbTransaction transaction = null)
+        {
+            var requests = GetAll(transaction).Where(r => r.ClientId == clientId && (dealTypeIds == null || dealTypeIds.Contains(r.DealTypeId)) && (states == null || states.Contains(r.State)) && (workingStates == null || workingStates.Contains(r.WorkingState)));
+            Func<Request, object> key = r => orderColumn == XL.Base.AddServices.RequestsOrderColumns.State ? (object)r.State : r.CreationDate;
+            return (sort == SortModes.DESC ? requests.OrderByDescending(key) : requests.OrderBy(key)).ToList();
+        }
     }
 }
 

@@ -183,7 +183,8 @@ namespace XL.Base.Common.Core
     }
 
     public enum CoreFields { ObjectIdField, Created, Modified, Filial, DateTimeFrom, DateTimeTo }
-    public enum ContractFields { Code = 1, ClientName, Discount, SingleContractNumber, ContractCustomState }
+    // ids of contract fields, apart from the analytics property ids; a query reads each as the contract property it names
+    public enum ContractFields { Code = 101, ClientName, Discount, SingleContractNumber, ContractCustomState }
 
     // Checks of identifier fields: a value that parses to an id (> 0, or also empty/-1 for the "WithEmpty" forms).
     public static class CommonValidator

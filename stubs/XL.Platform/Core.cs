@@ -108,7 +108,7 @@ namespace Atis.Aquilon2.Core
             _ContractID_ = new DbItemField("_ContractID_");
     }
 
-    // A filter over the items of one table: conditions joined by And, groups joined by Or.
+    // A filter over the items of one table: conditions joined by And, groups joined by Or; after Or() each condition is joined by Or, until And().
     public class Query
     {
         private readonly List<List<Func<Item, bool>>> _groups = new List<List<Func<Item, bool>>> { new List<Func<Item, bool>>() };
@@ -124,18 +124,19 @@ namespace Atis.Aquilon2.Core
         public Query Condition(object field, SearchSign sign, object value)
         {
             bool not = _negateNext; _negateNext = false;
+            if (_orMode && _groups.Last().Count > 0) _groups.Add(new List<Func<Item, bool>>());
             _groups.Last().Add(i => Match(Read(i, field), sign, value) != not);
             return this;
         }
-        public Query And() => this;
+        public Query And() { _orMode = false; return this; }
         public Query And(Query other) { if (other != null) _groups.Last().Add(i => other.Matches(i)); return this; }
         public Query AndNot() { _negateNext = true; return this; }
-        private bool _negateNext;
-        public Query Or() { _groups.Add(new List<Func<Item, bool>>()); return this; }
+        private bool _negateNext, _orMode;
+        public Query Or() { _orMode = true; if (_groups.Last().Count > 0) _groups.Add(new List<Func<Item, bool>>()); return this; }
         public Query Or(Query other) { Or(); return And(other); }
         public Query OrderBy(object field, SortModes mode = SortModes.asc) { _orderBy = field?.ToString(); _sort = mode; return this; }
         public Query Top(int count) { _top = count; return this; }
-        public bool Matches(Item item) => _groups.Any(g => g.All(c => c(item)));
+        public bool Matches(Item item) => _groups.All(g => g.Count == 0) || _groups.Any(g => g.Count > 0 && g.All(c => c(item)));
         public List<Item> QueryItemList()
         {
             IEnumerable<Item> items = ItemsStore.All(TableId).Where(Matches);
@@ -144,15 +145,20 @@ namespace Atis.Aquilon2.Core
             return items.ToList();
         }
         public Dictionary<long, Item> QueryItems(int page) => QueryItemList().ToDictionary(i => i.ID);
+        private static readonly Dictionary<string, string> FieldAliases = new Dictionary<string, string>
+        { ["ObjectIdField"] = "ID", ["Created"] = "CreationDate", ["Modified"] = "LastModification", ["Filial"] = "FilialId", ["Code"] = "StringNumber", ["ClientName"] = "fullClientFIO" };
         private static object Read(Item i, object field)
         {
             // a number names a property by id: an analytics property id reads the property its objects store, any other id its "#id" value
+            if ((field is long || field is int) && Enum.IsDefined(typeof(XL.Base.Common.Core.ContractFields), Convert.ToInt32(field))) field = (XL.Base.Common.Core.ContractFields)Convert.ToInt32(field);
             if (field is long || field is int)
             {
                 var id = Convert.ToInt64(field);
                 return Enum.IsDefined(typeof(XL.Base.Analytics.ItemProperties), (int)id) ? i.GetItemProperty(XL.Base.Analytics.ItemPropertiesExtensions.StoredAlias((XL.Base.Analytics.ItemProperties)id)) : i.GetItemProperty("#" + id);
             }
             var name = field?.ToString() ?? "";
+            // the platform's core and contract fields name the item's own values and the properties the objects store them under
+            if (field is XL.Base.Common.Core.CoreFields || field is XL.Base.Common.Core.ContractFields) name = FieldAliases.TryGetValue(name, out var alias) ? alias : name;
             if (name == "ID" || name == "DbId") return i.ID;
             if (name == "Title") return i.Title;
             if (name == "CreationDate") return i.CreationDate;
@@ -161,6 +167,8 @@ namespace Atis.Aquilon2.Core
         }
         private static bool Match(object actual, SearchSign sign, object expected)
         {
+            // an unset bool or number property reads as false / 0, as the objects read it
+            if (actual == null && sign != SearchSign.Diapason && (expected is bool || expected is long || expected is int)) actual = 0L;
             int Cmp() { try { return Comparer.DefaultInvariant.Compare(Convert.ChangeType(actual, expected.GetType(), CultureInfo.InvariantCulture), expected); } catch { return string.CompareOrdinal(actual?.ToString(), expected?.ToString()); } }
             bool Eq() => actual == null ? expected == null : expected != null && Cmp() == 0;
             bool InList() => expected is IEnumerable e && !(expected is string) && e.Cast<object>().Any(x => Match(actual, SearchSign.Equal, x));
@@ -171,7 +179,8 @@ namespace Atis.Aquilon2.Core
                 case SearchSign.GreaterOrEqual: case SearchSign.GreaterThanOrEqual: case SearchSign.GreatEqual: case SearchSign.HigherEqual: case SearchSign.BiggerOrEqual: case SearchSign.MoreEqual: return actual != null && Cmp() >= 0;
                 case SearchSign.Less: case SearchSign.Lesser: case SearchSign.Lower: return actual != null && Cmp() < 0;
                 case SearchSign.LessEqual: case SearchSign.LessOrEqual: case SearchSign.LesserOrEqual: case SearchSign.LessThanOrEqual: case SearchSign.LowerEqual: case SearchSign.LowerOrEqual: return actual != null && Cmp() <= 0;
-                case SearchSign.Like: case SearchSign.Contains: return (actual?.ToString() ?? "").IndexOf((expected?.ToString() ?? "").Trim('%'), StringComparison.OrdinalIgnoreCase) >= 0;
+                case SearchSign.Like: case SearchSign.Contains: if (!(expected is string)) return Eq(); // a pattern is text; a number is matched whole
+                    return (actual?.ToString() ?? "").IndexOf((expected?.ToString() ?? "").Trim('%'), StringComparison.OrdinalIgnoreCase) >= 0;
                 case SearchSign.In: case SearchSign.InList: return InList();
                 case SearchSign.NotIn: case SearchSign.NotInList: case SearchSign.Except: return expected is IEnumerable && !(expected is string) ? !InList() : !Eq();
                 case SearchSign.Diapason: return actual == null || Cmp() <= 0; // up to the bound, an unset value counting as none
@@ -318,7 +327,7 @@ namespace XL.Base.Common.CoreLink
         {
             if (value is T t) return t;
             var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            if (value == null || value is string s && s.Length == 0) return type == typeof(DateTime) ? (T)(object)A2.Libs.DateTime2.MinSystemDate : default;
+            if (value == null || value is string s && s.Length == 0) return type == typeof(DateTime) ? (T)(object)A2.Libs.DateTime2.MinSystemDate : type == typeof(string) ? (T)(object)"" : default;
             if (type.IsEnum) return (T)Enum.ToObject(type, Convert.ToInt64(value, CultureInfo.InvariantCulture));
             try { return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture); } catch { return default; }
         }
@@ -365,7 +374,8 @@ namespace XL.Base.Common.Core
         public virtual long TableId { get; protected set; }
         public string TableName => "Items_" + TableId;
         public virtual T Create(Item item) => (T)Activator.CreateInstance(typeof(T), item);
-        public T Create(IDbTransaction transaction = null) => Create(new Item(TableId));
+        // a new object of the table, with the properties the factory gives a new item
+        public T Create(IDbTransaction transaction = null) { var item = new Item(TableId); PostAddItem(item, transaction); return Create(item); }
         public virtual Query CreateNewFilter() => new Query(Atis.Aquilon2.Core.BaseInfo.ConfigSettings.DefaultLanguage, TableId);
         public Query CreateNewEmptyFilter() => new Query(Atis.Aquilon2.Core.BaseInfo.ConfigSettings.DefaultLanguage, TableId);
         public Query CreateFilter() => CreateNewFilter();
@@ -374,7 +384,7 @@ namespace XL.Base.Common.Core
         protected virtual void PostAdd(T item, IDbTransaction transaction) { }
 
         public virtual T GetById(long id, IDbTransaction transaction = null) { var i = ItemsStore.Get(TableId, id); return i == null ? null : Create(i); }
-        public IEnumerable<T> GetByIds(IEnumerable<long> ids, IDbTransaction transaction = null) => ids.Select(id => GetById(id, transaction)).Where(x => x != null).ToList();
+        public IEnumerable<T> GetByIds(IEnumerable<long> ids, IDbTransaction transaction = null) => ids.Distinct().Select(id => GetById(id, transaction)).Where(x => x != null).ToList();
         public virtual IEnumerable<T> GetByFilter(Query filter, IDbTransaction transaction = null) => (filter ?? CreateNewFilter()).QueryItemList().Select(Create).ToList();
         public virtual IEnumerable<T> GetAll(IDbTransaction transaction = null) => GetByFilter(CreateNewFilter(), transaction);
         public long GetCountByFilter(Query filter, IDbTransaction transaction = null) => GetByFilter(filter, transaction).Count();

@@ -77,7 +77,7 @@ namespace XL.Base.Dogovors
         public string Annotation { get => Get<string>(); set => Set(value); }
         public string Comment { get => Get<string>(); set => Set(value); }
         public long ClientId { get => Get<long>(); set => Set(value); }
-        public string ClientFIO { get => Get<string>(); set => Set(value); }
+        public string ClientFIO { get => Get<string>("fullClientFIO"); set => Set(value, "fullClientFIO"); } // the contract's fullClientFIO
         public string MainClientPhone { get => Get<string>(); set => Set(value); }
         public string InformPhoneNumber { get => Get<string>(); set => Set(value); }
         public string ClientCardNumber { get => Get<string>(); set => Set(value); }

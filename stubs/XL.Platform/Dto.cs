@@ -140,9 +140,8 @@ namespace XL.Base.WebHelpers.IntegrationApi.JsonRpc.V0
     {
         public JsonRpc.SimpleOutputDto AddRequest(XL.Base.WebHelpers.IntegrationApi.JsonRpc.V0.Dto.Params.AddRequestInputDto parameters)
         {
-            var request = new XL.Base.Requests.Request { ClientId = parameters.GetDomClient()?.ID ?? -1, Source = parameters.Source ?? "" };
-            new XL.Base.Requests.RequestItemsFactory().Modify(request);
-            return new JsonRpc.SimpleOutputDto { Id = request.ID, Result = true };
+            var request = XL.Base.WebHelpers.Requests.Methods.AddRequest(parameters.InputData, parameters.Comment, XL.Base.Common.BaseObjects.ObjectCreationMethods.api, null, out var error);
+            return new JsonRpc.SimpleOutputDto { Id = request.ID, Result = string.IsNullOrEmpty(error), Message = error };
         }
     }
 }

@@ -247,7 +247,13 @@ namespace XL.Base.AddServices
     public class VehicleFineItemsFactory : DefaultCoreItemsFactory<XL.Base.VehicleFines.VehicleFine>
     {
         public VehicleFineItemsFactory() { TableId = 42; }
-        public List<XL.Base.VehicleFines.VehicleFine> GetByClientId(long clientId, string orderColumn, System.Data.SqlClient.SortOrder order) => GetAll().Where(f => f.ClientCode == clientId).ToList();
+        // the client's fines ordered by the column named (a "...Dt" column is the date property of that name)
+        public List<XL.Base.VehicleFines.VehicleFine> GetByClientId(long clientId, string orderColumn, System.Data.SqlClient.SortOrder order)
+        {
+            var alias = orderColumn != null && orderColumn.EndsWith("Dt") ? orderColumn.Substring(0, orderColumn.Length - 2) : orderColumn ?? "";
+            var fines = GetAll().Where(f => f.ClientCode == clientId);
+            return (order == System.Data.SqlClient.SortOrder.Descending ? fines.OrderByDescending(f => f.DBItem.GetItemProperty(alias)) : fines.OrderBy(f => f.DBItem.GetItemProperty(alias))).ToList();
+        }
         public List<XL.Base.VehicleFines.VehicleFine> GetFinesReadyToBindToContracts(DateTime from, DateTime to, long vehicleCode, IDbTransaction transaction)
             => GetAll(transaction).Where(f => f.VehicleCode == vehicleCode && f.ContractCode <= 0 && f.ExternalCreationDateTime >= from && f.ExternalCreationDateTime <= to).ToList();
         public void SetContractStateForFines(long contractId, bool opened, IDbTransaction transaction) { }
@@ -393,7 +399,9 @@ namespace XL.Base.Geovisor
         public decimal GetCountSecondsContractsPerYear(long clientId) => 0;
         public bool TryModify(XL.Base.Geovisor.Kenejda.KenejdaSrv item) { Modify(item); return true; }
         public new A2.Libs.Services.Tasks.TaskFilter CreateFilter() => new A2.Libs.Services.Tasks.TaskFilter();
-        public IEnumerable<XL.Base.Geovisor.Kenejda.KenejdaSrv> GetByFilter(A2.Libs.Services.Tasks.TaskFilter filter, IDbTransaction transaction = null) => GetAll(transaction);
+        // a task filter's AdditionalFilter is T-SQL: only SQL Server applies it
+        public IEnumerable<XL.Base.Geovisor.Kenejda.KenejdaSrv> GetByFilter(A2.Libs.Services.Tasks.TaskFilter filter, IDbTransaction transaction = null)
+            => string.IsNullOrEmpty(filter?.AdditionalFilter) ? GetAll(transaction) : throw new NotSupportedException("a T-SQL filter needs SQL Server: " + filter.AdditionalFilter);
         public long GetCountByFilter(A2.Libs.Services.Tasks.TaskFilter filter, IDbTransaction transaction = null) => GetByFilter(filter, transaction).Count();
     }
 }
@@ -621,7 +629,7 @@ namespace XL.Base.VehicleFines
         public string ClientName { get => Get<string>(); set => Set(value); }
         public XL.Base.Contacts.ClientLegalStatusTypes ClientLegalType { get => Get<XL.Base.Contacts.ClientLegalStatusTypes>(); set => Set(value); }
         public XL.Base.Contacts.ClientLoyaltyStatusTypes ClientLoyaltyType { get => Get<XL.Base.Contacts.ClientLoyaltyStatusTypes>(); set => Set(value); }
-        public FineData FineData { get; set; } = new FineData();
+        public FineData FineData { get => Get<FineData>() ?? (FineData = new FineData()); set => Set(value); }
     }
 }
 
@@ -678,7 +686,7 @@ namespace XL.Base.Tarifs
         public virtual string Title { get => DBItem.Title; set => DBItem.Title = value; }
         public virtual string FullTitle => Title;
         public virtual long TarifId => ItemID;
-        public long BaseObjectId { get => Get<long>(); set => Set(value); }
+        public long BaseObjectId => ItemID;
         public string TarifGroup { get => Get<string>(); set => Set(value); }
     }
 
