@@ -282,4 +282,45 @@ public class CarRentalTests
         Assert.Equal(FieldValidStates.Error, summary.Results["ActType"].State);
         Assert.Equal("Объект не прошёл валидацию", Assert.Throws<Exception>(() => CommonApi.Call(100, "ActApi.SaveAct", form)).Message);
     }
+
+    [Fact]
+    public void SearchAutos_SelectsTheCarsOfTheFilter()
+    {
+        Car(); // a car of no brand
+        var kia = Car();
+        kia.ModInfo = new XL.Spec.Classes.ModificationInfo { Marka = new XL.Spec.Classes.SpecItem { title = "Kia" }, PowerLsValue = 120 };
+        var bmw = Car();
+        (bmw.ModInfo, bmw.DefaultPrice) = (new XL.Spec.Classes.ModificationInfo { Marka = new XL.Spec.Classes.SpecItem { title = "BMW" }, PowerLsValue = 250 }, 9000);
+        kia.Update(); bmw.Update();
+        IEnumerable<long> Search(object filter) => (IEnumerable<long>)CommonApi.Call(500, MELVANOR.Common.IntegrationApi.XPApiMethods.SearchAutos, filter);
+        Assert.Equal(new[] { kia.ItemID }, Search(new { Brands = new[] { "Kia" } }));
+        Assert.Equal(new[] { bmw.ItemID }, Search(new { DefaultPriceFrom = 8000 }));
+    }
+
+    [Fact]
+    public void ContractsModule_AppliesTheListFilter()
+    {
+        var client = Client("app-9");
+        var wanted = StoredContract(client, Car(), "М-31");
+        StoredContract(client, Car(), "М-32");
+        var request = new XL.Base.WebHelpers.IntegrationApi.JsonRpc.V100.Core.GetCoreModuleObjectsDtoRequest { Filter = new() { ["txtSmartFilter"] = "М-31" } };
+        var page = (GetBaseXPContractsModuleResponceDto)CommonApi.Call(100, "GetBaseXPContractsModule", request);
+        Assert.Equal(new[] { wanted.ItemID }, page.Items.Select(c => c.BaseObjectId));
+    }
+
+    [Fact]
+    public void ClientFines_TheClientsOwnNewestFirst_WithTheirPictures()
+    {
+        var client = Client("app-10");
+        var fines = new VehicleFineItemsFactory();
+        var old = new XL.Base.VehicleFines.VehicleFine { ClientCode = client.ID, ExternalCreationDateTime = DateTime.Today.AddDays(-3), DocumentNumberString = "Ш-1" };
+        old.FineData = new XL.Base.VehicleFines.FineData { Pictures = new() { new() { Url = "http://img/1.jpg" } } };
+        fines.Add(old);
+        fines.Add(new XL.Base.VehicleFines.VehicleFine { ClientCode = client.ID, ExternalCreationDateTime = DateTime.Today.AddDays(-1), DocumentNumberString = "Ш-2" });
+        fines.Add(new XL.Base.VehicleFines.VehicleFine { ClientCode = Client("app-11").ID, ExternalCreationDateTime = DateTime.Today, DocumentNumberString = "Ш-3" });
+
+        var list = (MELVANOR.Common.IntegrationApi.V0.Dto.Params.GetClientFinesOutputDto)CommonApi.Call(0, "GetClientFines", new { ClientIntegrationId = "app-10" });
+        Assert.Equal(new[] { "Ш-2", "Ш-1" }, list.Fines.Select(f => f.DocumentNumber));
+        Assert.Equal(new[] { "http://img/1.jpg" }, (List<string>)CommonApi.Call(0, "GetClientFineImages", new { ClientIntegrationId = "app-10", ObjectId = old.ItemID }));
+    }
 }
