@@ -149,7 +149,7 @@ namespace Atis.Aquilon2.Core
         { ["ObjectIdField"] = "ID", ["Created"] = "CreationDate", ["Modified"] = "LastModification", ["Filial"] = "FilialId", ["Code"] = "StringNumber", ["ClientName"] = "fullClientFIO" };
         private static object Read(Item i, object field)
         {
-            // a number names a property by id: an analytics property id reads the property its objects store, any other id its "#id" value
+            // a number names a field by id: a contract field reads as that field, an analytics property id the property its objects store, any other id its "#id" value
             if ((field is long || field is int) && Enum.IsDefined(typeof(XL.Base.Common.Core.ContractFields), Convert.ToInt32(field))) field = (XL.Base.Common.Core.ContractFields)Convert.ToInt32(field);
             if (field is long || field is int)
             {

@@ -20,8 +20,23 @@ namespace XL.Base.Money
 
     public static class MoneyHelpers
     {
+        // The sum to pay taken from the contract's prepayment, then the client's account, then the deposit, as far as each may be used and holds money (a flow out is negative).
         public static List<XL.Base.Calculations.InnerSumInfo> GetInnerSources(double sumToPayment, int p1, double clientAccountSum, int p3, bool useClientAccount, double depositSum, int p6, bool useDeposit,
-            double prePaymentSum = 0, int p9 = 0, bool usePrePayment = false, int p11 = 0, int p12 = 0, bool p13 = false) => new List<XL.Base.Calculations.InnerSumInfo>();
+            double prePaymentSum = 0, int p9 = 0, bool usePrePayment = false, int p11 = 0, int p12 = 0, bool p13 = false)
+        {
+            var result = new List<XL.Base.Calculations.InnerSumInfo>();
+            var left = sumToPayment;
+            var order = new[] { (XL.Base.Modules.DtoFactory.InnerSourceTypes.ContractAccount, prePaymentSum, usePrePayment),
+                (XL.Base.Modules.DtoFactory.InnerSourceTypes.ClientAccount, clientAccountSum, useClientAccount), (XL.Base.Modules.DtoFactory.InnerSourceTypes.Zalog, depositSum, useDeposit) };
+            foreach (var (type, available, use) in order)
+            {
+                if (!use || available <= 0) continue;
+                var taken = Math.Min(left, available);
+                result.Add(new XL.Base.Calculations.InnerSumInfo { SourceType = type, ToPaymentMaxSum = available, FlowSum = -taken });
+                left -= taken;
+            }
+            return result;
+        }
         public static void GetSortedBaseObjectsInMoney(IBaseObject first, IBaseObject second, out IBaseObject contractObj, out IBaseObject autoObj) { contractObj = first; autoObj = second; }
     }
 }
@@ -159,7 +174,12 @@ namespace XL.Base.Calculations
         public string CalculationClientFio { get => Get<string>(); set => Set(value); }
         public bool NotNeedPay { get => Get<bool>(); set => Set(value); }
         public XL.Base.PaymentCategories.PaymentResultStates PaymentResultState => ToPaymentSum <= 0 ? XL.Base.PaymentCategories.PaymentResultStates.Payd : ToPaymentSum < Sum ? XL.Base.PaymentCategories.PaymentResultStates.PartiallyPayd : XL.Base.PaymentCategories.PaymentResultStates.NotPayd;
-        public void RecalcCalculation(IDbTransaction transaction) { }
+        // What is left to pay: the sum less the payments made for this charge.
+        public void RecalcCalculation(IDbTransaction transaction)
+        {
+            ToPaymentSum = Sum - new XL.Base.Payments.PaymentItemsFactory().GetAll(transaction).Where(p => p.CalculationId == ID).Sum(p => p.Sum);
+            Update(transaction);
+        }
         public void SetCalculationSum(double sum) { Sum = sum; ToPaymentSum = sum; }
         public CalculationData GetCalculationData() => new CalculationData { Direction = Direction, CategoryId = CategoryId, SubCategory = SubCategory, MoneyDescription = Description, Sum = Sum, Amount = Amount, AmountTitle = AmountTitle,
             AccountingDate = AccountingDate, AmountIntervalBegin = AmountIntervalBegin, AmountIntervalEnd = AmountIntervalEnd };
@@ -219,7 +239,7 @@ namespace XL.Base.Calculations
         public const long Table = 21;
         public CalculationItemsFactory() { TableId = Table; }
         public List<CalculationInfo> GetByIdsList(List<long> ids, IDbTransaction transaction) => GetByIds(ids, transaction).ToList();
-        public void RecalcCalculations(IEnumerable<long> ids, IDbTransaction transaction) { }
+        public void RecalcCalculations(IEnumerable<long> ids, IDbTransaction transaction) { foreach (var c in GetByIds(ids, transaction)) c.RecalcCalculation(transaction); }
         // Moves the set amount intervals of the contract's charges by the shift of the contract's start (the contract gives it in minutes).
         public void ShiftContractCalculationsAmountIntervalDates(long contractId, int minutes, IDbTransaction transaction)
         {
@@ -318,14 +338,33 @@ namespace XL.Base.Calculations
 
     public static class AddPaymentOperation
     {
+        // Pays the charges in their order: from the inner sources given (each part taken leaves its source as an outgoing payment), else in whole from the source.
         public static Operation Execute(long paymentId, string author, List<long> calculationIds, long filialId, long companyId, BaseDogovor dogovor, ClientInfo client, string firm, string description,
             XL.Base.Dogovors.SourceObject source, int sourceTransportNum, DateTime date, List<InnerSumInfo> sources, bool source_create_new_board_document, long originalPaymentId, object pens,
             IDbTransaction transaction, out string paymentInfo)
         {
             paymentInfo = "";
-            var sum = new CalculationItemsFactory().GetByIds(calculationIds ?? new List<long>(), transaction).Sum(c => c.ToPaymentSum);
-            return new OperationItemsFactory().AddOperation(-1, author, date, MoneyDirection.Income, source, OperationTypes.MoneyInOut, filialId, "", companyId, -1, dogovor?.ItemID ?? -1,
-                dogovor?.ItemID ?? -1, dogovor?.StringNumber ?? "", dogovor?.FamilyCode ?? 0, dogovor?.ContractTypeName ?? "", client, sum, description, "", 0, "", "", -1, transaction: transaction);
+            var calculations = new CalculationItemsFactory().GetByIds(calculationIds ?? new List<long>(), transaction).ToList();
+            var taken = sources?.Where(x => x.FlowSum < 0).ToList() ?? new List<InnerSumInfo>();
+            var left = taken.Count > 0 ? -taken.Sum(x => x.FlowSum) : calculations.Sum(c => c.ToPaymentSum);
+            var operation = new OperationItemsFactory().AddOperation(-1, author, date, MoneyDirection.Income, source, OperationTypes.MoneyInOut, filialId, "", companyId, -1, dogovor?.ItemID ?? -1,
+                dogovor?.ItemID ?? -1, dogovor?.StringNumber ?? "", dogovor?.FamilyCode ?? 0, dogovor?.ContractTypeName ?? "", client, left, description, "", 0, "", "", -1, transaction: transaction);
+            var payments = new XL.Base.Payments.PaymentItemsFactory();
+            foreach (var part in taken)
+            {
+                var (fromContract, category) = part.SourceType == InnerSourceTypes.ClientAccount ? (null, XL.Base.PaymentCategories.Config.PaysCategoryClientsDeposit)
+                    : part.SourceType == InnerSourceTypes.Zalog ? (dogovor, XL.Base.PaymentCategories.PaysStandartCategories.DogovorDeposit) : (dogovor, XL.Base.PaymentCategories.PaysStandartCategories.ContractPrepayment);
+                payments.AddPayment(MoneyDirection.OutgoingDogovor, "", fromContract, null, client, date, null, category, "", -1, author, description, -part.FlowSum, 0, "", source, filialId, companyId, operationId: operation.ID, transaction: transaction);
+            }
+            foreach (var calculation in calculations.Where(c => c.ToPaymentSum > 0))
+            {
+                var sum = Math.Min(left, calculation.ToPaymentSum);
+                if (sum <= 0) break;
+                payments.AddPayment(MoneyDirection.Payment, "", dogovor, null, client, date, null, calculation.CategoryId, "", -1, author, description, sum, 0, "", source, filialId, companyId, operationId: operation.ID, calculationId: calculation.ID, transaction: transaction);
+                calculation.RecalcCalculation(transaction);
+                left -= sum;
+            }
+            return operation;
         }
     }
 

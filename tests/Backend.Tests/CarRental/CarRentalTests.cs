@@ -323,4 +323,27 @@ public class CarRentalTests
         Assert.Equal(new[] { "Ш-2", "Ш-1" }, list.Fines.Select(f => f.DocumentNumber));
         Assert.Equal(new[] { "http://img/1.jpg" }, (List<string>)CommonApi.Call(0, "GetClientFineImages", new { ClientIntegrationId = "app-10", ObjectId = old.ItemID }));
     }
+
+    [Fact]
+    public void UpdateContract_WithAutoPayment_PaysTheDueRentFromTheClientAccount()
+    {
+        XL.Base.Money.Config.CreateAutoPayments = "1";
+        var client = Client("app-12");
+        var contract = Handed(client, Car());
+        var rent = new CalculationItemsFactory().AddCalculation(1, 1, MoneyDirection.Income, "", contract, categoryId: XL.Base.PaymentCategories.Config.PaysCategoryDefaultServices,
+            sumForOperation: 2700, accountingDate: DateTime.Today.AddDays(-1), amountIntervalBegin: DateTime.Today.AddDays(-1));
+        new PaymentItemsFactory().AddPayment(MoneyDirection.OnpaymentDogovor, "", null, null, client, DateTime.Today, null, XL.Base.PaymentCategories.Config.PaysCategoryClientsDeposit,
+            "", 1, "admin", "на счёт", 5000, 1, "", null, 1, 1);
+        var form = new Dictionary<string, string>
+        {
+            ["needResetNotSyncDeliveries"] = "0", ["txtRentWithBuyCountMonth"] = "0", ["txtRentWithBuyTotalContractSum"] = "0", ["txtInformPhoneNumber"] = "+79161234567",
+            ["ddlReturnedFilial"] = "1", ["ddlCompanies"] = "1", ["ddlUsingTerritory"] = "{}", ["infoDates_StartDate"] = Time(contract.DateTimeFrom), ["infoDates_EndDate"] = Time(contract.DateTimeTo),
+            ["txtReturnDepositDaysCount"] = "0", ["txtZalogSumm"] = "0", ["chbAutoPayment"] = "1", ["chbAutomaticVehicleDisable"] = "0", ["checkBox1"] = "0", ["ddlContractMethodOfUse"] = "personal",
+            ["ddlTarifs"] = Json(contract.Tarif.TarifDto), ["ctrlReturnAddress_Checked"] = "0", ["ddlSpliPeriodType"] = "0", ["driversCollection"] = client.ID.ToString()
+        };
+        for (var i = 1; i <= 10; i++) form["txtAttr" + i] = "-";
+        V100("XPContractApi.UpdateContract", contract.ItemID, form);
+        Assert.Equal(0, new CalculationItemsFactory().GetById(rent.ItemID).ToPaymentSum);
+        Assert.Equal(2300m, client.GetClientAccountCurrentBalance(0, null));
+    }
 }
