@@ -145,20 +145,23 @@ namespace Atis.Aquilon2.Core
             return items.ToList();
         }
         public Dictionary<long, Item> QueryItems(int page) => QueryItemList().ToDictionary(i => i.ID);
+        // the platform's core, contract and analytics fields, by the name the objects store them under (or the item's own value)
         private static readonly Dictionary<string, string> FieldAliases = new Dictionary<string, string>
-        { ["ObjectIdField"] = "ID", ["Created"] = "CreationDate", ["Modified"] = "LastModification", ["Filial"] = "FilialId", ["Code"] = "StringNumber", ["ClientName"] = "fullClientFIO" };
+        {
+            ["ObjectIdField"] = "ID", ["Created"] = "CreationDate", ["Modified"] = "LastModification", ["Filial"] = "FilialId", ["Code"] = "StringNumber", ["ClientName"] = "fullClientFIO",
+            ["ContractClientId"] = "ClientId", ["BaseDogovorState"] = "State"
+        };
         private static object Read(Item i, object field)
         {
-            // a number names a field by id: a contract field reads as that field, an analytics property id the property its objects store, any other id its "#id" value
-            if ((field is long || field is int) && Enum.IsDefined(typeof(XL.Base.Common.Core.ContractFields), Convert.ToInt32(field))) field = (XL.Base.Common.Core.ContractFields)Convert.ToInt32(field);
+            // a number names a field by id: a contract field or an analytics property, any other id its "#id" value
             if (field is long || field is int)
             {
-                var id = Convert.ToInt64(field);
-                return Enum.IsDefined(typeof(XL.Base.Analytics.ItemProperties), (int)id) ? i.GetItemProperty(XL.Base.Analytics.ItemPropertiesExtensions.StoredAlias((XL.Base.Analytics.ItemProperties)id)) : i.GetItemProperty("#" + id);
+                var id = Convert.ToInt32(field);
+                field = Enum.IsDefined(typeof(XL.Base.Common.Core.ContractFields), id) ? (XL.Base.Common.Core.ContractFields)id
+                    : Enum.IsDefined(typeof(XL.Base.Analytics.ItemProperties), id) ? (XL.Base.Analytics.ItemProperties)id : (object)("#" + id);
             }
             var name = field?.ToString() ?? "";
-            // the platform's core and contract fields name the item's own values and the properties the objects store them under
-            if (field is XL.Base.Common.Core.CoreFields || field is XL.Base.Common.Core.ContractFields) name = FieldAliases.TryGetValue(name, out var alias) ? alias : name;
+            if (field is XL.Base.Common.Core.CoreFields || field is XL.Base.Common.Core.ContractFields || field is XL.Base.Analytics.ItemProperties) name = FieldAliases.TryGetValue(name, out var alias) ? alias : name;
             if (name == "ID" || name == "DbId") return i.ID;
             if (name == "Title") return i.Title;
             if (name == "CreationDate") return i.CreationDate;

@@ -717,13 +717,6 @@ namespace XL.Base.Analytics
 {
     // Aliases of stored properties the analytics read.
     public enum ItemProperties { ClientBalanceSt = 1, ClientAccountBalanceSumSt, CurrentClientId, ContractClientId, ParentClientId, ParentClientName, BaseDogovorState, XPContractBaseType }
-
-    public static class ItemPropertiesExtensions
-    {
-        // The name the stored objects keep the property under: a contract's client and state are its ClientId and State.
-        public static string StoredAlias(this ItemProperties property)
-            => property == ItemProperties.ContractClientId ? "ClientId" : property == ItemProperties.BaseDogovorState ? "State" : property.ToString();
-    }
 }
 
 namespace XL.Base.Documents
