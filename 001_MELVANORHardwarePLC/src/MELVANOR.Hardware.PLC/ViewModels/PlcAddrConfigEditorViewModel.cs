@@ -444,6 +444,11 @@ namespace MELVANOR.Hardware.PLC.ViewModels
             {
                 _logger.Error(ex, $"加载信号数据失败 | Failed to load signals: {ex.Message}");
                 Groups.Clear();
+                System.Windows.MessageBox.Show(
+                    $"{XmlFilePath}\n{ex.Message}",
+                    LocalizationHelper.Get("PlcAddrEditor_Title"),
+                    System.Windows.MessageBoxButton.OK,
+                    System.Windows.MessageBoxImage.Error);
             }
         }
 
@@ -728,6 +733,7 @@ namespace MELVANOR.Hardware.PLC.ViewModels
             catch (Exception ex)
             {
                 _logger.Warn($"保存 PLC 配置到 App.config 失败 | Failed to save PLC config to App.config: {ex.Message}");
+                throw;
             }
         }
 
