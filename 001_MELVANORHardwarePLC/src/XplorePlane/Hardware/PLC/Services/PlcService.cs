@@ -30,6 +30,7 @@ namespace MELVANOR.Hardware.Plc.Services
         private bool _isConnected;
         private string _statusText;
         private int _reconnectAttempts = 0;
+        private int _reconnecting = 0;
         private bool _disposed = false;
         private readonly XmlSignalParser _signalParser;
         private Dictionary<string, SignalEntry> _signalDict = new Dictionary<string, SignalEntry>();
@@ -284,9 +285,9 @@ namespace MELVANOR.Hardware.Plc.Services
                 }
 
                 // 仅当判定断开且启用自动重连时才触发重连（REQ-4-4）
-                if (!IsConnected && _config?.bReConnect == true)
+                if (!IsConnected && _config?.bReConnect == true && Interlocked.CompareExchange(ref _reconnecting, 1, 0) == 0)
                 {
-                    _ = TryReconnectAsync();
+                    _ = TryReconnectAsync().ContinueWith(_ => Interlocked.Exchange(ref _reconnecting, 0));
                 }
             }
             catch (Exception ex)
