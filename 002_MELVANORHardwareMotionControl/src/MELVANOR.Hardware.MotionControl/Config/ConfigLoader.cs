@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using MELVANOR.Hardware.MotionControl.Abstractions.Enums;
 using MELVANOR.Common.Logging.Interfaces;
@@ -150,6 +151,6 @@ public class ConfigLoader
         };
     }
 
-    private static double Dbl(string v) => double.TryParse(v, out var d) ? d : 0.0;
+    private static double Dbl(string v) => double.TryParse(v, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d) ? d : 0.0;
     private static int Int(string v) => int.TryParse(v, out var i) ? i : 0;
 }
