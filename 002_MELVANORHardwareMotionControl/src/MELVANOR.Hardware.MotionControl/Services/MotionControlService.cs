@@ -318,10 +318,24 @@ namespace MELVANOR.Hardware.MotionControl.Services
             }
 
             // 全部通过后触发移动 | Trigger move after all checks pass
+            var startedAxes = new List<ILinearAxis>();
             foreach (var kvp in targets)
             {
                 var axis = _motionSystem.GetLinearAxis(kvp.Key);
-                axis.MoveToTarget(kvp.Value);
+                var moveResult = axis.MoveToTarget(kvp.Value);
+                if (moveResult.Success)
+                    startedAxes.Add(axis);
+                else
+                    errors.Add($"直线轴 {kvp.Key} 移动命令被拒绝：{moveResult.ErrorMessage} | Linear axis {kvp.Key} move command rejected: {moveResult.ErrorMessage}");
+            }
+
+            if (errors.Count > 0)
+            {
+                // 联动不完整：停止已启动的轴，免得单轴移动 | Linkage incomplete: stop the axes already started so none moves alone
+                startedAxes.ForEach(a => a.Stop());
+                var moveErrorMessage = string.Join("; ", errors);
+                _logger.Warn("多轴联动移动命令失败：{Errors} | Multi-axis move command failed: {Errors}", moveErrorMessage);
+                return MotionResult.Fail(moveErrorMessage);
             }
 
             _logger.Info("多轴联动移动命令已发送，轴数={Count} | Multi-axis move command sent, axis count={Count}",
@@ -333,17 +347,30 @@ namespace MELVANOR.Hardware.MotionControl.Services
         /// <inheritdoc />
         public MotionResult StopAll()
         {
+            var errors = new List<string>();
+
             foreach (var kvp in _motionSystem.LinearAxes)
             {
-                kvp.Value.Stop();
+                var stopResult = kvp.Value.Stop();
+                if (!stopResult.Success)
+                    errors.Add($"直线轴 {kvp.Key} 停止失败：{stopResult.ErrorMessage} | Linear axis {kvp.Key} stop failed: {stopResult.ErrorMessage}");
             }
 
             foreach (var kvp in _motionSystem.RotaryAxes)
             {
                 if (kvp.Value.Enabled)
                 {
-                    kvp.Value.Stop();
+                    var stopResult = kvp.Value.Stop();
+                    if (!stopResult.Success)
+                        errors.Add($"旋转轴 {kvp.Key} 停止失败：{stopResult.ErrorMessage} | Rotary axis {kvp.Key} stop failed: {stopResult.ErrorMessage}");
                 }
+            }
+
+            if (errors.Count > 0)
+            {
+                var stopErrorMessage = string.Join("; ", errors);
+                _logger.Warn("全部停止命令失败：{Errors} | Stop all command failed: {Errors}", stopErrorMessage);
+                return MotionResult.Fail(stopErrorMessage);
             }
 
             _logger.Info("全部停止命令已发送 | Stop all command sent");
@@ -353,17 +380,30 @@ namespace MELVANOR.Hardware.MotionControl.Services
         /// <inheritdoc />
         public MotionResult HomeAll()
         {
+            var errors = new List<string>();
+
             foreach (var kvp in _motionSystem.LinearAxes)
             {
-                kvp.Value.Home();
+                var homeResult = kvp.Value.Home();
+                if (!homeResult.Success)
+                    errors.Add($"直线轴 {kvp.Key} 回零失败：{homeResult.ErrorMessage} | Linear axis {kvp.Key} home failed: {homeResult.ErrorMessage}");
             }
 
             foreach (var kvp in _motionSystem.RotaryAxes)
             {
                 if (kvp.Value.Enabled)
                 {
-                    kvp.Value.Home();
+                    var homeResult = kvp.Value.Home();
+                    if (!homeResult.Success)
+                        errors.Add($"旋转轴 {kvp.Key} 回零失败：{homeResult.ErrorMessage} | Rotary axis {kvp.Key} home failed: {homeResult.ErrorMessage}");
                 }
+            }
+
+            if (errors.Count > 0)
+            {
+                var homeErrorMessage = string.Join("; ", errors);
+                _logger.Warn("全部回零命令失败：{Errors} | Home all command failed: {Errors}", homeErrorMessage);
+                return MotionResult.Fail(homeErrorMessage);
             }
 
             _logger.Info("全部回零命令已发送 | Home all command sent");
