@@ -1155,16 +1155,18 @@ _eventAggregator = eventAggregator ?? throw new ArgumentNullException(nameof(eve
 
             // Send linked move command to PLC
             var sourceResult = sourceAxis.MoveToTarget(newSourceTarget, _config.DefaultVelocity);
-            var detectorResult = detectorAxis.MoveToTarget(newDetectorTarget, _config.DefaultVelocity);
 
             if (!sourceResult.Success)
             {
                 _logger.Warn("射线源Z轴移动失败：{Reason} | Source Z-axis move failed: {Reason}", sourceResult.ErrorMessage);
                 return sourceResult;
             }
+            var detectorResult = detectorAxis.MoveToTarget(newDetectorTarget, _config.DefaultVelocity);
             if (!detectorResult.Success)
             {
                 _logger.Warn("探测器Z轴移动失败：{Reason} | Detector Z-axis move failed: {Reason}", detectorResult.ErrorMessage);
+                // Stop the source axis so it does not move alone (a new move is refused while it is moving)
+                sourceAxis.Stop();
                 return detectorResult;
             }
 
