@@ -167,11 +167,11 @@ namespace MELVANOR.ImageProcessing.Processors
             // 计算Retinex输出
             Image<Gray, float> retinexOutput = logImage - blurredLog;
             
-            // 增益和偏移调整
-            retinexOutput = retinexOutput * gain + offset;
-            
             // 归一化到0-255
             Image<Gray, byte> result = NormalizeToByteImage(retinexOutput);
+            
+            // 增益和偏移调整
+            result = result * gain + offset;
 
             // 释放资源
             floatImage.Dispose();
@@ -242,11 +242,11 @@ namespace MELVANOR.ImageProcessing.Processors
             // 平均所有尺度
             output /= sigmas.Length;
             
-            // 增益和偏移调整
-            output = output * gain + offset;
-            
             // 归一化到0-255
             Image<Gray, byte> result = NormalizeToByteImage(output);
+            
+            // 增益和偏移调整
+            result = result * gain + offset;
 
             // 释放资源
             floatImage.Dispose();
@@ -262,7 +262,7 @@ namespace MELVANOR.ImageProcessing.Processors
         private Image<Gray, byte> MultiScaleRetinexCR(Image<Gray, byte> inputImage, double[] sigmas, double gain, int offset)
         {
             // 先对输入图像应用MSR
-            Image<Gray, byte> msrResult = MultiScaleRetinex(inputImage, sigmas, gain, offset);
+            Image<Gray, byte> msrResult = MultiScaleRetinex(inputImage, sigmas, 1.0, 0);
 
             // 色彩恢复处理
             Image<Gray, float> floatMsrResult = msrResult.Convert<Gray, float>();
@@ -285,6 +285,9 @@ namespace MELVANOR.ImageProcessing.Processors
 
             // 归一化到0-255
             Image<Gray, byte> result = NormalizeToByteImage(colorRestoration);
+
+            // 增益和偏移调整
+            result = result * gain + offset;
 
             // 释放资源
             msrResult.Dispose();
