@@ -90,7 +90,7 @@ namespace MELVANOR.ImageProcessing.Processors
             // 應用閾值
             if (threshold > 0)
             {
-                CvInvoke.Threshold(result, result, threshold, 255, ThresholdType.Binary);
+                CvInvoke.Threshold(result, result, threshold, 255, ThresholdType.ToZero);
                 CvInvoke.Threshold(result, result, 0, 255, ThresholdType.ToZero);
             }
 
