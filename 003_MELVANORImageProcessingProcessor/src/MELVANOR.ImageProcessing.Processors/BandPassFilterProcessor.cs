@@ -78,10 +78,10 @@ public class BandPassFilterProcessor : ImageProcessorBase
         }
 
         // 转换为浮点型
-        var floatImage = inputImage.Convert<Gray, float>();
+        using var floatImage = inputImage.Convert<Gray, float>();
 
         // 创建复数图像
-        var complexImage = new Image<Gray, float>(floatImage.Size);
+        using var complexImage = new Image<Gray, float>(floatImage.Size);
         complexImage.SetZero();
 
         using (var planes = new VectorOfMat())
@@ -97,7 +97,7 @@ public class BandPassFilterProcessor : ImageProcessorBase
             CvInvoke.Dft(planesMat, dftMat, DxtType.Forward, 0);
 
             // 创建带通滤波掩膜
-            var bandPassMask = CreateBandPassMask(floatImage.Size, lowCutoff, highCutoff, filterType, order);
+            using var bandPassMask = CreateBandPassMask(floatImage.Size, lowCutoff, highCutoff, filterType, order);
 
             // 应用滤波器
             using (var dftPlanes = new VectorOfMat())
@@ -137,7 +137,12 @@ public class BandPassFilterProcessor : ImageProcessorBase
 
                         if (maxVal > minVal)
                         {
-                            resultImage = (resultImage - minVal) * (255.0 / (maxVal - minVal));
+                            using (var shifted = resultImage - minVal)
+                            {
+                                var scaled = shifted * (255.0 / (maxVal - minVal));
+                                resultImage.Dispose();
+                                resultImage = scaled;
+                            }
                         }
 
                         // 释放资源
@@ -147,7 +152,9 @@ public class BandPassFilterProcessor : ImageProcessorBase
                         idftMat.Dispose();
 
                         _logger.Debug("Process: LowCutoff = {0}, HighCutoff = {1}, FilterType = {2}, Order = {3}", lowCutoff, highCutoff, filterType, order);
-                        return resultImage.Convert<Gray, byte>();
+                        var output = resultImage.Convert<Gray, byte>();
+                        resultImage.Dispose();
+                        return output;
                     }
                 }
             }
