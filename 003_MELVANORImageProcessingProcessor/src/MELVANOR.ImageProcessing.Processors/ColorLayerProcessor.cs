@@ -212,7 +212,7 @@ namespace MELVANOR.ImageProcessing.Processors
                 {
                     values[i] = (byte)((thresholds[i - 1] + thresholds[i]) / 2);
                 }
-                values[layers - 1] = (byte)(thresholds.Length > 0 ? (thresholds[thresholds.Length - 1] + 255) / 2 : 128);
+                values[Math.Min(thresholds.Length, layers - 1)] = (byte)(thresholds.Length > 0 ? (thresholds[thresholds.Length - 1] + 255) / 2 : 128);
             }
 
             return values;
