@@ -88,6 +88,7 @@ public class SuperResolutionProcessor : ImageProcessorBase
             else
             {
                 _cachedSession?.Dispose();
+                _cachedSession = null;
                 var sessionOptions = new SessionOptions();
                 sessionOptions.GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL;
                 bool cudaEnabled = false;
@@ -105,24 +106,24 @@ public class SuperResolutionProcessor : ImageProcessorBase
                 _cachedModelKey = modelKey;
                 _logger.Information("Loaded ONNX model: {ModelPath}, CUDA={CudaEnabled}", modelPath, cudaEnabled);
             }
+
+            // inputImage.Height=图像高度, inputImage.Width=图像宽度（Gray Channel: Data.GetLength(0)=Height, Data.GetLength(1)=Width）
+            var tileH = inputImage.Height;   // Height = 图像高度 (数据首维 y)
+            var tileW = inputImage.Width;    // Width = 图像宽度 (数据次维 x)
+            _logger.Information("Input image size: {W}x{H}, Model: {Model}, Scale: {Scale}",
+                tileW, tileH, model, scale);
+
+            // EDSR 模型使用 tiling 处理大图（TensorFlow 固定输入尺寸）
+            var isEdsr = model.StartsWith("EDSR", StringComparison.OrdinalIgnoreCase);
+            var needsTiling = isEdsr && (tileH > 256 || tileW > 256);
+
+            if (needsTiling)
+            {
+                return ProcessTiled(session, inputImage, scale, tileSize: 256);
+            }
+
+            return ProcessSingle(session, inputImage, scale);
         }
-
-        // inputImage.Height=图像高度, inputImage.Width=图像宽度（Gray Channel: Data.GetLength(0)=Height, Data.GetLength(1)=Width）
-        var tileH = inputImage.Height;   // Height = 图像高度 (数据首维 y)
-        var tileW = inputImage.Width;    // Width = 图像宽度 (数据次维 x)
-        _logger.Information("Input image size: {W}x{H}, Model: {Model}, Scale: {Scale}",
-            tileW, tileH, model, scale);
-
-        // EDSR 模型使用 tiling 处理大图（TensorFlow 固定输入尺寸）
-        var isEdsr = model.StartsWith("EDSR", StringComparison.OrdinalIgnoreCase);
-        var needsTiling = isEdsr && (tileH > 256 || tileW > 256);
-
-        if (needsTiling)
-        {
-            return ProcessTiled(session, inputImage, scale, tileSize: 256);
-        }
-
-        return ProcessSingle(session, inputImage, scale);
     }
 
     /// <summary>
@@ -196,10 +197,10 @@ public class SuperResolutionProcessor : ImageProcessorBase
 
         var outDims = outputTensor.Dimensions;
 
-        // 输出布局按 [1, C, H, W] 解析
-        var outChannels = outDims[1]; // 通道数
-        var outH = outDims[2];        // 高度维度，= tileH * scale
-        var outW = outDims[3];        // 宽度维度，= tileW * scale
+        // 输出布局按 [1, H, W, C] 解析
+        var outChannels = outDims[3]; // 通道数
+        var outH = outDims[1];        // 高度维度，= tileH * scale
+        var outW = outDims[2];        // 宽度维度，= tileW * scale
 
         // 构建输出 Image<Gray, byte>（Image 构造函数首参为宽度 width）
         var outputImage = new Image<Gray, byte>(outW, outH);
@@ -210,7 +211,7 @@ public class SuperResolutionProcessor : ImageProcessorBase
         var planeSize = outH * outW;
         if (outChannels == 1)
         {
-            // 输出是 Gray 单通道：[1, 1, H, W]
+            // 输出是 Gray 单通道：[1, H, W, 1]
             Parallel.For(0, outH, y =>
             {
                 var rowBase = y * outW;
@@ -223,16 +224,16 @@ public class SuperResolutionProcessor : ImageProcessorBase
         }
         else
         {
-            // 输出是 3 通道平面：[1, 3, H, W]
+            // 输出是 3 通道交错：[1, H, W, 3]
             Parallel.For(0, outH, y =>
             {
                 var rowBase = y * outW;
                 for (int xi = 0; xi < outW; xi++)
                 {
-                    var baseIdx = rowBase + xi;
+                    var baseIdx = (rowBase + xi) * 3;
                     var b = outBuf[baseIdx];
-                    var g = outBuf[planeSize + baseIdx];
-                    var r = outBuf[planeSize * 2 + baseIdx];
+                    var g = outBuf[baseIdx + 1];
+                    var r = outBuf[baseIdx + 2];
                     // 转为灰度：BGR -> Gray
                     outData[y, xi, 0] = (byte)Math.Clamp((int)(0.299f * r + 0.587f * g + 0.114f * b), 0, 255);
                 }

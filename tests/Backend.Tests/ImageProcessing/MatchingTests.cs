@@ -54,8 +54,8 @@ public class MatchingTests
     }
 
     /// <summary>
-    /// A tiny ONNX model written here (opset 7): input [1,H,W,1] (NHWC, as the processor feeds it) →
-    /// Transpose to [1,1,H,W] → Upsample nearest ×2 → output [1,1,2H,2W] (NCHW, as the processor reads it).
+    /// A tiny ONNX model written here (opset 7): input [1,H,W,1] → Upsample nearest ×2 → output [1,2H,2W,1],
+    /// channels last in and out as a TensorFlow model converted by tf2onnx (the processor's FSRCNN/EDSR .pb) is.
     /// </summary>
     private static byte[] NearestX2Model()
     {
@@ -66,12 +66,10 @@ public class MatchingTests
         static byte[] Flt(int field, float v) => [.. Varint((ulong)(field << 3 | 5)), .. BitConverter.GetBytes(v)];
         static byte[] Dim(object d) => Msg(1, d is string s ? Str(2, s) : Int(1, (int)d));
         static byte[] Value(string name, params object[] dims) => [.. Str(1, name), .. Msg(2, Msg(1, Int(1, 1), Msg(2, dims.Select(Dim).ToArray())))];
-        var transpose = Msg(1, Str(1, "input"), Str(2, "nchw"), Str(4, "Transpose"),
-            Msg(5, Str(1, "perm"), Int(20, 7), Int(8, 0), Int(8, 3), Int(8, 1), Int(8, 2)));
-        var upsample = Msg(1, Str(1, "nchw"), Str(2, "output"), Str(4, "Upsample"),
+        var upsample = Msg(1, Str(1, "input"), Str(2, "output"), Str(4, "Upsample"),
             Msg(5, Str(1, "mode"), Int(20, 3), Str(4, "nearest")),
-            Msg(5, Str(1, "scales"), Int(20, 6), Flt(7, 1), Flt(7, 1), Flt(7, 2), Flt(7, 2)));
-        var graph = Msg(7, transpose, upsample, Str(2, "x2"), Msg(11, Value("input", 1, "h", "w", 1)), Msg(12, Value("output", 1, 1, "h2", "w2")));
+            Msg(5, Str(1, "scales"), Int(20, 6), Flt(7, 1), Flt(7, 2), Flt(7, 2), Flt(7, 1)));
+        var graph = Msg(7, upsample, Str(2, "x2"), Msg(11, Value("input", 1, "h", "w", 1)), Msg(12, Value("output", 1, "h2", "w2", 1)));
         return [.. Int(1, 3), .. Msg(8, Int(2, 7)), .. graph];
     }
 }
