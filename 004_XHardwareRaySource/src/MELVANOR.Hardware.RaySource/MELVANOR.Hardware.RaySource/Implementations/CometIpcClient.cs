@@ -91,6 +91,18 @@ namespace MELVANOR.Hardware.RaySource.Implementations
         {
             try
             {
+                // 管道仍连通（接收线程在运行）时沿用：关闭它会使 Host 退出（Host 在最新会话的命令管道 EOF 时退出）
+                if (_isPipeConnected && _receiveThread?.IsAlive == true)
+                {
+                    _logger.Info("沿用已连接的 Host 进程 NamedPipe");
+                    return;
+                }
+
+                // 释放上一次（已断开的）连接遗留的管道与读取器
+                _reader?.Dispose();
+                _cmdPipe?.Dispose();
+                _rspPipe?.Dispose();
+
                 // 先连接命令管道（Client 写）
                 _cmdPipe = new NamedPipeClientStream(".", CmdPipeName, PipeDirection.Out);
                 _cmdPipe.Connect(_config.ConnectionTimeout);
