@@ -397,11 +397,25 @@ namespace MELVANOR.Hardware.RaySource.Services
                 {
                     // 1. 强制关闭射线(Force turn off X-ray)
                     _logger.Info("紧急关闭：关闭射线 | Emergency shutdown: turning off X-ray");
-                    _currentSource.TurnOff();
+                    try
+                    {
+                        _currentSource.TurnOff();
+                    }
+                    catch (Exception turnOffEx)
+                    {
+                        _logger.Warn("紧急关闭：关闭射线异常: {Message} | Emergency shutdown: turn off exception: {Message}", turnOffEx.Message);
+                    }
 
                     // 2. 强制完全关闭设备(Force full device shutdown)
                     _logger.Info("紧急关闭：完全关闭设备 | Emergency shutdown: fully shutting down device");
-                    _currentSource.CloseOff();
+                    try
+                    {
+                        _currentSource.CloseOff();
+                    }
+                    catch (Exception closeEx)
+                    {
+                        _logger.Warn("紧急关闭：完全关闭设备异常: {Message} | Emergency shutdown: close off exception: {Message}", closeEx.Message);
+                    }
                 }
 
                 // 3. 更新服务层状态(Update service layer status)
