@@ -72,7 +72,7 @@ namespace MELVANOR.Hardware.Detector.Abstractions
         /// </summary>
         public async Task<DetectorResult> InitializeAsync(CancellationToken cancellationToken = default)
         {
-            if (Status != DetectorStatus.Uninitialized)
+            if (Status != DetectorStatus.Uninitialized && Status != DetectorStatus.Error)
             {
                 return DetectorResult.Failure("探测器已初始化 | Detector already initialized");
             }
@@ -116,7 +116,10 @@ namespace MELVANOR.Hardware.Detector.Abstractions
 
             try
             {
-                UpdateStatus(DetectorStatus.Acquiring);
+                if (!TryUpdateStatus(DetectorStatus.Ready, DetectorStatus.Acquiring))
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
                 var result = await StartAcquisitionInternalAsync(cancellationToken);
                 
                 if (!result.IsSuccess)
@@ -184,7 +187,10 @@ namespace MELVANOR.Hardware.Detector.Abstractions
 
             try
             {
-                UpdateStatus(DetectorStatus.Acquiring);
+                if (!TryUpdateStatus(DetectorStatus.Ready, DetectorStatus.Acquiring))
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
                 var result = await AcquireSingleFrameInternalAsync(cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
 
@@ -222,7 +228,10 @@ namespace MELVANOR.Hardware.Detector.Abstractions
 
             try
             {
-                UpdateStatus(DetectorStatus.Correcting);
+                if (!TryUpdateStatus(DetectorStatus.Ready, DetectorStatus.Correcting))
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
                 var result = await DarkCorrectionInternalAsync(frameCount, cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
 
@@ -264,7 +273,10 @@ namespace MELVANOR.Hardware.Detector.Abstractions
 
             try
             {
-                UpdateStatus(DetectorStatus.Correcting);
+                if (!TryUpdateStatus(DetectorStatus.Ready, DetectorStatus.Correcting))
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
                 var result = await GainCorrectionInternalAsync(frameCount, cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
 
@@ -306,7 +318,10 @@ namespace MELVANOR.Hardware.Detector.Abstractions
 
             try
             {
-                UpdateStatus(DetectorStatus.Correcting);
+                if (!TryUpdateStatus(DetectorStatus.Ready, DetectorStatus.Correcting))
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
                 var result = await AutoCorrectionInternalAsync(frameCount, cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
 
@@ -343,7 +358,10 @@ namespace MELVANOR.Hardware.Detector.Abstractions
 
             try
             {
-                UpdateStatus(DetectorStatus.Correcting);
+                if (!TryUpdateStatus(DetectorStatus.Ready, DetectorStatus.Correcting))
+                {
+                    return DetectorResult.Failure($"探测器状态不正确，当前状态：{Status} | Detector status incorrect, current status: {Status}");
+                }
                 var result = await BadPixelCorrectionInternalAsync(cancellationToken);
                 UpdateStatus(DetectorStatus.Ready);
 
@@ -398,6 +416,24 @@ namespace MELVANOR.Hardware.Detector.Abstractions
 
                 _eventAggregator.GetEvent<StatusChangedEvent>().Publish(newStatus);
                 System.Diagnostics.Debug.WriteLine($"状态转换 | State transition: {oldStatus} -> {newStatus}");
+            }
+        }
+
+        /// <summary>
+        /// 仅当当前状态为期望状态时更新状态
+        /// Update status only if current status matches the expected status
+        /// </summary>
+        private bool TryUpdateStatus(DetectorStatus expectedStatus, DetectorStatus newStatus)
+        {
+            lock (_statusLock)
+            {
+                if (_status != expectedStatus)
+                {
+                    return false;
+                }
+
+                UpdateStatus(newStatus);
+                return true;
             }
         }
 
