@@ -459,6 +459,14 @@ namespace MELVANOR.Hardware.RaySourceTest.ViewModels
             {
 
                 ConnectVariables(); // 先连接所有变量
+                if (varXonS != null && varXoffS != null)
+                {
+                    // 与 Comet Host 相同：置 xrayON，复位 xrayOFF | as the Comet host does: set xrayON, clear xrayOFF
+                    varXonS.Value = true;
+                    varXonS.WriteValue();
+                    varXoffS.Value = false;
+                    varXoffS.WriteValue();
+                }
                 Console.WriteLine("[Info] 射线源 ON：所有变量已连接");
             }
             catch (Exception ex) { Console.WriteLine("[Error] 射线源 ON 失败：" + ex.Message); }
@@ -469,6 +477,14 @@ namespace MELVANOR.Hardware.RaySourceTest.ViewModels
             try
             {
 
+                if (varXoffS != null && varXonS != null)
+                {
+                    // 与 Comet Host 相同：置 xrayOFF，复位 xrayON | as the Comet host does: set xrayOFF, clear xrayON
+                    varXoffS.Value = true;
+                    varXoffS.WriteValue();
+                    varXonS.Value = false;
+                    varXonS.WriteValue();
+                }
                 DisconnectAndDisposeVariables(); // 射线源关闭时断开连接释放静态变量
                 Console.WriteLine("[Info] 射线源 OFF：所有变量已断开");
             }
