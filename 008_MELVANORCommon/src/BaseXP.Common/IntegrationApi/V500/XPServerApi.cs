@@ -134,7 +134,7 @@ namespace MELVANOR.Common.IntegrationApi.V500
                     model.IsActive = data.ModelData.IsActive;
 
                     model.AdditionalServices = data.ModelData.AdditionalServices;
-                    model.Images = data.ModelData.Images;
+                    model.Images = data.ModelData.Images ?? model.Images;
 
                     model.CurrentCost = data.ModelData.CurrentCost;
                     if (data.ModelData.PrimaryInfo != null)
@@ -896,11 +896,11 @@ namespace MELVANOR.Common.IntegrationApi.V500
 
             var autosWithPowerLs = allAutos.Where(x => x.ModInfo != null && x.ModInfo.PowerLsValue>0);
                
-            result.ModInfoPowerLSMin = autosWithPowerLs.Min(x=>x.ModInfo.PowerLsValue);
-            result.ModInfoPowerLSMax = autosWithPowerLs.Max(x=>x.ModInfo.PowerLsValue);
+            result.ModInfoPowerLSMin = autosWithPowerLs.Select(x=>x.ModInfo.PowerLsValue).DefaultIfEmpty().Min();
+            result.ModInfoPowerLSMax = autosWithPowerLs.Select(x=>x.ModInfo.PowerLsValue).DefaultIfEmpty().Max();
 
-            result.DefaultPriceMin = allAutos.Min(x=>x.DefaultPrice);
-            result.DefaultPriceMax = allAutos.Max(x => x.DefaultPrice);
+            result.DefaultPriceMin = allAutos.Select(x=>x.DefaultPrice).DefaultIfEmpty().Min();
+            result.DefaultPriceMax = allAutos.Select(x => x.DefaultPrice).DefaultIfEmpty().Max();
 
             var colors = allAutos.Where(x => x.ModInfo != null && !string.IsNullOrEmpty(x.ModInfo.Color)).GroupBy(x => x.ModInfo.Color.ToLower().Trim()).OrderByDescending(x => x.Count());
             result.Colors = colors.Select(x => x.Key).Distinct().Select(x => new DictValueDTO
