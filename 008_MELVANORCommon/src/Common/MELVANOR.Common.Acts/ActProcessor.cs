@@ -417,7 +417,7 @@ namespace MELVANOR.Common.Acts
                 }
 
                 // удаление существующих повреждений
-                if (damages != null && damages.Count > 0)
+                if (actResult != null && damages != null && damages.Count > 0)
                 {
                     foreach (var damage in damages)
                     {
