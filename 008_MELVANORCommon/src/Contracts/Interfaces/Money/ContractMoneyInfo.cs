@@ -191,6 +191,7 @@ namespace MELVANOR.Common.Contracts
                         && x.CategoryId != PaymentCategories.PaysStandartCategories.ClientBalanceFlow
                         && x.CategoryId != PaymentCategories.Config.PaysCategoryClientsDeposit
                         && x.CategoryId != PaymentCategories.PaysStandartCategories.ClientDiscount
+                        && x.CategoryId != PaymentCategories.Config.PaysCategoryClientBonus
                         && x.CategoryId != geovisorCategoryId
                         && x.CategoryId != VehicleFinesConfig.Instance.CalculationCategoryId
                         && x.CategoryId != VehicleFinesConfig.Instance.PaidTravelsCalculationCategoryId)
