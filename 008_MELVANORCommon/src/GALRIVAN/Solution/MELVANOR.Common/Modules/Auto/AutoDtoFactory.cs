@@ -549,7 +549,7 @@ namespace MELVANOR.Common.Modules.Auto
 			tableCell = new TableCellDto();
 			tableCell.ColumnId = "5B3A2E41-15EB-4E61-86D6-623BC256F7C8";
 			tableCell.CellType = TableCellTypes.String;
-            tableCell.Value = CommonTools.FormatSumm( baseObj.DefaultPrice );
+            tableCell.Value = CommonTools.FormatSumm( baseObj.Deposit );
 			tableRow.Cells.Add( tableCell );
 
 			tableCell = new TableCellDto();
