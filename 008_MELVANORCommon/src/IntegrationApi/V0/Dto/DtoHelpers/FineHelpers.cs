@@ -89,7 +89,7 @@ namespace MELVANOR.Common.IntegrationApi.V0.Dto.DtoHelpers
                     if (!calc.DiscountCanceled)
                     {
                         discountEffectTitle = "Скидка до " + calc.DiscountDate.ToString(XL.Base.Config.DefaultDateFormat);
-                        var discountEffectCountDaysSpan = DateTime.Now.Date - calc.DiscountDate;
+                        var discountEffectCountDaysSpan = calc.DiscountDate - DateTime.Now.Date;
                         discountEffectCountDays = Convert.ToInt32(discountEffectCountDaysSpan.TotalDays);
                     }
                     else
