@@ -233,6 +233,9 @@ namespace MELVANOR.Common.Auto
 				var autosList = vehicleFactory.GetByFilter(vehicleFactory.CreateNewFilter().Condition("AutoState", SearchSign.NotEqual, (long)AutoStates.Archive)).OfType<XPAuto>();
 				foreach (var auto in autosList)
 				{
+					Exception ex = null;
+					ExceptionsEater.TryCallDefault(() =>
+					{
 					TransactionHelper.InTransaction(t =>
 					{
 						var needModify = false;
@@ -324,6 +327,9 @@ namespace MELVANOR.Common.Auto
 						if (needModify)
 							vehicleFactory.Modify(auto, t);
 					});
+					}, out ex);
+					if (ex != null)
+						UserLogManager.Instance.AddErrorLog($"XPCustomTasks:CheckAutoStates:{auto.ItemID}", ex, "");
 				}
 			}, out exce);
 			if (exce != null)
