@@ -10,7 +10,7 @@ namespace MELVANOR.Common.Modules.Acts
         /// <param name="item"></param>
         /// <param name="userProfile"></param>
         public PrimaryActDto(MELVANOR.Common.Acts.XPActInfo item, XL.Base.Users.Dto.UserProfileDto userProfile)
-            : base(item, XL.Base.Modules.DtoFactory.Classes.DtoObjectViewType.ContextView, userProfile)
+            : base(item, XL.Base.Modules.DtoFactory.Classes.DtoObjectViewType.PrimaryRepresentation, userProfile)
         {
         }
 
