@@ -707,6 +707,13 @@ namespace MELVANOR.Common.Contracts
                     if (DeliveryAddressExists)
                     {
                         DeliveryContract deliveryToContract = GetDeliveryToContract(transaction);
+                        if (deliveryToContract == null)
+                        {
+                            // if contract isn't loaded but exists in base - exception
+                            if (CoreValues.ItemExists(DeliveryToContractId, 16L, transaction))
+                                throw new Exception("не удалось загрузить договор доставки ТС");
+                            break;
+                        }
 
                         if (Config.IsSimplifiedDeliveries)
                         {
@@ -758,6 +765,13 @@ namespace MELVANOR.Common.Contracts
                     if (ReturnAddressExists)
                     {
                         DeliveryContract deliveryFromContract = GetDeliveryFromContract(transaction);
+                        if (deliveryFromContract == null)
+                        {
+                            // if contract isn't loaded but exists in base - exception
+                            if (CoreValues.ItemExists(DeliveryFromContractId, 16L, transaction))
+                                throw new Exception("не удалось загрузить договор доставки ТС");
+                            break;
+                        }
                         if (Config.IsSimplifiedDeliveries)
                         {
                             if (deliveryFromContract.InActInfo.LinkedActId == act.ItemID)
