@@ -88,7 +88,7 @@ namespace MELVANOR.Common.Contracts.Processor
 				}
 				if (baseXPContract.State < DogovorState.Perezaklyu || baseXPContract.State == DogovorState.RewriteAfterClosWithMove)
 				{
-					return;
+					break;
 				}
 				string cmdText = "select max(factCreationDate) from a2_tasks where objectType = @objectType and dogovorClientId = @dogovorClientId and externalCode = @externalCode";
 				SqlCommand sqlCommand = new SqlCommand(cmdText, transaction.Connection as SqlConnection)
@@ -178,7 +178,7 @@ namespace MELVANOR.Common.Contracts.Processor
 				}
 				if (list.Count == 0)
 				{
-					return;
+					break;
 				}
 				flag = true;
 				foreach (KeyValuePair<DateTime, DateTime> item in list)
