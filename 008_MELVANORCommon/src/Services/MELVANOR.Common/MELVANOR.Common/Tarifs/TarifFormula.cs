@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using XL.Base.Money;
 using XL.Base.Utils;
 
@@ -24,7 +25,7 @@ namespace MELVANOR.Common.Tarifs
             TarifValue baseValues = new TarifValue() { BeginValue = 1, Summ = basePriceValue, OverValue = baseLimitValue, UpperOverValue = upperLimitValue, UpperOverValue2 = upperLimitValue2 };
 
             List<string> newArr = new List<string>();
-            string[] formulas = formula.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] formulas = Regex.Split(formula, @",(?=\s*\d+(?:\s*-\s*\d+)?[^,:\d\-]*:)").Where(s => s.Length > 0).ToArray();
             foreach (var item in formulas)
             {
                 string[] variable = item.Split(new char[] { ':' }, System.StringSplitOptions.RemoveEmptyEntries);
