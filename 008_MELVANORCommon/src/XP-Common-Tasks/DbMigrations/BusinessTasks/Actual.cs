@@ -102,7 +102,8 @@ namespace MELVANOR.Common.DbMigrations.BusinessTasks
 				var businessTasksFactory = new BusinessTaskItemsFactory();
 				var filter = businessTasksFactory.NewFilter;
 				var filterQuery = new StringBuilder();
-				BusinessTaskItemsFactory.AppendFilter(filter, filterQuery, "", null, XL.Base.Common.OldTasks.Conditions.Equal, "PrimaryDictValueString", "PrimaryDictValueString");
+				BusinessTaskItemsFactory.AppendFilter(filter, filterQuery, "", null, XL.Base.Common.OldTasks.Conditions.NotEqual, "PrimaryDictValueString", "PrimaryDictValueString");
+				filter.AdditionalFilter += filterQuery.ToString();
 				var tasks = businessTasksFactory.GetByFilter(filter, t);
 				foreach (var task in tasks)
 				{
@@ -142,7 +143,7 @@ namespace MELVANOR.Common.DbMigrations.BusinessTasks
 				var businessTasksFactory = new BusinessTaskItemsFactory();
 				var taskFilter = businessTasksFactory.NewFilter;
 				var taskFilterQuery = new StringBuilder();
-				BusinessTaskItemsFactory.AppendFilter(taskFilter, taskFilterQuery, "auto_moving", null, XL.Base.Common.OldTasks.Conditions.NotEqual, "PrimaryDictValueString", "PrimaryDictValueString");
+				BusinessTaskItemsFactory.AppendFilter(taskFilter, taskFilterQuery, "auto_moving", null, XL.Base.Common.OldTasks.Conditions.Equal, "PrimaryDictValueString", "PrimaryDictValueString");
 				taskFilter.AdditionalFilter += taskFilterQuery.ToString();
 				foreach (var task in businessTasksFactory.GetByFilter(taskFilter, t))
 				{
