@@ -24,7 +24,7 @@ namespace MELVANOR.Common.DbMigrations.ModuleFilters
 					{
 						"MoneyMoveModule",
 						"AccruedPaysModule",
-						"OperationsModuleId"
+						"OperationsModule"
 					}
 				},
 				{
