@@ -458,7 +458,7 @@ namespace MELVANOR.Common.IntegrationApi.V0
 
                 var contract = new XPContractItemsFactory().Create(t) ?? throw new SimpleErrorMessageException("ошибка создания договора");
 
-                var company = XL.Base.Companies.Config.CompaniesBuffer.Values.FirstOrDefault();
+                var company = XL.Base.Companies.Config.CompaniesBuffer[parameters.ContractCompanyId];
 
                 if (company == null)
                     throw new Exception("юридическое лицо по умолчанию не найдено");
