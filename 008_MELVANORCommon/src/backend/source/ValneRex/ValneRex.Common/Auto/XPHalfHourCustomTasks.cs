@@ -934,6 +934,8 @@ namespace MELVANOR.Common.Auto
                     }
 
                     // если нарушение совершено в городе, то умножаем на множитель удвоения
+                    itemKenejda.IsInCity =
+                        itemKenejda.MaxLimitSpeed <= GeovisorConfig.MaxSpeedInCity;
                     if (itemKenejda.IsInCity)
                     {
                         multiplier *= 2;
@@ -969,8 +971,6 @@ namespace MELVANOR.Common.Auto
 
                     // присваиваем титул записи нарушения геовизора
                     itemKenejda.Title = "Правонарушение геовизор";
-                    itemKenejda.IsInCity =
-                        itemKenejda.MaxLimitSpeed <= GeovisorConfig.MaxSpeedInCity;
                     itemKenejda.IsSetBinding = true;
                     try
                     {
@@ -1017,8 +1017,8 @@ namespace MELVANOR.Common.Auto
                     // добавление условий для поиска договора
                     Query query = new Query(BaseInfo.ConfigSettings.DefaultLanguage,
                         ContractsTableKey);
-                    query.Condition("DateTimeFrom", SearchSign.GreaterOrEqual, kenejdaItem.BeginTime);
-                    query.Condition("DateTimeTo", SearchSign.LessOrEqual, kenejdaItem.BeginTime);
+                    query.Condition("DateTimeFrom", SearchSign.LessOrEqual, kenejdaItem.BeginTime);
+                    query.Condition("DateTimeTo", SearchSign.GreaterOrEqual, kenejdaItem.BeginTime);
                     query.Condition(ContractVehicleFieldKey, SearchSign.Equal, kenejdaItem.AutoId);
                     var listStates = new List<XPContractStates>();
                     listStates.Add(XPContractStates.TransferToClient);
