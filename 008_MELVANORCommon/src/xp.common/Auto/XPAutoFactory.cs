@@ -431,6 +431,8 @@ namespace MELVANOR.Common.Auto
         public static Dictionary<long, List<AutoUsingInterval>> GetUsingIntervalsByAllAuto(IEnumerable<long> autoIds, DateTime dateFrom, DateTime dateTo, IDbTransaction tran = null)
         {
             var result = new Dictionary<long, List<AutoUsingInterval>>();
+            if (!autoIds.Any())
+                return result;
 
             var propIdContractDateFrom = CoreValues.GetPropertyId(ContractItemsFactory.TableIdConst, "DateTimeFrom");
             var propIdContractDateTo = CoreValues.GetPropertyId(ContractItemsFactory.TableIdConst, "DateTimeTo");
