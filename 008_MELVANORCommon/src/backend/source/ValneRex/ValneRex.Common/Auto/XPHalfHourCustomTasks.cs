@@ -98,6 +98,9 @@ namespace MELVANOR.Common.Auto
                 IEnumerable<XPAuto> autos = new VehicleItemsFactory().GetByFilter(queryAutos).Select(x => x as XPAuto);
                 foreach (XPAuto auto in autos)
                 {
+                    Exception autoError;
+                    ExceptionsEater.TryCallDefault(() =>
+                    {
                     bool allowToStartAuto = false;
                     BaseXPContract contract = null;
                     if (auto.CurrentDogovorId > 0)
@@ -187,6 +190,9 @@ namespace MELVANOR.Common.Auto
                             });
                         }
                     }
+                    }, out autoError);
+                    if (autoError != null)
+                        UserLogManager.Instance.AddErrorLog("XPHalfHourCustomTasks:UnlocAutoAfterDisable", autoError);
                 }
             }, out taskError);
             if (taskError != null)
