@@ -70,8 +70,9 @@ public class DivisionProcessor : ImageProcessorBase
         double scale = GetParameter<double>("Scale");
         bool normalize = GetParameter<bool>("Normalize");
 
-        var floatImage = inputImage.Convert<Gray, float>();
-        var resultImage = (floatImage / divisor) * scale;
+        using var floatImage = inputImage.Convert<Gray, float>();
+        using var divided = floatImage / divisor;
+        var resultImage = divided * scale;
 
         if (normalize)
         {
@@ -81,11 +82,11 @@ public class DivisionProcessor : ImageProcessorBase
 
             if (max > min)
             {
-                resultImage = (resultImage - min) * (255.0 / (max - min));
+                using (var unscaled = resultImage) using (var shifted = unscaled - min) resultImage = shifted * (255.0 / (max - min));
             }
         }
         _logger.Debug("Process:Divisor = {0}, Scale = {1}, Normalize = {2}", divisor, scale, normalize);
 
-        return resultImage.Convert<Gray, byte>();
+        using (resultImage) return resultImage.Convert<Gray, byte>();
     }
 }

@@ -66,7 +66,7 @@ namespace MELVANOR.ImageProcessing.Processors
             var clipLimit = GetParameter<double>("ClipLimit");
 
 
-            Image<Gray, byte> destImage = inputImage.Clone();
+            Image<Gray, byte> destImage;
             if (useCLAHE)
             {
                 destImage = ApplyCLAHE(inputImage, clipLimit);
@@ -106,11 +106,11 @@ namespace MELVANOR.ImageProcessing.Processors
             var destImage = inputImage.Convert<Gray, float>();
             if (maxVal > minVal)
             {
-                destImage = (destImage - minVal) * (255.0 / (maxVal - minVal));
+                using (var unscaled = destImage) using (var shifted = unscaled - minVal) destImage = shifted * (255.0 / (maxVal - minVal));
             }
 
             _logger.Debug("AutoContrastStretch");
-            return destImage.Convert<Gray, byte>();
+            using (destImage) return destImage.Convert<Gray, byte>();
         }
 
         private Image<Gray, byte> ApplyCLAHE(Image<Gray, byte> inputImage, double clipLimit)

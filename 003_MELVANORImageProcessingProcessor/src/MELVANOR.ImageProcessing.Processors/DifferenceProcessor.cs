@@ -114,12 +114,12 @@ public class DifferenceProcessor : ImageProcessorBase
 
             if (max > min)
             {
-                diffImage = (diffImage - min) * (255.0 / (max - min));
+                using (var unscaled = diffImage) using (var shifted = unscaled - min) diffImage = shifted * (255.0 / (max - min));
             }
         }
 
         floatImage.Dispose();
         _logger.Debug("Process: Direction = {Direction}, Normalize = {Normalize}", direction, normalize);
-        return diffImage.Convert<Gray, byte>();
+        using (diffImage) return diffImage.Convert<Gray, byte>();
     }
 }

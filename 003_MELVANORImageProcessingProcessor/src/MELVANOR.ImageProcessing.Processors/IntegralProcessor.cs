@@ -82,13 +82,13 @@ public class IntegralProcessor : ImageProcessorBase
 
             if (max > min)
             {
-                resultImage = (resultImage - min) * (255.0 / (max - min));
+                using (var unscaled = resultImage) using (var shifted = unscaled - min) resultImage = shifted * (255.0 / (max - min));
             }
         }
 
         integralImage.Dispose();
         _logger.Debug("Process: Normalize = {Normalize}", normalize);
 
-        return resultImage.Convert<Gray, byte>();
+        using (resultImage) return resultImage.Convert<Gray, byte>();
     }
 }

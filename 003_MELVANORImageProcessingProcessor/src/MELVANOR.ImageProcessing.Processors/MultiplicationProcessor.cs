@@ -71,16 +71,16 @@ public class MultiplicationProcessor : ImageProcessorBase
 
             if (max > min)
             {
-                resultImage = (resultImage - min) * (255.0 / (max - min));
+                using (var unscaled = resultImage) using (var shifted = unscaled - min) resultImage = shifted * (255.0 / (max - min));
             }
         }
         else
         {
-            resultImage = resultImage.ThresholdTrunc(new Gray(255));
+            using (var product = resultImage) resultImage = product.ThresholdTrunc(new Gray(255));
         }
         floatImage.Dispose();
         _logger.Debug("Process: Multiplier = {Multiplier}, Normalize = {Normalize}", multiplier, normalize);
 
-        return resultImage.Convert<Gray, byte>();
+        using (resultImage) return resultImage.Convert<Gray, byte>();
     }
 }
