@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using MELVANOR.Common.Logging.Interfaces;
 
@@ -149,10 +150,10 @@ namespace MELVANOR.Hardware.RaySource.Config
                 SetSetting(configFile.AppSettings.Settings, "RaySource:PortNumber", config.PortNumber.ToString());
                 SetSetting(configFile.AppSettings.Settings, "RaySource:CpuName", config.CpuName);
                 SetSetting(configFile.AppSettings.Settings, "RaySource:ConnectionTimeout", config.ConnectionTimeout.ToString());
-                SetSetting(configFile.AppSettings.Settings, "RaySource:MinVoltage", config.MinVoltage.ToString());
-                SetSetting(configFile.AppSettings.Settings, "RaySource:MaxVoltage", config.MaxVoltage.ToString());
-                SetSetting(configFile.AppSettings.Settings, "RaySource:MinCurrent", config.MinCurrent.ToString());
-                SetSetting(configFile.AppSettings.Settings, "RaySource:MaxCurrent", config.MaxCurrent.ToString());
+                SetSetting(configFile.AppSettings.Settings, "RaySource:MinVoltage", config.MinVoltage.ToString(CultureInfo.InvariantCulture));
+                SetSetting(configFile.AppSettings.Settings, "RaySource:MaxVoltage", config.MaxVoltage.ToString(CultureInfo.InvariantCulture));
+                SetSetting(configFile.AppSettings.Settings, "RaySource:MinCurrent", config.MinCurrent.ToString(CultureInfo.InvariantCulture));
+                SetSetting(configFile.AppSettings.Settings, "RaySource:MaxCurrent", config.MaxCurrent.ToString(CultureInfo.InvariantCulture));
                 SetSetting(configFile.AppSettings.Settings, "RaySource:AdvanceExePath", config.AdvanceExePath);
                 SetSetting(configFile.AppSettings.Settings, "RaySource:InitializationTimeout", config.InitializationTimeout.ToString());
                 SetSetting(configFile.AppSettings.Settings, "RaySource:WarmUpTimeout", config.WarmUpTimeout.ToString());
@@ -197,7 +198,7 @@ namespace MELVANOR.Hardware.RaySource.Config
         private static float GetAppSetting(string key, float defaultValue)
         {
             string value = ConfigurationManager.AppSettings[key];
-            return float.TryParse(value, out float result) ? result : defaultValue;
+            return float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float result) ? result : defaultValue;
         }
 
         /// <summary>
@@ -236,7 +237,7 @@ namespace MELVANOR.Hardware.RaySource.Config
         private static float GetSetting(KeyValueConfigurationCollection settings, string key, float defaultValue)
         {
             string value = settings[key]?.Value;
-            return float.TryParse(value, out float result) ? result : defaultValue;
+            return float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float result) ? result : defaultValue;
         }
 
         /// <summary>
