@@ -113,6 +113,15 @@ public class CarRentalTests
     }
 
     [Fact]
+    public void TarifFormula_DecimalCommaInAnExpression_StaysInItsPiece()
+    {
+        var vals = new TarifFormula("1:BP:BL*1,5,2-3:CP-BP*0,1", 1000, 200, 0, 0, RoundTypes.None).Vals;
+        Assert.Equal(new[] { 1, 2, 3 }, vals.Select(v => v.BeginValue));
+        Assert.Equal(new[] { 1000d, 900, 800 }, vals.Select(v => v.Summ));
+        Assert.Equal(300, vals[0].OverValue);
+    }
+
+    [Fact]
     public void Workload_TwoOverlappingContracts_CountsSharedHoursOnce()
     {
         var day = From.Date;
@@ -264,6 +273,20 @@ public class CarRentalTests
     }
 
     [Fact]
+    public void ContractInfo_LeavesTheBonusesOutOfTheOtherServices()
+    {
+        var client = Client("app-13");
+        var contract = StoredContract(client, Car(), "П-22");
+        var bonus = XL.Base.PaymentCategories.Config.PaysCategoryClientBonus;
+        new CalculationItemsFactory().AddCalculation(1, 1, MoneyDirection.Payment, "", contract, categoryId: bonus, sumForOperation: 500);
+        new PaymentItemsFactory().AddPayment(MoneyDirection.Payment, "", contract, null, client, DateTime.Now, null, bonus, "", 1, "admin", "бонусы", 500, 1, "", null, 1, 1);
+
+        var info = (MELVANOR.Common.IntegrationApi.V0.Dto.Params.GetContractInfoOutputDto)CommonApi.Call(0, "GetContractInfo", new { ClientIntegrationId = "app-13", ObjectId = contract.ItemID });
+        var other = ((ProkatMoneyInfoDto)info.MoneyInfo).OtherSumInfo;
+        Assert.Equal((0d, 0d), (other.CalculatedSum, other.PaydSum));
+    }
+
+    [Fact]
     public void AutoInfo_OfAStoredCar()
     {
         var car = Car();
@@ -322,6 +345,32 @@ public class CarRentalTests
         var list = (MELVANOR.Common.IntegrationApi.V0.Dto.Params.GetClientFinesOutputDto)CommonApi.Call(0, "GetClientFines", new { ClientIntegrationId = "app-10" });
         Assert.Equal(new[] { "Ш-2", "Ш-1" }, list.Fines.Select(f => f.DocumentNumber));
         Assert.Equal(new[] { "http://img/1.jpg" }, (List<string>)CommonApi.Call(0, "GetClientFineImages", new { ClientIntegrationId = "app-10", ObjectId = old.ItemID }));
+    }
+
+    [Fact]
+    public void ClientFine_CountsTheDaysLeftOfItsDiscount()
+    {
+        var client = Client("app-14");
+        var calc = new CalculationItemsFactory().AddCalculation(1, 1, MoneyDirection.Payment, "", null, client: client, sumForOperation: 1000);
+        calc.DiscountDate = DateTime.Today.AddDays(5);
+        new CalculationItemsFactory().Modify(calc);
+        var fine = new XL.Base.VehicleFines.VehicleFine { ClientCode = client.ID, PaymentCode = calc.ItemID, DocumentNumberString = "Ш-4" };
+        new VehicleFineItemsFactory().Add(fine);
+
+        var dto = (FineDto)CommonApi.Call(0, "GetClientFine", new { ClientIntegrationId = "app-14", ObjectId = fine.ItemID });
+        Assert.Equal(5, dto.DiscountEffectCountDays);
+    }
+
+    [Fact]
+    public void GeovisorViolation_InTheCity_CountsDoublePoints()
+    {
+        Assert.Equal("", Started.Value);
+        var violation = new XL.Base.Geovisor.Kenejda.KenejdaSrv { BeginTime = DateTime.Now.AddHours(-1), MaxLimitSpeed = 60, DifferenceSpeed = 25, JsonBodyResponse = "{}" };
+        new XL.Base.Geovisor.GeovisorFactory().Add(violation);
+        new XPHalfHourCustomTasks().BindKenejdaServiceDataWithAuto();
+        violation = new XL.Base.Geovisor.GeovisorFactory().GetById(violation.ItemID);
+        Assert.True(violation.IsInCity);
+        Assert.Equal(2m, violation.ClientPoint); // MultiplierUpTo40 = 1, doubled in the city
     }
 
     [Fact]

@@ -102,6 +102,25 @@ public class ProcessorTests
     }
 
     [Fact]
+    public void Retinex_gain_and_offset_change_the_output()
+    {
+        var img = Flat(32, 32, 40);
+        Fill(img, new Rectangle(8, 8, 16, 16), 200);
+        var plain = Run(new RetinexProcessor(), img, ("Method", "SSR"));
+        var shifted = Run(new RetinexProcessor(), img, ("Method", "SSR"), ("Gain", 0.5), ("Offset", 20));
+        Assert.Equal(plain.Data.Cast<byte>().Select(v => (byte)Math.Round(v * 0.5 + 20)), shifted.Data.Cast<byte>());
+    }
+
+    [Fact]
+    public void Color_layer_keeps_the_top_layer_when_otsu_finds_fewer_thresholds()
+    {
+        var img = Flat(4, 1, 0);
+        img.Data[0, 2, 0] = 255; img.Data[0, 3, 0] = 255;
+        var layered = Run(new ColorLayerProcessor(), img, ("Method", "Otsu"), ("OutputMode", "MidValue"), ("Layers", 4));
+        Assert.Equal(191, layered.Data[0, 3, 0]); // (128 + 255) / 2, not black
+    }
+
+    [Fact]
     public void Geometry_moves_pixels_where_expected()
     {
         var img = Flat(20, 20, 0);

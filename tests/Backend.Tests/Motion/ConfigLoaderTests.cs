@@ -1,3 +1,4 @@
+using System.Globalization;
 using MELVANOR.Hardware.MotionControl.Abstractions.Enums;
 using MELVANOR.Hardware.MotionControl.Config;
 using Xunit;
@@ -21,5 +22,23 @@ public class ConfigLoaderTests
         Assert.Equal(400, config.Geometry.SwingRadius);
         Assert.Equal(50, config.PollingInterval);
         Assert.True(config.SourceDetectorZLinkage.Enabled);
+    }
+
+    [Fact]
+    public void LoadConfig_DecimalLimit_ReadAlikeUnderCommaCulture()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("motion-config").FullName, "app.config");
+        File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
+            "<add key=\"MotionControl:SourceZ:Max\" value=\"250.5\" /></appSettings></configuration>");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // 小数点为逗号 | ',' is the decimal separator
+        try
+        {
+            Assert.Equal(250.5, ConfigLoader.LoadConfig(path).LinearAxes[AxisId.SourceZ].Max);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
