@@ -65,7 +65,7 @@ namespace MELVANOR.Common.Acts
             {
                 var query = CreateNewFilter();
                 query.Condition(DbItemField.Id, SearchSign.InList, detail);
-                list.AddRange(GetByFilter(query, t).Select(x => x).ToList());
+                list.AddRange(GetByFilter(query, t));
             }
 
             return list;
