@@ -260,7 +260,6 @@ namespace MELVANOR.Hardware.Plc.Services
         /// 检查连接状态（定时器回调）
         /// 连接状态由 Ethernet 连通性和批量读取结果共同决定。
         /// IsConnected 为 false 时停止批量读取（由 BulkReadCallback 内部检查）。
-        /// #190: REQ-4-3,4-4,4-5
         /// </summary>
         /// <param name="state">定时器状态对象</param>
         private void CheckConnectionStatus(object state)
@@ -284,7 +283,7 @@ namespace MELVANOR.Hardware.Plc.Services
                     }
                 }
 
-                // 仅当判定断开且启用自动重连时才触发重连（REQ-4-4）
+                // 仅当判定断开且启用自动重连时才触发重连
                 if (!IsConnected && _config?.bReConnect == true && Interlocked.CompareExchange(ref _reconnecting, 1, 0) == 0)
                 {
                     _ = TryReconnectAsync().ContinueWith(_ => Interlocked.Exchange(ref _reconnecting, 0));
@@ -298,7 +297,7 @@ namespace MELVANOR.Hardware.Plc.Services
 
         /// <summary>
         /// 尝试重新连接 PLC。
-        /// 由 CheckConnectionStatus 在检测到 IsConnected == false 时调用（REQ-4-3）。
+        /// 由 CheckConnectionStatus 在检测到 IsConnected == false 时调用。
         /// </summary>
         private async Task TryReconnectAsync()
         {
@@ -360,7 +359,7 @@ namespace MELVANOR.Hardware.Plc.Services
 
         /// <summary>
         /// 定时器回调：按配置的数据块、起始地址和长度批量读取 PLC 数据并写入缓存
-        /// 连续失败 2 次后判定连接断开，触发通知（REQ-4-4,4-5）
+        /// 连续失败 2 次后判定连接断开，触发通知
         /// </summary>
         private async void BulkReadCallback(object state)
         {
@@ -393,7 +392,7 @@ namespace MELVANOR.Hardware.Plc.Services
                         _bulkReadFailCount, ex.Message);
                 }
 
-                // 连续失败达到阈值，判定连接断开（REQ-4-5）
+                // 连续失败达到阈值，判定连接断开
                 if (_bulkReadFailCount >= BulkReadFailThreshold && IsConnected && !_disconnectNotified)
                 {
                     _disconnectNotified = true;
@@ -535,7 +534,7 @@ namespace MELVANOR.Hardware.Plc.Services
 
         /// <summary>
         /// 从指定 XML 文件路径加载并解析信号定义，构建内部名称查找字典。
-        /// 调用方（ViewModel）负责在 InitializeAsync 成功后调用此方法。(REQ-1.1, REQ-1.7)
+        /// 调用方（ViewModel）负责在 InitializeAsync 成功后调用此方法。
         /// </summary>
         /// <param name="xmlFilePath">XML 信号定义文件路径</param>
         /// <exception cref="PlcException">信号名称重复或 DataType 枚举值无效时抛出</exception>
@@ -554,7 +553,7 @@ namespace MELVANOR.Hardware.Plc.Services
                 {
                     if (newDict.TryGetValue(signal.Name, out SignalEntry existing))
                     {
-                        // 信号名称重复，抛出异常（REQ-1.3）
+                        // 信号名称重复，抛出异常
                         throw new PlcException(
                             $"信号名称重复: '{signal.Name}'，分别存在于 Group '{existing.GroupId}' 和 Group '{group.GroupId}' | " +
                             $"Duplicate signal name: '{signal.Name}', found in Group '{existing.GroupId}' and Group '{group.GroupId}'");
@@ -590,7 +589,7 @@ namespace MELVANOR.Hardware.Plc.Services
         #region 缓存读取
         /// <summary>
         /// 返回当前批量读取缓存的字节数组副本的 <see cref="PlcDataBlock"/> 封装，如果缓存为空则返回 <c>null</c>。
-        /// 线程安全：通过 _cacheLock 保护缓存引用。(REQ-2.2, REQ-2.4)
+        /// 线程安全：通过 _cacheLock 保护缓存引用。
         /// </summary>
         public PlcDataBlock GetCacheSnapshot()
         {
