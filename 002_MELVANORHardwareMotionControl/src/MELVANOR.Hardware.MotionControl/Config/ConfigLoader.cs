@@ -123,7 +123,7 @@ public class ConfigLoader
         config.PollingInterval = Int(get($"{P}:PollingInterval", "100"));
         config.DefaultVelocity = Int(get($"{P}:DefaultVelocity", "100"));
 
-        config.SourceDetectorZLinkage.Enabled        = bool.TryParse(get($"{P}:SourceDetectorZLinkage:Enabled", "false"), out var linyE) && linyE;
+        config.SourceDetectorZLinkage.Enabled        = bool.TryParse(get($"{P}:SourceDetectorZLinkage:Enabled", "false"), out var linkageEnabled) && linkageEnabled;
         config.SourceDetectorZLinkage.TriggerThreshold = Dbl(get($"{P}:SourceDetectorZLinkage:TriggerThreshold", "1.0"));
         config.SourceDetectorZLinkage.SpeedPercent     = Int(get($"{P}:SourceDetectorZLinkage:SpeedPercent", "100"));
     }
