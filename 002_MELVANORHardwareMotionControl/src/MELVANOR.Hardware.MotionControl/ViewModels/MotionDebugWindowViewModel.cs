@@ -246,7 +246,7 @@ public class MotionDebugWindowViewModel : BindableBase
 
         // 监听 PLC 连接状态变化，通知依赖 IsPlcConnected 的按钮刷新 CanExecute
         // Listen to PLC connection changes, refresh CanExecute of IsPlcConnected-dependent commands
-        ((System.ComponentModel.INotifyPropertyChanged)_plcService).PropertyChanged += (_, e) =>
+        _plcService.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(IPlcService.IsConnected))
             {
