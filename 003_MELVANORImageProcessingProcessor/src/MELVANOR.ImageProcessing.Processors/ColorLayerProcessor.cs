@@ -118,11 +118,11 @@ namespace MELVANOR.ImageProcessing.Processors
             byte[,,] data = image.Data;
             int height = image.Height;
             int width = image.Width;
-            for (int x = 0; x < height; x++)
+            for (int y = 0; y < height; y++)
             {
-                for (int y = 0; y < width; y++)
+                for (int x = 0; x < width; x++)
                 {
-                    histogram[(int)data[x, y, 0]]++;
+                    histogram[(int)data[y, x, 0]]++;
                 }
             }
 
