@@ -56,7 +56,7 @@ namespace MELVANOR.ImageProcessing.Processors
             string direction = GetParameter<string>("Direction");
             double strength = GetParameter<double>("Strength");
             double blendRatio = GetParameter<double>("BlendRatio");
-            int grayOffet = GetParameter<int>("GrayOffset");
+            int grayOffset = GetParameter<int>("GrayOffset");
 
             // 根据方向设置卷积核
             float[,] kernelData = GetEmbossKernel(direction, strength);
@@ -76,10 +76,10 @@ namespace MELVANOR.ImageProcessing.Processors
 
             // 添加偏移，使背景呈浅灰色
             Image<Gray, float> offset = new Image<Gray, float>(inputImage.Size);
-            offset.SetValue(new Gray(grayOffet));
+            offset.SetValue(new Gray(grayOffset));
 
-            Image<Gray, float> TmpImage = embossed + offset;
-            var embossByte = TmpImage.Convert<Gray, byte>();
+            Image<Gray, float> embossedWithOffset = embossed + offset;
+            var embossByte = embossedWithOffset.Convert<Gray, byte>();
 
             //根据强度混合效果
             Image<Gray, byte> result;
@@ -97,15 +97,15 @@ namespace MELVANOR.ImageProcessing.Processors
             else
             {
                 //浮雕效果和原始图像混合
-                var blendRatioFloat = inputImage.Convert<Gray, float>();
-                var embossColor = embossByte.Convert<Gray, float>();
-                var embossImage = blendRatioFloat * blendRatio + embossColor * (1.0 - blendRatio);
-                result = embossImage.Convert<Gray, byte>();
+                var inputFloat = inputImage.Convert<Gray, float>();
+                var embossFloat = embossByte.Convert<Gray, float>();
+                var blended = inputFloat * blendRatio + embossFloat * (1.0 - blendRatio);
+                result = blended.Convert<Gray, byte>();
 
 
-                blendRatioFloat.Dispose();
-                embossColor.Dispose();
-                embossImage.Dispose();
+                inputFloat.Dispose();
+                embossFloat.Dispose();
+                blended.Dispose();
                 embossByte.Dispose();
             }
 
@@ -113,8 +113,8 @@ namespace MELVANOR.ImageProcessing.Processors
             kernel.Dispose();
             embossed.Dispose();
             offset.Dispose();
-            TmpImage.Dispose();
-            _logger.Debug("Process: Direction={Direction}, Strength={Strength}, BlendRatio={BlendRatio}, GrayOffset={GrayOffset}", direction, strength, blendRatio, grayOffet);
+            embossedWithOffset.Dispose();
+            _logger.Debug("Process: Direction={Direction}, Strength={Strength}, BlendRatio={BlendRatio}, GrayOffset={GrayOffset}", direction, strength, blendRatio, grayOffset);
             return result;
         }
 
