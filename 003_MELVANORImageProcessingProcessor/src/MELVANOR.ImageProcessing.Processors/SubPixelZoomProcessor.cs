@@ -80,8 +80,8 @@ public class SubPixelZoomProcessor : ImageProcessorBase
 
         if (sharpenAfter)
         {
-            var sigma = Math.Max(3, (int)(scaleFactor * 2) | 1);
-            using var blurred = outputImage.SmoothGaussian(sigma);
+            var kernelSize = Math.Max(3, (int)(scaleFactor * 2) | 1);
+            using var blurred = outputImage.SmoothGaussian(kernelSize);
             for (int y = 0; y < newHeight; y++)
             {
                 for (int x = 0; x < newWidth; x++)
