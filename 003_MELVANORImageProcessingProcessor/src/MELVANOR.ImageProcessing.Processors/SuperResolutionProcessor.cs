@@ -74,7 +74,7 @@ public class SuperResolutionProcessor : ImageProcessorBase
 
         // 复用或创建 InferenceSession（进程级缓存）
         // 注意：inputImage.Height → Gray Channel.Data.GetLength(0) = H, GetLength(1) = W
-        //       输入 tensor 布局为 [1, H, W, C]，故 tileH=Height，tileW=Width
+        //       输入 tensor 布局为 [1, H, W, C]，故 imageH=Height，imageW=Width
         //       DenseTensor 用 new int[]{1, H, W, 1} 构造时保持此顺序
         var modelKey = $"{model}_{scale}";
         InferenceSession session;
@@ -108,14 +108,14 @@ public class SuperResolutionProcessor : ImageProcessorBase
             }
 
             // inputImage.Height=图像高度, inputImage.Width=图像宽度（Gray Channel: Data.GetLength(0)=Height, Data.GetLength(1)=Width）
-            var tileH = inputImage.Height;   // Height = 图像高度 (数据首维 y)
-            var tileW = inputImage.Width;    // Width = 图像宽度 (数据次维 x)
+            var imageH = inputImage.Height;   // Height = 图像高度 (数据首维 y)
+            var imageW = inputImage.Width;    // Width = 图像宽度 (数据次维 x)
             _logger.Information("Input image size: {W}x{H}, Model: {Model}, Scale: {Scale}",
-                tileW, tileH, model, scale);
+                imageW, imageH, model, scale);
 
             // EDSR 模型使用 tiling 处理大图（TensorFlow 固定输入尺寸）
             var isEdsr = model.StartsWith("EDSR", StringComparison.OrdinalIgnoreCase);
-            var needsTiling = isEdsr && (tileH > 256 || tileW > 256);
+            var needsTiling = isEdsr && (imageH > 256 || imageW > 256);
 
             if (needsTiling)
             {
@@ -254,15 +254,15 @@ public class SuperResolutionProcessor : ImageProcessorBase
         int tileSize)
     {
         // 大图分块处理：相邻块重叠 8px
-        var tileH = inputImage.Height;   // 图像高度
-        var tileW = inputImage.Width;    // 图像宽度
+        var imageH = inputImage.Height;   // 图像高度
+        var imageW = inputImage.Width;    // 图像宽度
         const int overlap = 8;
 
-        var outputImage = new Image<Gray, byte>(tileW * scale, tileH * scale);
+        var outputImage = new Image<Gray, byte>(imageW * scale, imageH * scale);
 
         // 分块：步长 = tileSize - overlap
-        var tilesX = (int)Math.Ceiling(tileW / (double)(tileSize - overlap));
-        var tilesY = (int)Math.Ceiling(tileH / (double)(tileSize - overlap));
+        var tilesX = (int)Math.Ceiling(imageW / (double)(tileSize - overlap));
+        var tilesY = (int)Math.Ceiling(imageH / (double)(tileSize - overlap));
         _logger.Information("Tiled processing: {TilesX}x{TilesY} tiles, tileSize={TileSize}",
             tilesX, tilesY, tileSize);
 
@@ -271,13 +271,13 @@ public class SuperResolutionProcessor : ImageProcessorBase
             for (int tx = 0; tx < tilesX; tx++)
             {
                 // 步长 = tileSize - overlap，最后一块贴齐图像边缘
-                var startX = Math.Min(tx * (tileSize - overlap), tileW - tileSize);
-                var startY = Math.Min(ty * (tileSize - overlap), tileH - tileSize);
+                var startX = Math.Min(tx * (tileSize - overlap), imageW - tileSize);
+                var startY = Math.Min(ty * (tileSize - overlap), imageH - tileSize);
                 startX = Math.Max(startX, 0);
                 startY = Math.Max(startY, 0);
 
-                var roiW = Math.Min(tileSize, tileW - startX);
-                var roiH = Math.Min(tileSize, tileH - startY);
+                var roiW = Math.Min(tileSize, imageW - startX);
+                var roiH = Math.Min(tileSize, imageH - startY);
 
                 // 提取 ROI 并处理
                 inputImage.ROI = new System.Drawing.Rectangle(startX, startY, roiW, roiH);
