@@ -87,16 +87,16 @@ public class VoidMeasurementProcessor : ImageProcessorBase
 
         var w    = inputImage.Width;
         var h    = inputImage.Height;
-        var pts  = GetParameter<int>("PolyCount");
+        var polyCount = GetParameter<int>("PolyCount");
 
         Image<Gray, byte>? roiMask = null;
         Point[]?           roiPoly = null;
 
-        if (pts >= 3)
+        if (polyCount >= 3)
         {
             // ---- 建立多邊形遮罩 ----
-            roiPoly = new Point[pts];
-            for (var i = 0; i < pts; i++)
+            roiPoly = new Point[polyCount];
+            for (var i = 0; i < polyCount; i++)
                 roiPoly[i] = new Point(
                     GetParameter<int>($"PolyX{i}"),
                     GetParameter<int>($"PolyY{i}"));
@@ -147,10 +147,10 @@ public class VoidMeasurementProcessor : ImageProcessorBase
         if (mergeRadius > 0)
         {
             var ksize = mergeRadius * 2 + 1;
-            using var merged = CvInvoke.GetStructuringElement(
+            using var kernel = CvInvoke.GetStructuringElement(
                 ElementShape.Ellipse, new Size(ksize, ksize), new Point(-1, -1));
 
-            CvInvoke.Dilate(binary, binary, merged,
+            CvInvoke.Dilate(binary, binary, kernel,
                 new Point(-1, -1), 1, BorderType.Reflect, new MCvScalar(0));
 
             // 合併後再次套用 ROI
