@@ -60,7 +60,7 @@ namespace MELVANOR.ImageProcessing.Processors
             int minVal = 255, maxVal = 0, medianVal = 0, modeVal = 0, maxCount = 0;
             long half = total / 2;
             long cum = 0;
-            bool mediFound = false;
+            bool medianFound = false;
 
             for (int i = 0; i < ChartWidth; i++)
             {
@@ -68,7 +68,7 @@ namespace MELVANOR.ImageProcessing.Processors
                 if (histogram[i] > maxCount) { maxCount = histogram[i]; modeVal = i; }
                 sum += (double)i * histogram[i];
                 cum += histogram[i];
-                if (!mediFound && cum >= half) { medianVal = i; mediFound = true; }
+                if (!medianFound && cum >= half) { medianVal = i; medianFound = true; }
             }
             sum /= total;
             for (int i = 0; i < ChartWidth; i++) sumSq += histogram[i] * (i - sum) * (i - sum);
