@@ -77,15 +77,12 @@ public class SharpenProcessor : ImageProcessorBase
         var laplacian = new Image<Gray, float>(inputImage.Size);
         CvInvoke.Laplacian(inputImage, laplacian, DepthType.Cv32F, 1, 1, 0, BorderType.Reflect101);
 
-        var laplacianByte = laplacian.Convert<Gray, byte>();
-
         var original = inputImage.Convert<Gray, float>();
         var sharpened = original - (laplacian * strength);
 
         var result = sharpened.Convert<Gray, byte>();
 
         laplacian.Dispose();
-        laplacianByte.Dispose();
         original.Dispose();
         sharpened.Dispose();
 

@@ -208,7 +208,6 @@ public class SuperResolutionProcessor : ImageProcessorBase
 
         var outBuf = outputTensor.Buffer.ToArray();
 
-        var planeSize = outH * outW;
         if (outChannels == 1)
         {
             // 输出是 Gray 单通道：[1, H, W, 1]
