@@ -104,9 +104,9 @@ namespace MELVANOR.Hardware.RaySource.Factories
                 var hostManager = new CometHostManager(_logger, _config);
 
                 // 创建 Comet IPC 客户端
-                var anthrolink = new CometIpcClient(_config, _eventAggregator, _logger);
+                var client = new CometIpcClient(_config, _eventAggregator, _logger);
 
-                return new Comet225RaySource(hostManager, anthrolink, _logger);
+                return new Comet225RaySource(hostManager, client, _logger);
             }
             catch (Exception ex)
             {

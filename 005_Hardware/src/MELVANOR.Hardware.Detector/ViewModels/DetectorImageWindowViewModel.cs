@@ -322,7 +322,7 @@ namespace MELVANOR.Hardware.Detector.ViewModels
                     var saved = ConfigLoader.LoadSavedParameters();
                     if (saved.HasValue)
                     {
-                        var (binIdx, pga, fr, edgeSkip) = saved.Value;
+                        var (binIdx, pga, fr, avgFrames) = saved.Value;
                         var applyResult = await _detectorService.ApplyParametersAsync(binIdx, pga, fr);
                         if (applyResult.IsSuccess)
                         {
