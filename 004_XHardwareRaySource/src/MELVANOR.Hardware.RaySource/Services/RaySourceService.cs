@@ -634,9 +634,7 @@ namespace MELVANOR.Hardware.RaySource.Services
             {
                 _logger.Debug("读取系统状态 | Reading system status");
                 
-                var result = _currentSource.ReadSystemStatus();
-                
-                return result;
+                return _currentSource.ReadSystemStatus();
             }
             catch (Exception ex)
             {
@@ -661,9 +659,7 @@ namespace MELVANOR.Hardware.RaySource.Services
             {
                 _logger.Debug("检查错误状态 | Checking error status");
                 
-                var result = _currentSource.CheckErrors();
-                
-                return result;
+                return _currentSource.CheckErrors();
             }
             catch (Exception ex)
             {

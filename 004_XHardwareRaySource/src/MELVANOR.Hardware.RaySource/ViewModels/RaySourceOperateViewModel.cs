@@ -321,8 +321,7 @@ namespace MELVANOR.Hardware.RaySource.ViewModels
                 }
 
                 // 更新状态
-                var actualStatus = _raySourceService.CurrentStatus;
-                RaySourceStatus = actualStatus;
+                RaySourceStatus = _raySourceService.CurrentStatus;
 
                 // 联锁状态
                 IsInterlockActive = statusData.IsInterlockActive;
