@@ -491,8 +491,8 @@ namespace MELVANOR.Hardware.RaySource.ViewModels
         private bool CanExecuteDeviceCommand() => !_isOperating && IsConnected && IsInitialized && IsInterlockActive;
 
         // ----------------------------
-        // 设备级命令执行（第 1 批：即时操作）
-        // Device commands execution (batch 1: immediate)
+        // 设备级命令执行（即时操作）
+        // Device commands execution (immediate)
         // ----------------------------
 
         private void ExecuteTxiOn()
@@ -568,8 +568,8 @@ namespace MELVANOR.Hardware.RaySource.ViewModels
         }
 
         // ----------------------------
-        // 设备级命令执行（第 2 批：长时间操作）
-        // Device commands execution (batch 2: long-running)
+        // 设备级命令执行（长时间操作）
+        // Device commands execution (long-running)
         // ----------------------------
 
         private async void ExecuteWarmUpSetting()
