@@ -63,7 +63,7 @@ namespace Emgu.CV
         }
 
         public void ConvertTo(IOutputArray dst, DepthType rtype)
-            => CvInvoke.Run(dst, d => M.ConvertTo(d, rtype == DepthType.Default ? -1 : (int)rtype));
+            => CvInvoke.Run(dst, d => M.ConvertTo(d, (int)rtype));
 
         public Image<TColor, TDepth> ToImage<TColor, TDepth>()
             where TColor : struct, IColor

@@ -46,7 +46,6 @@ namespace Emgu.CV
 
         private static Cv.Point P(Point p) => new(p.X, p.Y);
         private static Cv.Size S(Size s) => new(s.Width, s.Height);
-        private static int Depth(DepthType t) => t == DepthType.Default ? -1 : (int)t;
         private static Cv.BorderTypes B(BorderType b) => (Cv.BorderTypes)(int)b;
 
         public static double Threshold(IInputArray src, IOutputArray dst, double threshold, double maxValue, ThresholdType thresholdType)
@@ -67,7 +66,7 @@ namespace Emgu.CV
         public static void Multiply(IInputArray src1, IInputArray src2, IOutputArray dst, double scale = 1.0, DepthType dtype = DepthType.Default)
         {
             using var b = In(src2);
-            Unary(src1, dst, (a, d) => Cv2.Multiply(a, b.M, d, scale, Depth(dtype)));
+            Unary(src1, dst, (a, d) => Cv2.Multiply(a, b.M, d, scale, (int)dtype));
         }
 
         public static void MinMaxLoc(IInputArray arr, ref double minVal, ref double maxVal, ref Point minLoc, ref Point maxLoc)
@@ -152,10 +151,10 @@ namespace Emgu.CV
         }
 
         public static void Sobel(IInputArray src, IOutputArray dst, DepthType ddepth, int xorder, int yorder, int kSize = 3, double scale = 1, double delta = 0, BorderType borderType = BorderType.Reflect101)
-            => Unary(src, dst, (s, d) => Cv2.Sobel(s, d, Depth(ddepth), xorder, yorder, kSize, scale, delta, B(borderType)));
+            => Unary(src, dst, (s, d) => Cv2.Sobel(s, d, (int)ddepth, xorder, yorder, kSize, scale, delta, B(borderType)));
 
         public static void Laplacian(IInputArray src, IOutputArray dst, DepthType ddepth, int ksize = 1, double scale = 1, double delta = 0, BorderType borderType = BorderType.Reflect101)
-            => Unary(src, dst, (s, d) => Cv2.Laplacian(s, d, Depth(ddepth), ksize, scale, delta, B(borderType)));
+            => Unary(src, dst, (s, d) => Cv2.Laplacian(s, d, (int)ddepth, ksize, scale, delta, B(borderType)));
 
         public static Mat GetStructuringElement(ElementShape shape, Size ksize, Point anchor)
             => new(Cv2.GetStructuringElement((Cv.MorphShapes)(int)shape, S(ksize), P(anchor)));
