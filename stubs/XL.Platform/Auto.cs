@@ -249,9 +249,9 @@ namespace System.Device.Location
         public double GetDistanceTo(GeoCoordinate other)
         {
             const double r = 6376500.0;
-            double d1 = Latitude * (Math.PI / 180.0), n1 = Longitude * (Math.PI / 180.0), d2 = other.Latitude * (Math.PI / 180.0), n2 = other.Longitude * (Math.PI / 180.0);
-            double d3 = Math.Pow(Math.Sin((d2 - d1) / 2.0), 2.0) + Math.Cos(d1) * Math.Cos(d2) * Math.Pow(Math.Sin((n2 - n1) / 2.0), 2.0);
-            return r * (2.0 * Math.Atan2(Math.Sqrt(d3), Math.Sqrt(1.0 - d3)));
+            double lat1 = Latitude * (Math.PI / 180.0), lon1 = Longitude * (Math.PI / 180.0), lat2 = other.Latitude * (Math.PI / 180.0), lon2 = other.Longitude * (Math.PI / 180.0);
+            double haversine = Math.Pow(Math.Sin((lat2 - lat1) / 2.0), 2.0) + Math.Cos(lat1) * Math.Cos(lat2) * Math.Pow(Math.Sin((lon2 - lon1) / 2.0), 2.0);
+            return r * (2.0 * Math.Atan2(Math.Sqrt(haversine), Math.Sqrt(1.0 - haversine)));
         }
     }
 }
