@@ -180,7 +180,6 @@ namespace XL.Base.Clients
     {
         public const long TableIdConst = 12;
         public ClientItemsFactory() { TableId = TableIdConst; }
-        public ClientInfo GetById(long id, IDbTransaction transaction = null) => base.GetById(id, transaction);
         public List<ClientInfo> GetByIds(List<long> ids, IDbTransaction transaction = null) => base.GetByIds(ids, transaction).ToList();
     }
 
