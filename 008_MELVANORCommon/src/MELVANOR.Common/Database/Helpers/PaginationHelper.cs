@@ -31,7 +31,7 @@ namespace MELVANOR.Common.Database.Helpers
         /// <returns>校验修正后的合法分页实体</returns>
         public static PaginationRequest ValidateAndFix(PaginationRequest pagination)
         {
-            var validPage = new PaginationRequest
+            return new PaginationRequest
             {
                 // 页码兜底：最小为1
                 PageIndex = pagination.PageIndex < 1 ? 1 : pagination.PageIndex,
@@ -40,7 +40,6 @@ namespace MELVANOR.Common.Database.Helpers
                 // 排序字段兜底：null 转为空字符串
                 OrderBy = pagination.OrderBy ?? string.Empty
             };
-            return validPage;
         }
     }
 }
