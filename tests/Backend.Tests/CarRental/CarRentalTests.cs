@@ -145,7 +145,7 @@ public class CarRentalTests
     static string Time(DateTime d) => d.ToString("yyyy-MM-ddTHH:mm:ss");
     static object V100(string operation, long id, Dictionary<string, string> vals) => CommonApi.Call(100, operation,
         new ValidateObjectInputParams { CurrentUser = Admin, ObjectId = id, OperationCode = operation, Vals = vals ?? new Dictionary<string, string>() });
-    static XPContract Reload(XPContract contract) => (XPContract)new XPContractItemsFactory().GetById(contract.ItemID);
+    static XPContract Reload(XPContract contract) => new XPContractItemsFactory().GetById(contract.ItemID);
 
     // The act form of the act API: the car's state at the hand-over (out) or the return (in).
     static Dictionary<string, string> ActForm(ActTypes type, XPContract contract, long mileage, DateTime clientTime, long outMileage = 0) => new()
