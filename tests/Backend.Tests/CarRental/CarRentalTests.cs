@@ -134,7 +134,7 @@ public class CarRentalTests
     [Fact]
     public void ContractModuleDto_MapsTheContractItem()
     {
-        var contract = new XPContract(new Item(16)) { StringNumber = "П-7", AutoId = 5, DateTimeFrom = From, DateTimeTo = From.AddDays(3) };
+        var contract = new XPContract(new Item(ContractItemsFactory.TableIdConst)) { StringNumber = "П-7", AutoId = 5, DateTimeFrom = From, DateTimeTo = From.AddDays(3) };
         var dto = contract.ToModuleDto();
         Assert.Equal(("П-7", 5L, From.AddDays(3)), (dto.StringNumber, dto.AutoId, dto.DateTimeTo));
     }
