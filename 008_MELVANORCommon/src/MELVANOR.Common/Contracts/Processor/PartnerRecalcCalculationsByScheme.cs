@@ -33,21 +33,21 @@ namespace MELVANOR.Common.Contracts.Processor
 			{
 				return;
 			}
-			long num = CommonTools.GetLong(XL.Base.Money.Config.PartnerPaymentCategoryId);
-			if (num <= 0)
+			long partnerCategoryId = CommonTools.GetLong(XL.Base.Money.Config.PartnerPaymentCategoryId);
+			if (partnerCategoryId <= 0)
 			{
 				throw new Exception("категория для создания начисления партнеру не задана");
 			}
 			ClientInfo clientInfo = new ClientItemsFactory().GetById(baseXPContract.PartnerId, transaction);
 			MELVANOR.Common.Auto.XPAuto auto = baseXPContract.GetAuto(transaction);
 			string externalCode = "partner_calculation_for_contract_" + baseXPContract.ID;
-			bool flag = false;
+			bool partnerMoneyChanged = false;
 			switch (baseXPContract.PartnerShemeType)
 			{
 			case PartnerShemeTypes.AvtopleboSutki:
 				foreach (CalculationInfo allContractCalculation in baseXPContract.GetAllContractCalculations(primary: false, transaction))
 				{
-					flag = true;
+					partnerMoneyChanged = true;
 					allContractCalculation.SetPartnerValues(clientInfo.ID, clientInfo.DisplayName, Convert.ToDouble(baseXPContract.PartnerShemeValue));
 					if (!allContractCalculation.Update(transaction))
 					{
@@ -59,7 +59,7 @@ namespace MELVANOR.Common.Contracts.Processor
 			{
 				foreach (PayTask allContractPayment in baseXPContract.GetAllContractPayments(primary: false, transaction))
 				{
-					flag = true;
+					partnerMoneyChanged = true;
 					allContractPayment.SetPartnerValues(clientInfo.ID, clientInfo.DisplayName, Convert.ToDouble(baseXPContract.PartnerShemeValue));
 					if (!allContractPayment.Update(transaction))
 					{
@@ -77,7 +77,7 @@ namespace MELVANOR.Common.Contracts.Processor
 					{
 						if (allContractCalculation2.CategoryId == XL.Base.PaymentCategories.Config.PaysCategoryAddServices && baseXPContract.PartnerShemeValue2 > 0m)
 						{
-							flag = true;
+							partnerMoneyChanged = true;
 							allContractCalculation2.SetPartnerValues(clientInfo.ID, clientInfo.DisplayName, Convert.ToDouble(baseXPContract.PartnerShemeValue2));
 							if (!allContractCalculation2.Update(transaction))
 							{
@@ -98,110 +98,110 @@ namespace MELVANOR.Common.Contracts.Processor
 				sqlCommand.Parameters.AddWithValue("@objectType", 1);
 				sqlCommand.Parameters.AddWithValue("@dogovorClientId", clientInfo.ID);
 				sqlCommand.Parameters.AddWithValue("@externalCode", externalCode);
-				object obj = sqlCommand.ExecuteScalar();
-				DateTime dateTime = DateTime2.MinSystemDate;
-				if (!(obj is DBNull))
+				object lastChargeDateValue = sqlCommand.ExecuteScalar();
+				DateTime lastChargeDate = DateTime2.MinSystemDate;
+				if (!(lastChargeDateValue is DBNull))
 				{
-					dateTime = Convert.ToDateTime(obj);
+					lastChargeDate = Convert.ToDateTime(lastChargeDateValue);
 				}
-				DateTime minSystemDate = DateTime2.MinSystemDate;
-				DateTime dateTime2 = DateTime2.MinSystemDate;
-				if (dateTime > DateTime2.MinSystemDate)
+				DateTime day = DateTime2.MinSystemDate;
+				DateTime periodStart = DateTime2.MinSystemDate;
+				if (lastChargeDate > DateTime2.MinSystemDate)
 				{
-					dateTime2 = dateTime;
+					periodStart = lastChargeDate;
 				}
 				else
 				{
-					dateTime2 = baseXPContract.DateTimeFrom;
+					periodStart = baseXPContract.DateTimeFrom;
 				}
-				List<KeyValuePair<DateTime, DateTime>> list = new List<KeyValuePair<DateTime, DateTime>>();
-				minSystemDate = dateTime2.AddDays(1.0);
-				while (minSystemDate.Date < DateTime.Now.Date && minSystemDate.Date < baseXPContract.DateTimeTo)
+				List<KeyValuePair<DateTime, DateTime>> periods = new List<KeyValuePair<DateTime, DateTime>>();
+				day = periodStart.AddDays(1.0);
+				while (day.Date < DateTime.Now.Date && day.Date < baseXPContract.DateTimeTo)
 				{
 					switch (baseXPContract.PartnerPeriodType)
 					{
 					case PartnerPeriodTypes.Sutki:
-						list.Add(new KeyValuePair<DateTime, DateTime>(dateTime2, minSystemDate));
-						dateTime2 = minSystemDate;
+						periods.Add(new KeyValuePair<DateTime, DateTime>(periodStart, day));
+						periodStart = day;
 						break;
 					case PartnerPeriodTypes.YearDay:
-						if (minSystemDate.DayOfWeek == DayOfWeek.Friday)
+						if (day.DayOfWeek == DayOfWeek.Friday)
 						{
-							list.Add(new KeyValuePair<DateTime, DateTime>(dateTime2, minSystemDate));
-							dateTime2 = minSystemDate;
+							periods.Add(new KeyValuePair<DateTime, DateTime>(periodStart, day));
+							periodStart = day;
 						}
 						break;
 					case PartnerPeriodTypes.Cennoy:
-						if (minSystemDate.Day == 15 || minSystemDate.Date == DateTools.GetLastDayOfMonth(minSystemDate).Date)
+						if (day.Day == 15 || day.Date == DateTools.GetLastDayOfMonth(day).Date)
 						{
-							list.Add(new KeyValuePair<DateTime, DateTime>(dateTime2, minSystemDate));
-							dateTime2 = minSystemDate;
+							periods.Add(new KeyValuePair<DateTime, DateTime>(periodStart, day));
+							periodStart = day;
 						}
 						break;
 					case PartnerPeriodTypes.YearHalf:
-						if (minSystemDate.Day == 15 || minSystemDate.Day == 1)
+						if (day.Day == 15 || day.Day == 1)
 						{
-							list.Add(new KeyValuePair<DateTime, DateTime>(dateTime2, minSystemDate));
-							dateTime2 = minSystemDate;
+							periods.Add(new KeyValuePair<DateTime, DateTime>(periodStart, day));
+							periodStart = day;
 						}
 						break;
 					case PartnerPeriodTypes.YearWeek:
-						if (minSystemDate.DayOfWeek == DayOfWeek.Monday)
+						if (day.DayOfWeek == DayOfWeek.Monday)
 						{
-							list.Add(new KeyValuePair<DateTime, DateTime>(dateTime2, minSystemDate));
-							dateTime2 = minSystemDate;
+							periods.Add(new KeyValuePair<DateTime, DateTime>(periodStart, day));
+							periodStart = day;
 						}
 						break;
 					case PartnerPeriodTypes.YearMonth:
-						if (minSystemDate.Date == DateTools.GetLastDayOfMonth(minSystemDate).Date)
+						if (day.Date == DateTools.GetLastDayOfMonth(day).Date)
 						{
-							list.Add(new KeyValuePair<DateTime, DateTime>(dateTime2, minSystemDate));
-							dateTime2 = minSystemDate;
+							periods.Add(new KeyValuePair<DateTime, DateTime>(periodStart, day));
+							periodStart = day;
 						}
 						break;
 					}
-					minSystemDate = minSystemDate.AddDays(1.0);
+					day = day.AddDays(1.0);
 				}
-				if (baseXPContract.ContractCustomState >= 50)
+				if (baseXPContract.ContractCustomState >= (long)MELVANOR.Common.Contracts.XPContractStates.ReturnedFromClient)
 				{
-					if (list.Count == 0)
+					if (periods.Count == 0)
 					{
-						if (DateTools.RemoveSeconds(dateTime2) != DateTools.RemoveSeconds(baseXPContract.DateTimeTo))
+						if (DateTools.RemoveSeconds(periodStart) != DateTools.RemoveSeconds(baseXPContract.DateTimeTo))
 						{
-							list.Add(new KeyValuePair<DateTime, DateTime>(dateTime2, baseXPContract.DateTimeTo));
+							periods.Add(new KeyValuePair<DateTime, DateTime>(periodStart, baseXPContract.DateTimeTo));
 						}
 					}
-					else if (list[list.Count - 1].Value < baseXPContract.DateTimeTo)
+					else if (periods[periods.Count - 1].Value < baseXPContract.DateTimeTo)
 					{
-						list.Add(new KeyValuePair<DateTime, DateTime>(list[list.Count - 1].Value, baseXPContract.DateTimeTo));
+						periods.Add(new KeyValuePair<DateTime, DateTime>(periods[periods.Count - 1].Value, baseXPContract.DateTimeTo));
 					}
 				}
-				if (list.Count == 0)
+				if (periods.Count == 0)
 				{
 					break;
 				}
-				flag = true;
-				foreach (KeyValuePair<DateTime, DateTime> item in list)
+				partnerMoneyChanged = true;
+				foreach (KeyValuePair<DateTime, DateTime> item in periods)
 				{
-					decimal num2 = (decimal)Math.Round((item.Value - item.Key).TotalDays, 2);
-					decimal num3 = num2;
-					if (num2 - Math.Truncate(num2) > 0m)
+					decimal days = (decimal)Math.Round((item.Value - item.Key).TotalDays, 2);
+					decimal chargedDays = days;
+					if (days - Math.Truncate(days) > 0m)
 					{
-						num3 = Math.Round(num2, 0);
-						if (num3 == 0m)
+						chargedDays = Math.Round(days, 0);
+						if (chargedDays == 0m)
 						{
-							num3 = 1m;
+							chargedDays = 1m;
 						}
 					}
-					double num4 = Math.Round(Convert.ToDouble(num3 * baseXPContract.PartnerShemeValue), 2);
-					string calcOtherParamsString = "Договор: " + baseXPContract.StringNumber + ", авто: " + auto.TitleSt + ", период: " + item.Key.ToString(XL.Base.Config.DefaultTimeMediumFormat) + " - " + item.Value.ToString(XL.Base.Config.DefaultTimeMediumFormat) + ", суток (шт.): " + num2 + ", суток (расчет): " + num3 + ", сутки (руб.): " + CommonTools.FormatSumm(baseXPContract.PartnerShemeValue);
+					double periodSum = Math.Round(Convert.ToDouble(chargedDays * baseXPContract.PartnerShemeValue), 2);
+					string calcOtherParamsString = "Договор: " + baseXPContract.StringNumber + ", авто: " + auto.TitleSt + ", период: " + item.Key.ToString(XL.Base.Config.DefaultTimeMediumFormat) + " - " + item.Value.ToString(XL.Base.Config.DefaultTimeMediumFormat) + ", суток (шт.): " + days + ", суток (расчет): " + chargedDays + ", сутки (руб.): " + CommonTools.FormatSumm(baseXPContract.PartnerShemeValue);
 					string exsistPeriod = CommonTools.GetTimeIntervalString(item.Value - item.Key);
-					new CalculationItemsFactory().AddCalculation(baseXPContract.FromFilialId, baseXPContract.CompanyId, MoneyDirection.OutgoingDogovor, externalCode, baseXPContract, auto, clientInfo, item.Value, isNachalo: true, null, num, "", userId, userName, calcOtherParamsString, "", num4, num2, exsistPeriod, item.Key, item.Value, -1L, "", 0.0, -1L, OperationTypes.None, transaction);
+					new CalculationItemsFactory().AddCalculation(baseXPContract.FromFilialId, baseXPContract.CompanyId, MoneyDirection.OutgoingDogovor, externalCode, baseXPContract, auto, clientInfo, item.Value, isNachalo: true, null, partnerCategoryId, "", userId, userName, calcOtherParamsString, "", periodSum, days, exsistPeriod, item.Key, item.Value, -1L, "", 0.0, -1L, OperationTypes.None, transaction);
 				}
 				break;
 			}
 			}
-			if (recalPartnerBalance && flag && clientInfo != null)
+			if (recalPartnerBalance && partnerMoneyChanged && clientInfo != null)
 			{
 				clientInfo.RecalcMoneyBalance(transaction);
 			}

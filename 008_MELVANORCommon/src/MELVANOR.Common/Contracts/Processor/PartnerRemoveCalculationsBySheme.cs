@@ -26,16 +26,15 @@ namespace MELVANOR.Common.Contracts.Processor
 			{
 				throw new Exception($"\nНе найден партнер: {baseXPContract.PartnerName}, ID: {baseXPContract.PartnerId}");
 			}
-			bool flag = false;
+			bool partnerMoneyChanged = false;
 			SqlCommand updateCommand = new SqlCommand("update a2_tasks set CalculatedPartnerSum = 0, PartnerPercent = 0, PartnerId = -1, PartnerName = ''  where (dogId = @dogId ) and PartnerCalculationId <= 0", transaction.Connection as SqlConnection)
 			{
 				Transaction = (transaction as SqlTransaction)
 			};
 			updateCommand.Parameters.AddWithValue("@dogId", baseXPContract.ID);
-			int num = updateCommand.ExecuteNonQuery();
-			if (num > 0)
+			if (updateCommand.ExecuteNonQuery() > 0)
 			{
-				flag = true;
+				partnerMoneyChanged = true;
 			}
 			string externalCode = "partner_calculation_for_contract_" + baseXPContract.ID;
 			string cmdText = "delete from a2_tasks where objectType = @objectType and dogovorClientId = @dogovorClientId and externalCode = @externalCode and calculationState = @calculationState";
@@ -49,9 +48,9 @@ namespace MELVANOR.Common.Contracts.Processor
 			deleteCommand.Parameters.AddWithValue("@calculationState", 0);
 			if (deleteCommand.ExecuteNonQuery() > 0)
 			{
-				flag = true;
+				partnerMoneyChanged = true;
 			}
-			if (recalPartnerBalance && flag && clientInfo != null)
+			if (recalPartnerBalance && partnerMoneyChanged && clientInfo != null)
 			{
 				clientInfo.RecalcMoneyBalance(transaction);
 			}

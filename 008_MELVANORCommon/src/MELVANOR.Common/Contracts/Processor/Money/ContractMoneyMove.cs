@@ -92,11 +92,10 @@ namespace MELVANOR.Common.Contracts.Processor.Money
 				Operation operation = new OperationItemsFactory().AddOperation(userId, userName, DateTime.Now, moneyDirection, SourcesManager.InnerSource, OperationTypes.PereOceniMato, filialId, filialName, baseDogovor.CompanyId, userId, baseDogovor.ItemID, baseDogovor.ItemID, baseDogovor.StringNumber, baseDogovor.FamilyCode, baseDogovor.ContractTypeName, clientInfo, Math.Abs(sum), "Перемещение средств по договору " + baseDogovor.StringNumber, "", 0, "", "", -1L, async: false, null, syncAutomatically: false, "", t);
 				PayTask payTask = null;
 				List<ContractUserTypeInfo> userTypes = baseDogovor?.GetUserTypes(t);
-				List<ContractUserTypeInfo> list = userTypes;
 				switch (fromSource)
 				{
 				case InnerSourceTypes.Zalog:
-					payTask = new PaymentItemsFactory().AddPayment(MoneyDirection.OutgoingDogovor, "", baseDogovor, null, clientInfo, DateTime.Now, list, PaysStandartCategories.DogovorDeposit, "", userId, userName, "Списание с депозита", Math.Abs(sum), 1L, "", SourcesManager.InnerSource, operation.FilialId, baseDogovor.CompanyId, isReadOnly: false, null, async: false, operation.Id, 0L, t);
+					payTask = new PaymentItemsFactory().AddPayment(MoneyDirection.OutgoingDogovor, "", baseDogovor, null, clientInfo, DateTime.Now, userTypes, PaysStandartCategories.DogovorDeposit, "", userId, userName, "Списание с депозита", Math.Abs(sum), 1L, "", SourcesManager.InnerSource, operation.FilialId, baseDogovor.CompanyId, isReadOnly: false, null, async: false, operation.Id, 0L, t);
 					break;
 				case InnerSourceTypes.Raznica:
 				{
@@ -109,7 +108,7 @@ namespace MELVANOR.Common.Contracts.Processor.Money
 					{
 						throw new Exception("баланс договора включает неразнесенную сумму ПРЕДОПЛАТЫ. вам необходимо предварительно переместить сумму предоплаты, а затем оставшийся баланс договора");
 					}
-					List<CalculationInfo> list2 = new List<CalculationInfo>();
+					List<CalculationInfo> paidCalculations = new List<CalculationInfo>();
 					foreach (CalculationInfo toPaymentCa in prokatMoneyInfo.CalculationsToPayment)
 					{
 						if (toPaymentCa.ToPaymentSum != 0.0)
@@ -127,13 +126,13 @@ namespace MELVANOR.Common.Contracts.Processor.Money
 								{
 									throw new Exception("ошибка обновления платежа");
 								}
-								list2.Add(toPaymentCa);
+								paidCalculations.Add(toPaymentCa);
 							}
 						}
 					}
-					if (list2.Count > 0)
+					if (paidCalculations.Count > 0)
 					{
-						new CalculationItemsFactory().RecalcCalculations(list2.Select((CalculationInfo x) => x.Id).ToList(), t);
+						new CalculationItemsFactory().RecalcCalculations(paidCalculations.Select((CalculationInfo x) => x.Id).ToList(), t);
 					}
 					break;
 				}
@@ -147,10 +146,10 @@ namespace MELVANOR.Common.Contracts.Processor.Money
 				switch (toSource)
 				{
 				case InnerSourceTypes.LitsSchet:
-					payTask = new PaymentItemsFactory().AddPayment(MoneyDirection.OnpaymentDogovor, "", null, null, clientInfo, DateTime.Now, list, XL.Base.PaymentCategories.Config.PaysCategoryClientsDeposit, "", userId, userName, "Зачисление на лицевой счет", Math.Abs(sum), 1L, "", SourcesManager.InnerSource, baseDogovor.FilialId, baseDogovor.CompanyId, isReadOnly: false, null, async: false, operation.Id, 0L, t);
+					payTask = new PaymentItemsFactory().AddPayment(MoneyDirection.OnpaymentDogovor, "", null, null, clientInfo, DateTime.Now, userTypes, XL.Base.PaymentCategories.Config.PaysCategoryClientsDeposit, "", userId, userName, "Зачисление на лицевой счет", Math.Abs(sum), 1L, "", SourcesManager.InnerSource, baseDogovor.FilialId, baseDogovor.CompanyId, isReadOnly: false, null, async: false, operation.Id, 0L, t);
 					break;
 				case InnerSourceTypes.Zalog:
-					payTask = new PaymentItemsFactory().AddPayment(MoneyDirection.OnpaymentDogovor, "", baseDogovor, null, clientInfo, DateTime.Now, list, PaysStandartCategories.DogovorDeposit, "", userId, userName, "Зачисление на депозит", Math.Abs(sum), 1L, "", SourcesManager.InnerSource, baseDogovor.FilialId, baseDogovor.CompanyId, isReadOnly: false, null, async: false, operation.Id, 0L, t);
+					payTask = new PaymentItemsFactory().AddPayment(MoneyDirection.OnpaymentDogovor, "", baseDogovor, null, clientInfo, DateTime.Now, userTypes, PaysStandartCategories.DogovorDeposit, "", userId, userName, "Зачисление на депозит", Math.Abs(sum), 1L, "", SourcesManager.InnerSource, baseDogovor.FilialId, baseDogovor.CompanyId, isReadOnly: false, null, async: false, operation.Id, 0L, t);
 					break;
 				}
 				baseDogovor.RecalcCurrentBalance(t);
@@ -210,21 +209,21 @@ namespace MELVANOR.Common.Contracts.Processor.Money
 
 		public override void ComplexValidation(string functionName, Dictionary<string, FieldValidResult> fields)
 		{
-			FieldValidResult fieldValidResult = fields["_fromSource"];
-			FieldValidResult fieldValidResult2 = fields["_toSource"];
-			if (fieldValidResult.State == FieldValidStates.IsValid && fieldValidResult2.State == FieldValidStates.IsValid)
+			FieldValidResult fromSourceField = fields["_fromSource"];
+			FieldValidResult toSourceField = fields["_toSource"];
+			if (fromSourceField.State == FieldValidStates.IsValid && toSourceField.State == FieldValidStates.IsValid)
 			{
-				DtoUtils.TryParseEnum<InnerSourceTypes>(fieldValidResult.IntValue.Value, out var result2);
-				DtoUtils.TryParseEnum<InnerSourceTypes>(fieldValidResult2.IntValue.Value, out var result3);
-				if (result2 == InnerSourceTypes.LitsSchet && result3 != InnerSourceTypes.Zalog)
+				DtoUtils.TryParseEnum<InnerSourceTypes>(fromSourceField.IntValue.Value, out var fromSource);
+				DtoUtils.TryParseEnum<InnerSourceTypes>(toSourceField.IntValue.Value, out var toSource);
+				if (fromSource == InnerSourceTypes.LitsSchet && toSource != InnerSourceTypes.Zalog)
 				{
-					fieldValidResult2.State = FieldValidStates.IsNotValid;
-					fieldValidResult2.ErrorDesription = "Перемещение с лицевого счета возможно только на залог по договору.";
+					toSourceField.State = FieldValidStates.IsNotValid;
+					toSourceField.ErrorDesription = "Перемещение с лицевого счета возможно только на залог по договору.";
 				}
-				if (result2 != InnerSourceTypes.LitsSchet && result3 != InnerSourceTypes.LitsSchet)
+				if (fromSource != InnerSourceTypes.LitsSchet && toSource != InnerSourceTypes.LitsSchet)
 				{
-					fieldValidResult2.State = FieldValidStates.IsNotValid;
-					fieldValidResult2.ErrorDesription = "Перемещение на залог по договору невозможно.";
+					toSourceField.State = FieldValidStates.IsNotValid;
+					toSourceField.ErrorDesription = "Перемещение на залог по договору невозможно.";
 				}
 			}
 		}
