@@ -24,12 +24,12 @@ namespace MELVANOR.Common.Money
             switch (promoCode.PromoCodeType)
             {
                 case PromoCodeType.ConstantlyDiscount:
-                    var ird = autoDiscount + promoCode.Value;
-                    if (ird > 100)
+                    var totalDiscount = autoDiscount + promoCode.Value;
+                    if (totalDiscount > 100)
                     {
                         throw new Exception("С промокодом суммарная скидка получается больше 100%");
                     }
-                    result = ird;
+                    result = totalDiscount;
                     break;
                 case PromoCodeType.MaxDiscount:
                     if (promoCode.Value > autoDiscount)
@@ -66,12 +66,12 @@ namespace MELVANOR.Common.Money
             switch (promoCode.PromoCodeType)
             {
                 case PromoCodeType.ConstantlyDiscount:
-                    var ird = clientDiscount + promoCode.Value;
-                    if (ird > 100)
+                    var totalDiscount = clientDiscount + promoCode.Value;
+                    if (totalDiscount > 100)
                     {
                         throw new Exception("С промокодом суммарная скидка получается больше 100%");
                     }
-                    result = ird;
+                    result = totalDiscount;
                     break;
                 case PromoCodeType.MaxDiscount:
                     if (promoCode.Value > clientDiscount)

@@ -111,7 +111,7 @@ namespace MELVANOR.Common.Contracts.Processor
                 Tarif = tarif //Тариф
             };
 
-            Operation act = null;
+            Operation extendOperation = null;
 
             //инфо по операции в объекте договор
             XPContractOperationState operState = new XPContractOperationState
@@ -173,7 +173,7 @@ namespace MELVANOR.Common.Contracts.Processor
             var clientInfoOper = contract.GetClient(transaction);
 
             var operationTime = DateTime.Now;
-            act = (Operation)new OperationItemsFactory().AddOperation(userId, userName, //код юзера, имя юзера
+            extendOperation = (Operation)new OperationItemsFactory().AddOperation(userId, userName, //код юзера, имя юзера
                 operationTime, //время проведения по кассе
                 MoneyDirection.Income, SourcesManager.KassaSource, OperationTypes.SimpleExtendingContract, //категория операции, движение, источник, тип операции
                 contract.FromFilialId, contract.FromFilial.Title, contract.CompanyId, userId, //филиал, название, код компании, код менеджера
@@ -223,7 +223,7 @@ namespace MELVANOR.Common.Contracts.Processor
                         sumForOperation: calculation.Sum, amount: calculation.Amount, amountTitle: calculation.AmountTitle,
                         amountIntervalBegin: calculation.AmountIntervalBegin, amountIntervalEnd: calculation.AmountIntervalEnd,
                         idPartner: owner == null ? -1 : owner.ID, partnerName: owner == null ? "" : owner.DisplayName, partnerShemeValue: partnerSchemeValue,
-                        operationId: ((Task)act).Id, operationType: act.OperationType,
+                        operationId: ((Task)extendOperation).Id, operationType: extendOperation.OperationType,
                         calculationTransaction: transaction);
                 }
             }
@@ -247,11 +247,11 @@ namespace MELVANOR.Common.Contracts.Processor
                 contract.OpenedServicesList = contract.OpenedServicesList; //что бы обновился json в объекте
             }
 
-            act.AmountIntervalBegin = operStateExently.DogovorTimeFrom;
-            act.AmountIntervalEnd = operStateExently.DogovorTimeTo;
-            act.Amount = (decimal)contractPeriod.TotalDays;
-            act.AmountTitle = CommonTools.GetTimeIntervalString(contractPeriod, true, true, true);
-            act.RecalcOperation(transaction);
+            extendOperation.AmountIntervalBegin = operStateExently.DogovorTimeFrom;
+            extendOperation.AmountIntervalEnd = operStateExently.DogovorTimeTo;
+            extendOperation.Amount = (decimal)contractPeriod.TotalDays;
+            extendOperation.AmountTitle = CommonTools.GetTimeIntervalString(contractPeriod, true, true, true);
+            extendOperation.RecalcOperation(transaction);
 
             contract.ExpectedClientAction = null;
 
@@ -299,7 +299,7 @@ namespace MELVANOR.Common.Contracts.Processor
 
             newContract = contract;
 
-            return act;
+            return extendOperation;
         }
         #endregion
 
@@ -1579,10 +1579,10 @@ namespace MELVANOR.Common.Contracts.Processor
                 //разбор выбранной территории эксплуатации
                 foreach (var val in usingTerritory)
                 {
-                    var spet = XL.Base.Dictionaries.Config.GetValue(dictUsingTerritory.Code, val.Value);
-                    if (spet != null)
+                    var territoryDictValue = XL.Base.Dictionaries.Config.GetValue(dictUsingTerritory.Code, val.Value);
+                    if (territoryDictValue != null)
                     {
-                        locationVal.Add(spet);
+                        locationVal.Add(territoryDictValue);
                     }
                 }
 
@@ -1974,10 +1974,10 @@ namespace MELVANOR.Common.Contracts.Processor
 
                 if (request != null)
                 {
-                    var sarepry = request.GetSalesSteps(t);
+                    var salesSteps = request.GetSalesSteps(t);
 
                     //перенесем доставку в новый договор (если там была доставка)
-                    var reservedJsonField = sarepry.GetValuesByComplexFieldType(typeof(ReservedJson))
+                    var reservedJsonField = salesSteps.GetValuesByComplexFieldType(typeof(ReservedJson))
                          .OrderBy(x => x.Code).FirstOrDefault(x => (x.ComplexValue as ReservedJson)?.IsEmpty ?? false);
 
                     if (reservedJsonField != null)
@@ -1991,7 +1991,7 @@ namespace MELVANOR.Common.Contracts.Processor
                             ReservedId = contract.ItemID,
                             ContractType = XPContractBaseTypes.Regular
                         };
-                        sarepry.SetStepValue(reservedJsonField.Code, reservedJson.Json);
+                        salesSteps.SetStepValue(reservedJsonField.Code, reservedJson.Json);
                     }
 
                     if (RequestsConfig.Instance.NONAutoSetSuccessState == false)
@@ -2000,9 +2000,9 @@ namespace MELVANOR.Common.Contracts.Processor
                     }
 
 
-                    sarepry.LoadFieldsData(t);
+                    salesSteps.LoadFieldsData(t);
 
-                    var reserve = sarepry.GetValuesByComplexFieldType(typeof(ContractSimpleInfo)).FirstOrDefault()?.ComplexValue as ContractSimpleInfo;
+                    var reserve = salesSteps.GetValuesByComplexFieldType(typeof(ContractSimpleInfo)).FirstOrDefault()?.ComplexValue as ContractSimpleInfo;
                     if(reserve != null && reserve != null)
                     {
                         if (reserve.Auto?.AutoId > 0)

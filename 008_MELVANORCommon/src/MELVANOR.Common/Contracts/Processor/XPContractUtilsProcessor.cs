@@ -167,9 +167,9 @@ namespace MELVANOR.Common.Contracts.Processor
             var addServices = addServicesDto.Select(x => XL.Base.AddServices.ServicePriceItem.FromDto(x)).ToList();
 
 
-            var tarifSettings = (MELVANOR.Common.Auto.XPAuto)new VehicleItemsFactory().GetById(autoId, tran)
+            var auto = (MELVANOR.Common.Auto.XPAuto)new VehicleItemsFactory().GetById(autoId, tran)
                 ?? throw new SimpleErrorMessageException("переданный авто не найден");
-            var tarifInfo = (TarifInfo)tarifSettings.Tarifs.FirstOrDefault(x => x.TarifId == tarif.Id)
+            var tarifInfo = (TarifInfo)auto.Tarifs.FirstOrDefault(x => x.TarifId == tarif.Id)
                 ?? throw new SimpleErrorMessageException("переданный тариф не найден");
             
 
