@@ -208,35 +208,35 @@ namespace MELVANOR.Common.Auto
 
         private static Query GetQueryForAviableAutosByDate(DateTime date)
         {
-            Query query = ((VehicleItemsFactory)(new VehicleItemsFactory())).CreateNewFilter();
+            Query query = new VehicleItemsFactory().CreateNewFilter();
             if (date > DateTime2.MinSystemDate)
             {
                 query.Condition(DbItemField.CreationDate, SearchSign.Lower, date.Date.AddDays(1));
                 var queryOR = new Query(BaseInfo.ConfigSettings.DefaultLanguage, 0x0C);
                 queryOR.Or();
-                queryOR.Condition("AutoState", SearchSign.NotEqual, 0x14);
+                queryOR.Condition("AutoState", SearchSign.NotEqual, (int)AutoStates.Archive);
                 var query2Archive = new Query(BaseInfo.ConfigSettings.DefaultLanguage, 0x0C);
                 query2Archive.And();
-                query2Archive.Condition("AutoState", 0x14);
+                query2Archive.Condition("AutoState", (int)AutoStates.Archive);
                 query2Archive.Condition("archiveDateTime", SearchSign.Greater, date.Date.AddDays(1));
                 queryOR.Or(query2Archive);
                 query.And(queryOR);
             }
             else
             {
-                query.Condition("AutoState", SearchSign.NotEqual, 0x14);
+                query.Condition("AutoState", SearchSign.NotEqual, (int)AutoStates.Archive);
             }
             return query;
         }
 
         public static long GetAviableAutosByDateCount(DateTime date, IDbTransaction transaction)
         {
-            return ((VehicleItemsFactory)(new VehicleItemsFactory())).GetCountByFilter(GetQueryForAviableAutosByDate(date), transaction);
+            return new VehicleItemsFactory().GetCountByFilter(GetQueryForAviableAutosByDate(date), transaction);
         }
 
         public static List<XPAuto> GetAviableAutosByDate(DateTime date, IDbTransaction transaction)
         {
-            return ((VehicleItemsFactory)(new VehicleItemsFactory())).GetByFilter(GetQueryForAviableAutosByDate(date), transaction).Select(x => x as XPAuto).ToList();
+            return new VehicleItemsFactory().GetByFilter(GetQueryForAviableAutosByDate(date), transaction).Select(x => x as XPAuto).ToList();
         }
 
         public static void UpdateAutoState([NotNull] XPAuto autoInfo, [NotNull] IDbTransaction transaction, StringBuilder operationLog = null)
