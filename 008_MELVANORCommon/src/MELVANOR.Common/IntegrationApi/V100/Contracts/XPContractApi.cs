@@ -163,17 +163,17 @@ namespace MELVANOR.Common.IntegrationApi.V100.Contracts
             var chbAutoPayment = summary.Results["chbAutoPayment"].BoolValue.Value;
             var chbAutomaticVehicleDisable = summary.Results["chbAutomaticVehicleDisable"].BoolValue.Value;
             var checkBox1 = summary.Results["checkBox1"].BoolValue.Value;
-            var ddlContractMethodOfUse = (string)summary.Results["ddlContractMethodOfUse"].StringValue;
-            var txtAttr1 = (string)summary.Results["txtAttr1"].StringValue;
-            var txtAttr2 = (string)summary.Results["txtAttr2"].StringValue;
-            var txtAttr3 = (string)summary.Results["txtAttr3"].StringValue;
-            var txtAttr4 = (string)summary.Results["txtAttr4"].StringValue;
-            var txtAttr5 = (string)summary.Results["txtAttr5"].StringValue;
-            var txtAttr6 = (string)summary.Results["txtAttr6"].StringValue;
-            var txtAttr7 = (string)summary.Results["txtAttr7"].StringValue;
-            var txtAttr8 = (string)summary.Results["txtAttr8"].StringValue;
-            var txtAttr9 = (string)summary.Results["txtAttr9"].StringValue;
-            var txtAttr10 = (string)summary.Results["txtAttr10"].StringValue;
+            var ddlContractMethodOfUse = summary.Results["ddlContractMethodOfUse"].StringValue;
+            var txtAttr1 = summary.Results["txtAttr1"].StringValue;
+            var txtAttr2 = summary.Results["txtAttr2"].StringValue;
+            var txtAttr3 = summary.Results["txtAttr3"].StringValue;
+            var txtAttr4 = summary.Results["txtAttr4"].StringValue;
+            var txtAttr5 = summary.Results["txtAttr5"].StringValue;
+            var txtAttr6 = summary.Results["txtAttr6"].StringValue;
+            var txtAttr7 = summary.Results["txtAttr7"].StringValue;
+            var txtAttr8 = summary.Results["txtAttr8"].StringValue;
+            var txtAttr9 = summary.Results["txtAttr9"].StringValue;
+            var txtAttr10 = summary.Results["txtAttr10"].StringValue;
             var ddlTarifs = summary.Results["ddlTarifs"].DeserializeValue<TarifDto>();
             var ddlReturnedFilial = summary.Results["ddlReturnedFilial"].LongValue.Value;
             var chbReturnDeposit = summary.Results["ctrlReturnAddress_Checked"].BoolValue.Value;
@@ -286,7 +286,7 @@ namespace MELVANOR.Common.IntegrationApi.V100.Contracts
             var summary = Validate(parameters);
             if (!summary.TotalOk) throw new Exception("Объект не прошёл валидацию");
 
-            var comment = (string)summary.Results["txtClientComment"].StringValue;
+            var comment = summary.Results["txtClientComment"].StringValue;
 
             XL.Base.Common.Transactions.TransactionHelper.InTransaction(t =>
             {
