@@ -29,7 +29,7 @@ namespace MELVANOR.Common.Contracts
         {
             var query = base.CreateNewFilter();
 
-            return query.Condition("XPContractBaseType", SearchSign.Equal, 0L);
+            return query.Condition("XPContractBaseType", SearchSign.Equal, (long)XPContractBaseTypes.Regular);
         }
 
         protected override void PostAddItem(Item item, IDbTransaction transaction)

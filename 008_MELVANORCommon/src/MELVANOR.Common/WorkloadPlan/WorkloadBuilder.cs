@@ -44,7 +44,7 @@ namespace MELVANOR.Common.WorkloadPlan
                 	var currentStartDt = StartDate.AddDays(i);
             		var currentEndDate = StartDate.AddDays(i + 1);
             		var currentIntervals = intervals.Where(item => item.TimeBegin < currentEndDate && item.TimeEnd >= currentStartDt).ToList();
-            		var loadHour = WorkLoadCalculator.GetLoadHours(currentIntervals.Where(item => item.ContractType == 0 && item.ContractCustomState >= XPContractStates.TransferToClient && item.ContractCustomState <= XPContractStates.Closed).ToList(), currentStartDt, currentEndDate);
+            		var loadHour = WorkLoadCalculator.GetLoadHours(currentIntervals.Where(item => item.ContractType == XPContractBaseTypes.Regular && item.ContractCustomState >= XPContractStates.TransferToClient && item.ContractCustomState <= XPContractStates.Closed).ToList(), currentStartDt, currentEndDate);
 	                loadHours[i] += loadHour;
 	                if (i == 0)
 	                    System.Console.WriteLine(loadHour+";"+auto.ItemID);

@@ -2017,7 +2017,7 @@ namespace MELVANOR.Common.Contracts.Base
                         throw new SimpleErrorMessageException("пробег в акте приемки не может быть меньше пробега в акте передачи"); 
                     }
 
-                    if (XPContractType == XPContractBaseTypes.Repairment || XPContractType == 0)
+                    if (XPContractType == XPContractBaseTypes.Repairment || XPContractType == XPContractBaseTypes.Regular)
                     {
                         CreateActPrepare(act, transaction);
                     }

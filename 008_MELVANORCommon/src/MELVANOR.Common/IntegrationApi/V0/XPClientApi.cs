@@ -831,7 +831,7 @@ namespace MELVANOR.Common.IntegrationApi.V0
             if (XL.Base.Security.Config.EnableAPILog == "1")
                 UserLogManager.Instance.AddMessageLog("Вызов API:ContractExtend-0", UserActionType.Error, "", JsonConvert.SerializeObject(parameters));
 
-            if (contract.ContractCustomState != 25)
+            if (contract.ContractCustomState != (long)XPContractStates.TransferToClient)
                 throw new Exception($"договор находится в недопустимом статусе для продления: {contract.ContractCustomState}");
 
             var extendFrom = contract.DateTimeTo;
@@ -885,7 +885,7 @@ namespace MELVANOR.Common.IntegrationApi.V0
             if (contract.ClientId != client.ID)
                 throw new Exception("указанный договор не принадлежит данному клиенту");
 
-            if (contract.ContractCustomState != 25)
+            if (contract.ContractCustomState != (long)XPContractStates.TransferToClient)
                 throw new Exception($"договор находится в недопустимом статусе для продления: {contract.ContractCustomState}");
 
             var extendFrom = contract.DateTimeTo;
