@@ -446,9 +446,9 @@ namespace MELVANOR.Common.Contracts
                 else
                 {
                     var taskFactory = new BusinessTaskItemsFactory();
-                    var contracttask = taskFactory.GetObjectsTasks(this, null, false, transaction)
+                    var existingTask = taskFactory.GetObjectsTasks(this, null, false, transaction)
                                                            .FirstOrDefault(t => t.PrimaryDictValue?.Code == taskCode);
-                    if (contracttask == null)
+                    if (existingTask == null)
                     {
                         var contractTask = taskFactory.Create();
 
@@ -464,12 +464,12 @@ namespace MELVANOR.Common.Contracts
                     }
                     else
                     {
-                        if (!isCancelled && contracttask.Status == BusinessTaskStatuses.Cancelled)
+                        if (!isCancelled && existingTask.Status == BusinessTaskStatuses.Cancelled)
                         {
-                            contracttask.Status = BusinessTaskStatuses.New;
-                            SetContractBusinessTaskProperties(taskCode, contracttask);
-                            taskFactory.ModifyOrAdd(contracttask, transaction);
-                            taskFactory.SetTaskInfoFields(contracttask, this, auto, transaction);
+                            existingTask.Status = BusinessTaskStatuses.New;
+                            SetContractBusinessTaskProperties(taskCode, existingTask);
+                            taskFactory.ModifyOrAdd(existingTask, transaction);
+                            taskFactory.SetTaskInfoFields(existingTask, this, auto, transaction);
                         }
                     }
                 }

@@ -319,16 +319,16 @@ namespace MELVANOR.Common.Modules
             securityGroup.Modules.Add(check);
 
             // Журнал событий
-            var userLogMetaData = new ModuleDto();
-            userLogMetaData.Title = "Журнал Событий";
-            userLogMetaData.Id = "UserLogModuleId";
-            userLogMetaData.IsTableModule = true;
-            userLogMetaData.BaseObjectType = BaseObjectTypes.EventLog;
+            var userLog = new ModuleDto();
+            userLog.Title = "Журнал Событий";
+            userLog.Id = "UserLogModuleId";
+            userLog.IsTableModule = true;
+            userLog.BaseObjectType = BaseObjectTypes.EventLog;
             metaData = GetModuleMetaData("UserLogModuleId");
-            userLogMetaData.DefaultSortColumn = metaData.DefaultSortedColumn;
-            userLogMetaData.DefaultSortDirection = metaData.DefaultSortedDirection;
-            userLogMetaData.Columns = metaData.Columns;
-            securityGroup.Modules.Add(userLogMetaData);
+            userLog.DefaultSortColumn = metaData.DefaultSortedColumn;
+            userLog.DefaultSortDirection = metaData.DefaultSortedDirection;
+            userLog.Columns = metaData.Columns;
+            securityGroup.Modules.Add(userLog);
 
             ModulesConfiguration.ModuleGroups.Add(securityGroup);
             #endregion

@@ -18,7 +18,7 @@ namespace MELVANOR.Common.Money
 {
     public class CreatePaymentDocumentsProcessor
     {
-        private PrintArgs _args1;
+        private PrintArgs _printArgs;
         private BaseDogovor _contract;
         private ClientInfo _client;
         private Operation _calcOperation;
@@ -99,24 +99,24 @@ namespace MELVANOR.Common.Money
             
             if (_contract != null)
             {
-                _args1 = InitKassaPrintArgs(_paymentOperation, sourceType, _contract, _client, transaction);
+                _printArgs = InitKassaPrintArgs(_paymentOperation, sourceType, _contract, _client, transaction);
                 int dogovorCurrentPayOrderNumber = new OperationItemsFactory().GetCurrentPayOrderNumber(_contract.CompanyId, MoneyDirection.Input, sourceType, transaction);
                 int dogovorCurrentChargeOrderNumber = new OperationItemsFactory().GetCurrentPayOrderNumber(_contract.CompanyId, MoneyDirection.Output, sourceType, transaction);
                 int pko = dogovorCurrentPayOrderNumber + 1;
                 int rko = dogovorCurrentChargeOrderNumber + 1;
 
-                if (_args1 != null)
+                if (_printArgs != null)
                 {
-                    switch (_args1.DocumentId)
+                    switch (_printArgs.DocumentId)
                     {
                         case 997:
-                            _args1.DocumentNumber = pko;
+                            _printArgs.DocumentNumber = pko;
                             pko = pko + 1;
                             break;
 
                         case 998:
                         case 999:
-                            _args1.DocumentNumber = rko;
+                            _printArgs.DocumentNumber = rko;
                             rko = rko + 1;
                             break;
                     }
@@ -234,7 +234,7 @@ namespace MELVANOR.Common.Money
 
 
 
-                        if (!AddPayOrder(userId, userName, _source, _args1, paymentOperation, transaction))
+                        if (!AddPayOrder(userId, userName, _source, _printArgs, paymentOperation, transaction))
                         {
                             throw new Exception("ошибка добавления кассовых документов");
                         }

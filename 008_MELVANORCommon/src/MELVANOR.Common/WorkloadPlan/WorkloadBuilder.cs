@@ -190,7 +190,7 @@ namespace MELVANOR.Common.WorkloadPlan
         }
         
         public List<XPAuto> GetAutos(List<long> filialIds, string txtAutoFilter, List<AutoStates?> ddlAutoState, List<string> ddlFlags, List<string> ddlAutoClass, bool chbInterval, DateTime dateFrom, DateTime dateTo, bool dtTo, int daysCount, DateTime dateStartFrom, bool chbCurrentContracts, XPContractBaseTypes? ddlContractType,
-                                          bool chbClose, bool chbProlong, bool chbDelivery, bool chbReturn, bool chbOverdueStart, bool сhbOverdueFinish, bool chbConflict, bool chbNegativeBalance)
+                                          bool chbClose, bool chbProlong, bool chbDelivery, bool chbReturn, bool chbOverdueStart, bool chbOverdueFinish, bool chbConflict, bool chbNegativeBalance)
         {
             txtAutoFilter = txtAutoFilter.Trim();
             var filter = XPAutoFactory.GetAutoFilter(ClientSession.Instance.PartnerCode, txtAutoFilter, ddlAutoState, ddlFlags, null, null, ddlAutoClass, filialIds);
@@ -289,7 +289,7 @@ namespace MELVANOR.Common.WorkloadPlan
                     where += $"(property_1_{contractDateFromPropName} < @dateNow AND property_1_{contractStatePropName} = {(int)XPContractStates.ReadyToClient})";
                 }
 
-                if (сhbOverdueFinish)
+                if (chbOverdueFinish)
                 {
                     if (!string.IsNullOrEmpty(where)) { where += " OR "; }
                     where += $"(property_1_{contractDateToPropName} < @dateNow AND property_1_{contractStatePropName} = {(int)XPContractStates.TransferToClient})";

@@ -9,18 +9,18 @@ namespace MELVANOR.Common.IntegrationApi.V0.Dto.Params
         [JsonProperty("Contracts")]
         public IEnumerable<ContractDto> Contracts
         {
-            get { return _contract; }
+            get { return _contracts; }
             set
             {
-                _contract.Clear();
-                _contract.AddRange(value ?? Enumerable.Empty<ContractDto>());
+                _contracts.Clear();
+                _contracts.AddRange(value ?? Enumerable.Empty<ContractDto>());
             }
         }
 
         #region Поля
 
         [JsonIgnore]
-        private readonly List<ContractDto> _contract = new List<ContractDto>();
+        private readonly List<ContractDto> _contracts = new List<ContractDto>();
 
         #endregion
     }

@@ -9,18 +9,18 @@ namespace MELVANOR.Common.IntegrationApi.V0.Dto.Params
         [JsonProperty("Reservations")]
         public IEnumerable<Reservation> Reservations
         {
-            get { return _reservation; }
+            get { return _reservations; }
             set
             {
-                _reservation.Clear();
-                _reservation.AddRange(value ?? Enumerable.Empty<Reservation>());
+                _reservations.Clear();
+                _reservations.AddRange(value ?? Enumerable.Empty<Reservation>());
             }
         }
 
         #region Поля
 
         [JsonIgnore]
-        private readonly List<Reservation> _reservation = new List<Reservation>();
+        private readonly List<Reservation> _reservations = new List<Reservation>();
 
         #endregion
     }
