@@ -142,9 +142,9 @@ namespace MELVANOR.Common.DbMigrations.Auto
         {
             TransactionHelper.InTransaction((t) =>
             {
-                var modelFilter = new AutoModelItemsFactory();
-                var modelFilterQuery = modelFilter.CreateNewFilter();
-                foreach (var model in modelFilter.GetByFilter(modelFilterQuery, t))
+                var modelFactory = new AutoModelItemsFactory();
+                var modelFilter = modelFactory.CreateNewFilter();
+                foreach (var model in modelFactory.GetByFilter(modelFilter, t))
                 {
                     model.AdditionalServices = model.AdditionalServices;
                     if (!model.Update(t))
@@ -153,9 +153,9 @@ namespace MELVANOR.Common.DbMigrations.Auto
                     }
                 }
 
-                var autoFilter = new XL.Base.Auto.VehicleItemsFactory();
-                var autoFilterQuery = autoFilter.CreateNewFilter();
-                foreach (var auto in autoFilter.GetByFilter(autoFilterQuery, t))
+                var autoFactory = new XL.Base.Auto.VehicleItemsFactory();
+                var autoFilter = autoFactory.CreateNewFilter();
+                foreach (var auto in autoFactory.GetByFilter(autoFilter, t))
                 {
                     (auto as XPAuto).AdditionalServices = (auto as XPAuto).AdditionalServices;
                     if (!auto.Update(t))
@@ -169,16 +169,16 @@ namespace MELVANOR.Common.DbMigrations.Auto
         {
             TransactionHelper.InTransaction((t) =>
             {
-                var modelFilter = new AutoModelItemsFactory();
-                var modelFilterQuery = modelFilter.CreateNewFilter();
-                foreach (var model in modelFilter.GetByFilter(modelFilterQuery, t))
+                var modelFactory = new AutoModelItemsFactory();
+                var modelFilter = modelFactory.CreateNewFilter();
+                foreach (var model in modelFactory.GetByFilter(modelFilter, t))
                 {
                     UpdateAutoAddServices(model, t);
                 }
 
-                var autoFilter = new VehicleItemsFactory();
-                var autoFilterQuery = autoFilter.CreateNewFilter();
-                foreach (var auto in autoFilter.GetByFilter(autoFilterQuery, t))
+                var autoFactory = new VehicleItemsFactory();
+                var autoFilter = autoFactory.CreateNewFilter();
+                foreach (var auto in autoFactory.GetByFilter(autoFilter, t))
                 {
                     UpdateAutoAddServices(auto as XPAuto, t);
                 }
@@ -188,10 +188,10 @@ namespace MELVANOR.Common.DbMigrations.Auto
         public static void UpdateAutoStates(IDbTransaction transaction = null)
         {
             TransactionHelper.InTransaction((t) => {
-                var AutoFilter = new VehicleItemsFactory();
-                var AutoFilterQuery = AutoFilter.CreateNewFilter();
-                AutoFilterQuery = AutoFilterQuery.Condition(XPAuto.AutoStatePropertyName, SearchSign.NotEquals, (long)AutoStates.Removed);
-                foreach (var auto in AutoFilter.GetByFilter(AutoFilterQuery, t))
+                var autoFactory = new VehicleItemsFactory();
+                var autoFilter = autoFactory.CreateNewFilter();
+                autoFilter = autoFilter.Condition(XPAuto.AutoStatePropertyName, SearchSign.NotEquals, (long)AutoStates.Removed);
+                foreach (var auto in autoFactory.GetByFilter(autoFilter, t))
                 {
                     XPAutoFactory.UpdateAutoState(auto, t);
                 }
@@ -201,10 +201,10 @@ namespace MELVANOR.Common.DbMigrations.Auto
         public static void UpdateAllAutoTasks(IDbTransaction transaction = null)
         {
             TransactionHelper.InTransaction((t) => {
-                var AutoFilter = new VehicleItemsFactory();
-                var AutoFilterQuery = AutoFilter.CreateNewFilter();
+                var autoFactory = new VehicleItemsFactory();
+                var autoFilter = autoFactory.CreateNewFilter();
                 var tasksFactory = new BusinessTaskItemsFactory();
-                foreach (var auto in AutoFilter.GetByFilter(AutoFilterQuery, t))
+                foreach (var auto in autoFactory.GetByFilter(autoFilter, t))
                 {
                     auto.TasksInfo = new List<BusinessTaskInfo>();
                     foreach (var item in tasksFactory.GetObjectsTasks(BaseObjectTypes.Vehicle, auto.ItemID, null, true, t))
@@ -212,7 +212,7 @@ namespace MELVANOR.Common.DbMigrations.Auto
                         tasksFactory.SetTaskInfoFields(item, (item.PrimaryObjectCode == auto.ItemID) ? auto : null,
                             (item.SecondaryObjectCode == auto.ItemID) ? auto : null, t);
                     }
-                    AutoFilter.Modify(auto, t);
+                    autoFactory.Modify(auto, t);
                 }
             }, transaction);
         }
@@ -220,11 +220,11 @@ namespace MELVANOR.Common.DbMigrations.Auto
         public static void InitArchiveDateTime(IDbTransaction transaction = null)
         {
             TransactionHelper.InTransaction((t) => {
-                var AutoFilter = new Query(BaseInfo.ConfigSettings.DefaultLanguage, VehiclesModuleInfo.ModuleId);
-                AutoFilter.Condition(XPAuto.AutoStatePropertyName, SearchSign.Equals, (int)AutoStates.SuspendedRepair);
-                var autoFilter = new VehicleItemsFactory();
+                var autoFilter = new Query(BaseInfo.ConfigSettings.DefaultLanguage, VehiclesModuleInfo.ModuleId);
+                autoFilter.Condition(XPAuto.AutoStatePropertyName, SearchSign.Equals, (int)AutoStates.SuspendedRepair);
+                var autoFactory = new VehicleItemsFactory();
 
-                foreach (XPAuto auto in autoFilter.GetByFilter(AutoFilter, t))
+                foreach (XPAuto auto in autoFactory.GetByFilter(autoFilter, t))
                 {
                     var activityPayment = new PaymentItemsFactory().GetPaymentsForObject(auto.ItemID, BaseObjectTypes.Vehicle, null, null, t)
                         .OrderByDescending(p => p.AccountingDate)
@@ -237,7 +237,7 @@ namespace MELVANOR.Common.DbMigrations.Auto
                     auto.ArchiveDateTime = new DateTime(Math.Max(activityPayment?.AccountingDate.Ticks ?? DateTime2.MinSystemDate.Ticks,
                                                                  lastContract?.DateTimeTo.Ticks ?? DateTime2.MinSystemDate.Ticks));
 
-                    autoFilter.Modify(auto, t);
+                    autoFactory.Modify(auto, t);
                 }
             }, transaction);
         }
@@ -245,11 +245,11 @@ namespace MELVANOR.Common.DbMigrations.Auto
         public static void InitAutoStatistics(IDbTransaction transaction = null)
         {
             TransactionHelper.InTransaction((t) => {
-                var AutoFilter = new VehicleItemsFactory();
-                var AutoFilterQuery = AutoFilter.CreateNewFilter();
+                var autoFactory = new VehicleItemsFactory();
+                var autoFilter = autoFactory.CreateNewFilter();
                 var AutoStatFactory = new AutoStatisticsFactory();
               
-                foreach (var auto in AutoFilter.GetByFilter(AutoFilterQuery, t))
+                foreach (var auto in autoFactory.GetByFilter(autoFilter, t))
                 {
                     var a = auto as XPAuto;
 
@@ -268,9 +268,9 @@ namespace MELVANOR.Common.DbMigrations.Auto
         public static void InitOwnContractType(IDbTransaction transaction = null)
         {
             TransactionHelper.InTransaction((t) => {
-                var AutoFilter = new VehicleItemsFactory();
-                var AutoFilterQuery = AutoFilter.CreateNewFilter();
-                foreach (XPAuto auto in AutoFilter.GetByFilter(AutoFilterQuery, t))
+                var autoFactory = new VehicleItemsFactory();
+                var autoFilter = autoFactory.CreateNewFilter();
+                foreach (XPAuto auto in autoFactory.GetByFilter(autoFilter, t))
                 {
                     if (!auto.LeaseContract.IsEmpty)
                     {
@@ -282,7 +282,7 @@ namespace MELVANOR.Common.DbMigrations.Auto
                         auto.OwnContractType = OwnContractType.Leasing;
                         auto.AutoOwnStatus = AutoOwnStatus.Leasing;
                     }
-                    AutoFilter.Modify(auto, t);
+                    autoFactory.Modify(auto, t);
                 }
             }, transaction);
         }
@@ -290,10 +290,10 @@ namespace MELVANOR.Common.DbMigrations.Auto
         public static void InitCustomTitles(IDbTransaction transaction = null)
         {
             TransactionHelper.InTransaction((t) => {
-                var AutoFilter = new VehicleItemsFactory();
-                foreach (var auto in AutoFilter.GetAll(t).OfType<XPAuto>())
+                var autoFactory = new VehicleItemsFactory();
+                foreach (var auto in autoFactory.GetAll(t).OfType<XPAuto>())
                 {
-                    AutoFilter.Modify(auto, t);
+                    autoFactory.Modify(auto, t);
                 }
             }, transaction);
         }
