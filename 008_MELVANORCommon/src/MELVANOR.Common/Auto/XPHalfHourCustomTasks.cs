@@ -692,12 +692,9 @@ namespace MELVANOR.Common.Auto
         {
             if (observerAuto != null && observerAuto.OState != null)
             {
-                Double longitude =
-                    Convert.ToDouble(observerAuto.ObserverLocation?.PreviousLongitude ??
-                                     0m);
                 GeoCoordinate geoPrevious = new GeoCoordinate(
                     Convert.ToDouble(observerAuto.ObserverLocation?.PreviousLatitude ?? 0m),
-                    longitude);
+                    Convert.ToDouble(observerAuto.ObserverLocation?.PreviousLongitude ?? 0m));
                 GeoCoordinate geoCurrent = new GeoCoordinate(
                     Convert.ToDouble(observerAuto.OState.Latitude),
                     Convert.ToDouble(observerAuto.OState.Longitude));
