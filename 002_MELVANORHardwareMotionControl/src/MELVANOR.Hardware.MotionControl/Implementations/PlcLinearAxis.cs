@@ -22,6 +22,12 @@ namespace MELVANOR.Hardware.MotionControl.Implementations
         private readonly string _limitPosSignal;
         private readonly string _limitNegSignal;
 
+        // 到位判定容差 | Tolerance within which a move or homing counts as done
+        private const double InPositionTolerance = 0.01;
+
+        // 当前运动的终点（回零为 0）| End point of the current move (0 when homing)
+        private double _target;
+
         public PlcLinearAxis(
             AxisId axisId,
             double min,
@@ -61,6 +67,7 @@ namespace MELVANOR.Hardware.MotionControl.Implementations
                 _signalService.EnqueueWrite(_speedSignal, (float)speed.Value);
 
             _signalService.EnqueueWrite(_writeSignal, (float)target);
+            _target = target;
             Status = AxisStatus.Moving;
             return MotionResult.Ok();
         }
@@ -85,6 +92,7 @@ namespace MELVANOR.Hardware.MotionControl.Implementations
         public override MotionResult Home()
         {
             _signalService.EnqueueWrite(_homeSignal, true);
+            _target = 0;
             Status = AxisStatus.Homing;
             return MotionResult.Ok();
         }
@@ -92,6 +100,7 @@ namespace MELVANOR.Hardware.MotionControl.Implementations
         public override MotionResult Stop()
         {
             _signalService.EnqueueWrite(_stopSignal, true);
+            Status = AxisStatus.Idle;
             return MotionResult.Ok();
         }
 
@@ -104,6 +113,8 @@ namespace MELVANOR.Hardware.MotionControl.Implementations
         public override void UpdateStatus()
         {
             ActualPosition = _signalService.GetValueByName<float>(_readSignal);
+            if (Status is AxisStatus.Moving or AxisStatus.Homing && Math.Abs(ActualPosition - _target) <= InPositionTolerance)
+                Status = AxisStatus.Idle;
 
             try { PositiveLimitHit = _signalService.GetValueByName<bool>(_limitPosSignal); }
             catch { /* 限位信号可能不可用 | Limit signal may not be available */ }

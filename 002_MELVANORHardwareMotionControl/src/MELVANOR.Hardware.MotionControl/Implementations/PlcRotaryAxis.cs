@@ -17,6 +17,8 @@ public class PlcRotaryAxis : RotaryAxisBase
     private readonly string _jogNegSignal;  // Jog反向信号 | Jog negative signal
     private readonly string _homeSignal;    // 回零信号 | Home signal
     private readonly string _stopSignal;    // 停止信号 | Stop signal
+    private const double InPositionTolerance = 0.01;  // 到位判定容差 | Tolerance within which a move or homing counts as done
+    private double _targetAngle;            // 当前运动的终点（回零为 0）| End point of the current move (0 when homing)
 
     public PlcRotaryAxis(
         RotaryAxisId axisId,
@@ -53,6 +55,7 @@ public class PlcRotaryAxis : RotaryAxisBase
         if (speed.HasValue)
             _signalService.EnqueueWrite(_speedSignal, (float)speed.Value);
         _signalService.EnqueueWrite(_writeSignal, (float)targetAngle);
+        _targetAngle = targetAngle;
         Status = AxisStatus.Moving;
         return MotionResult.Ok();
     }
@@ -83,6 +86,7 @@ public class PlcRotaryAxis : RotaryAxisBase
         if (!_enabled) return MotionResult.Fail($"旋转轴 {_axisId} 已禁用，拒绝回零命令");
 
         _signalService.EnqueueWrite(_homeSignal, true);
+        _targetAngle = 0;
         Status = AxisStatus.Homing;
         return MotionResult.Ok();
     }
@@ -93,6 +97,7 @@ public class PlcRotaryAxis : RotaryAxisBase
         if (!_enabled) return MotionResult.Fail($"旋转轴 {_axisId} 已禁用，拒绝停止命令");
 
         _signalService.EnqueueWrite(_stopSignal, true);
+        Status = AxisStatus.Idle;
         return MotionResult.Ok();
     }
 
@@ -111,5 +116,7 @@ public class PlcRotaryAxis : RotaryAxisBase
         if (!_enabled) return;
 
         ActualAngle = _signalService.GetValueByName<float>(_readSignal);
+        if (Status is AxisStatus.Moving or AxisStatus.Homing && Math.Abs(ActualAngle - _targetAngle) <= InPositionTolerance)
+            Status = AxisStatus.Idle;
     }
 }
