@@ -80,9 +80,10 @@ public class DivisionProcessor : ImageProcessorBase
             System.Drawing.Point minLoc = default, maxLoc = default;
             CvInvoke.MinMaxLoc(resultImage, ref min, ref max, ref minLoc, ref maxLoc);
 
-            if (max > min)
+            // 仅当结果超出 8 位范围时按比例压回（拉伸到最小-最大会抵消系数）| Scale back only what leaves the 8-bit range (a min-max stretch would cancel the factor)
+            if (max > 255)
             {
-                using (var unscaled = resultImage) using (var shifted = unscaled - min) resultImage = shifted * (255.0 / (max - min));
+                using (var unscaled = resultImage) resultImage = unscaled * (255.0 / max);
             }
         }
         _logger.Debug("Process:Divisor = {0}, Scale = {1}, Normalize = {2}", divisor, scale, normalize);

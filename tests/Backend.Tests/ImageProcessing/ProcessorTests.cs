@@ -121,6 +121,16 @@ public class ProcessorTests
     }
 
     [Fact]
+    public void Multiplication_and_division_keep_their_factor_when_normalizing()
+    {
+        var img = Flat(2, 1, 50);
+        img.Data[0, 1, 0] = 100;
+        Assert.Equal(new byte[] { 100, 200 }, Run(new MultiplicationProcessor(), img, ("Multiplier", 2.0)).Data.Cast<byte>());
+        Assert.Equal(new byte[] { 128, 255 }, Run(new MultiplicationProcessor(), img, ("Multiplier", 4.0)).Data.Cast<byte>()); // 400 scaled back to 255
+        Assert.Equal(new byte[] { 25, 50 }, Run(new DivisionProcessor(), img).Data.Cast<byte>());
+    }
+
+    [Fact]
     public void Geometry_moves_pixels_where_expected()
     {
         var img = Flat(20, 20, 0);
