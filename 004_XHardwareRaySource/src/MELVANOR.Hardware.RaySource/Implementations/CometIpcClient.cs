@@ -53,6 +53,9 @@ namespace MELVANOR.Hardware.RaySource.Implementations
         // 等待响应的 TaskCompletionSource
         private TaskCompletionSource<RaySourceResponse?>? _pendingResponse;
 
+        // 已超时命令尚未到达的响应数（Host 按序应答，迟到的响应须丢弃，不能当作下一条命令的响应）
+        private int _lateResponses;
+
         // 管道名称常量（管道1：命令管道 Client 向 Host 发送命令）
         private const string CmdPipeName = "MELVANOR.Hardware.RaySource.Comet.Cmd";
 
@@ -102,6 +105,7 @@ namespace MELVANOR.Hardware.RaySource.Implementations
                 _reader?.Dispose();
                 _cmdPipe?.Dispose();
                 _rspPipe?.Dispose();
+                _lateResponses = 0;
 
                 // 先连接命令管道（Client 写）
                 _cmdPipe = new NamedPipeClientStream(".", CmdPipeName, PipeDirection.Out);
@@ -183,6 +187,7 @@ namespace MELVANOR.Hardware.RaySource.Implementations
                         catch (AggregateException ae) when (ae.InnerException is TaskCanceledException)
                         {
                             _logger.Error(null, "命令超时（{TimeoutMs}ms）：{CommandType}", CommandTimeoutMs, command.CommandType);
+                            Interlocked.Increment(ref _lateResponses);
                             return null;
                         }
                     }
@@ -239,10 +244,17 @@ namespace MELVANOR.Hardware.RaySource.Implementations
                         _logger.Debug("收到推送消息：{PushType}", response.PushType);
                         HandlePushMessage(response);
                     }
+                    else if (_lateResponses > 0)
+                    {
+                        Interlocked.Decrement(ref _lateResponses);
+                        _logger.Warn("丢弃已超时命令的迟到响应，Success={Success}", response.Success);
+                    }
                     else
                     {
                         _logger.Debug("收到命令响应，Success={Success}", response.Success);
-                        _pendingResponse?.TrySetResult(response);
+                        // 等待的命令恰已超时：这就是它的迟到响应（超时处随后计入）
+                        if (_pendingResponse?.TrySetResult(response) == false)
+                            Interlocked.Decrement(ref _lateResponses);
                     }
                 }
             }
