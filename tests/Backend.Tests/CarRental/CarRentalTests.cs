@@ -296,6 +296,27 @@ public class CarRentalTests
     }
 
     [Fact]
+    public void AutosList_ShowsTheBrandInTheBrandColumn()
+    {
+        var car = Car();
+        car.ModInfo = new XL.Spec.Classes.ModificationInfo { Marka = new() { title = "Lada" }, Model = new() { title = "Vesta" } };
+        car.CustomCode2 = "K2";
+        var row = new MELVANOR.Common.Modules.Auto.AutoDtoFactory().RenderTableRow(Admin, XL.Base.UserRoles.RoleModuleSettings.CommonPermitionLevels.AllByUnit, car, out _);
+        Assert.Equal("Lada", row.Cells.Single(c => c.ColumnId == "f48c1f89-46fc-40e1-bd21-75d3a62c36b2").Value);
+    }
+
+    [Fact]
+    public void SmsEventsContractQuery_KeepsToTheGivenClient()
+    {
+        var car = Car();
+        var (client, other) = (Client("app-15"), Client("app-16"));
+        var own = StoredContract(client, car, "С-1");
+        StoredContract(other, car, "С-2");
+        var query = SmsHelper.ContractsQueryBuilderForSmsEvents(XL.Base.UserRoles.RoleModuleSettings.CommonPermitionLevels.AllByUnit, 1, new List<long> { 1 }, "", "", client.ID);
+        Assert.Equal(new[] { own.ItemID }, new XPContractItemsFactory().GetByFilter(query).Select(c => c.ItemID));
+    }
+
+    [Fact]
     public void Act_EmptyForm_IsRefusedByItsFieldChecks()
     {
         Assert.Equal("", Started.Value);

@@ -106,7 +106,8 @@ namespace MELVANOR.Common.Contracts
         public static Query GetSearchFilter(CommonPermitionLevels accessLevel, long filialId, List<long> aviableUserFilials, string text, string dogFamily, long clientId)
         {
             var factory = new XPContractItemsFactory();
-            return factory.GetContractsFilter(null, null, null, null, null, null, null, null, -1, "", text, null, null, null, filialId > 0 ? new List<long>{filialId} : aviableUserFilials, null, null, null, null, new List<XPContractBaseTypes>{XPContractBaseTypes.Regular});
+            var filter = factory.GetContractsFilter(null, null, null, null, null, null, null, null, -1, "", text, null, null, null, filialId > 0 ? new List<long>{filialId} : aviableUserFilials, null, null, null, null, new List<XPContractBaseTypes>{XPContractBaseTypes.Regular});
+            return clientId > 0 ? filter.Condition(XPContractFields.ClientId, clientId) : filter;
         }
     }
 

@@ -336,7 +336,7 @@ namespace MELVANOR.Common.Modules.Auto
 				 ,new XL.Base.TableViewSettings.ColumnSettings( "798e9f8a-1f49-48fc-a8d8-8b43ce85fa1e", "Дата добавления", 110, false, "-4" )
 				 
 				 ,new XL.Base.TableViewSettings.ColumnSettings( "7410AEFA-1F03-488D-A6EE-11F1C1B019B0", "Код 1", 70, false, "CustomCode1" ) {IsUsage = false}
-				 ,new XL.Base.TableViewSettings.ColumnSettings( "8F16F700-C1BD-43D5-AF50-F99DB03F08E9", "Код 2", 70, false, "CustomCode1" ) {IsUsage = false}
+				 ,new XL.Base.TableViewSettings.ColumnSettings( "8F16F700-C1BD-43D5-AF50-F99DB03F08E9", "Код 2", 70, false, "CustomCode2" ) {IsUsage = false}
 				 
 
 				 ,new XL.Base.TableViewSettings.ColumnSettings( "6EE03E1B-ED95-4E68-91FC-1E555BA340A5", "Автомобиль", 300, true ) { IndexColumn = "TitleSt" }
@@ -513,7 +513,7 @@ namespace MELVANOR.Common.Modules.Auto
 			tableCell = new TableCellDto();
 			tableCell.ColumnId = "f48c1f89-46fc-40e1-bd21-75d3a62c36b2";
 			tableCell.CellType = TableCellTypes.String;
-            tableCell.Value = baseObj.CustomCode2;
+            tableCell.Value = baseObj.ModInfo?.Marka?.title;
 			tableRow.Cells.Add( tableCell );
 
 			tableCell = new TableCellDto();

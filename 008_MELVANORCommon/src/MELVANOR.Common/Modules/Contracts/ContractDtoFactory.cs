@@ -423,7 +423,7 @@ namespace MELVANOR.Common.Modules.Contracts
                            ,new ColumnSettings("8F16F700-C1BD-43D5-AF50-F99DB03F08E9" /* CustomCode2 */,  "Код 2"
                                                                                            , 70
                                                                                            , false
-                                                                                           , "CustomCode1"){IsUsage = false}
+                                                                                           , "CustomCode2"){IsUsage = false}
                            ,new ColumnSettings("AD000FB1-29A6-4B7F-AA4B-E7A109A1861D" /* feedBackReminderTime */,     "Обратная связь"
                                                                                            , 140
                                                                                            , false
@@ -432,7 +432,7 @@ namespace MELVANOR.Common.Modules.Contracts
                            ,new ColumnSettings("A610A6FE-CF91-4036-AD99-15FD0EB7A90C" /* dtCreationDate */ ,    "Дата создания"
                                                                                            , 90
                                                                                            , false
-                                                                                           , "feedBackReminderTime")
+                                                                                           , "-4")
                                                                                          {IsUsage = false}
                            ,new ColumnSettings("2A848A21-444C-4938-B33F-AA4BAFF55429" /* AutoTitle */, "Авто"
                                                                                            , 300
