@@ -38,17 +38,17 @@ namespace MELVANOR.Common.IntegrationApi.V100.Contracts
 		/// <summary>
 		/// Сумма на запхасти
 		/// </summary>
-		public long CarPartsSum { get; set; }
+		public decimal CarPartsSum { get; set; }
 
 		/// <summary>
 		/// Сумма на работы
 		/// </summary>
-		public long WorkSum { get; set; }
+		public decimal WorkSum { get; set; }
 
 		/// <summary>
 		/// Итоговая стоимость ремонта
 		/// </summary>
-		public long TotalRepaimentSum { get; set; }
+		public decimal TotalRepaimentSum { get; set; }
 
 		/// <summary>
 		/// Номер акта выполненых работ \ накладной на запчасти  \ счет-фактуры)
