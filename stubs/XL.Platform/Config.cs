@@ -200,6 +200,7 @@ namespace XL.Base.Geovisor
         public static string IsInCity { get; set; } = "0";
         public static string IsUpSRBallValue { get; set; } = "0";
         public static string UpSRBallValue { get; set; } = "0";
+        public static string IsUpSRVectorValue { get; set; } = "0";
         public static string UpSRVectorValue { get; set; } = "0";
         public static string AmountFineUp20 { get; set; } = "0";
         public static string AmountFineUp40 { get; set; } = "0";

@@ -1183,7 +1183,7 @@ namespace MELVANOR.Common.Auto
                     }
 
                     // если включена опция учета вектора
-                    if (GeovisorConfig.IsUpSRBallValue == "1")
+                    if (GeovisorConfig.IsUpSRVectorValue == "1")
                     {
                         isNeedCreatePayment = isNeedCreatePayment &&
                                              clientAveragePoint >
